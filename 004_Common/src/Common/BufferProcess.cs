@@ -1,0 +1,9 @@
+namespace Common
+{
+    public class BufferProcessFlags
+    {
+        public bool SuppressAutoresponse { get; set; }
+
+        public bool SuppressMessageDetection { get; set; }
+    }
+}

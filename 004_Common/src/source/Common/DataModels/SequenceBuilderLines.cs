@@ -1,0 +1,26 @@
+using System;
+using System.Xml.Serialization;
+
+namespace Common
+{
+  public delegate void SequenceLinesUpdatedEventArgs(Object sender, SequenceLines sequenceLines);
+
+  #region (SequenceLineMode) SequenceLineMode
+  public enum SequenceLineMode
+  {
+    Send,
+    Wait_Milliseconds,
+    Wait_ResponseExact,
+    Wait_ResponseContains,
+    Wait_ResponseRegExMatch,
+    Wait_ResponseStartsWith,
+    WriteToMsgWindow,
+    IfVarGreaterThan,
+    IfVarEquals,
+    IfVarLessThan,
+    SetVar,
+    IncrementVar,
+    DecrementVar,
+  }
+  #endregion
+}

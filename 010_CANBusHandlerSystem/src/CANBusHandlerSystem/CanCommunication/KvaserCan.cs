@@ -1,0 +1,34 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Text;
+
+namespace CanCommunication
+{
+	internal static class KvaserNative
+	{
+		private const string Dll = "canlib32.dll";
+		[DllImport(Dll)] internal static extern void canInitializeLibrary();
+		[DllImport(Dll)] internal static extern int canEnumHardwareEx(out int count);
+		[DllImport(Dll)] internal static extern int canGetNumberOfChannels(out int count);
+		[DllImport(Dll)] internal static extern int canGetChannelData(int channel, int item, [Out] byte[] data, nuint size);
+		[DllImport(Dll)] internal static extern int canOpenChannel(int channel, int flags);
+		[DllImport(Dll)] internal static extern int canClose(int handle);
+		[DllImport(Dll)] internal static extern int canBusOn(int handle);
+		[DllImport(Dll)] internal static extern int canBusOff(int handle);
+		[DllImport(Dll)] internal static extern int canSetBusParams(int handle, int freq, uint tseg1, uint tseg2, uint sjw, uint samples, uint sync);
+		[DllImport(Dll)] internal static extern int canSetBusOutputControl(int handle, uint type);
+		[DllImport(Dll)] internal static extern int canIoCtl(int handle, uint code, ref uint value, uint size);
+		[DllImport(Dll)] internal static extern int canRead(int handle, out int id, [Out] byte[] data, out uint dlc, out uint flags, out uint time);
+		[DllImport(Dll, EntryPoint = "kvReadTimer")] internal static extern int canReadTimer(int handle, out uint time);
+		[DllImport(Dll)] internal static extern int canReadStatus(int handle, out uint flags);
+		[DllImport(Dll)] internal static extern int canWrite(int handle, int id, byte[] data, uint dlc, uint flags);
+		[DllImport(Dll, CharSet = CharSet.Ansi)] internal static extern int canGetErrorText(int error, StringBuilder text, uint size);
+		internal static void Check(int status, string operation)
+		{
+			if (status >= 0) return;
+			var text = new StringBuilder(256); canGetErrorText(status, text, 256);
+			throw new InvalidOperationException("Kvaser " + operation + ": " + text + " (" + status.ToString() + ").");
+		}
+		internal static byte[] Data(int channel, int item, int length) { var b = new byte[length]; Check(canGetChannelData(channel, item, b, (UIntPtr)length), "channel information"); return b; }
+	}
+}
