@@ -200,7 +200,7 @@ public sealed class CoeDecoder
             if (channels.Count >= 128) { Bad("Decoder limit", evidence: "128 mailbox channels; no state admitted"); return; }
             channels[key] = c = new();
         }
-        var current = d.Data[..(length + 6)].ToArray();
+        var current = d.Data.AsSpan()[..(length + 6)].ToArray();
         var previous = incoming ? c.LastResponse : c.LastRequest;
         int previousCounter = incoming ? c.ResponseCounter : c.RequestCounter;
         if (previous is not null && counter == previousCounter && current.SequenceEqual(previous)) return;
@@ -221,7 +221,7 @@ public sealed class CoeDecoder
             Bad("Pending CoE correlation expired", evidence: "More than 30 timestamp-domain seconds since previous mailbox observation");
         }
         c.LastActivity = frame.CaptureUtc; c.LastHardwareNanoseconds = frame.HardwareNanoseconds;
-        var payload = current[8..];
+        var payload = current.AsSpan()[8..].ToArray();
         if (service == 1 && incoming) { Bad(payload.Length >= 8 ? "Emergency" : "Malformed emergency", abort: payload.Length < 8 ? null : U16(payload, 0), evidence: payload.Length >= 8 ? $"Error register 0x{payload[2]:X2}; manufacturer bytes preserved in original frame" : "Expected 8 emergency bytes"); return; }
         if (service == 8) { Info(payload, incoming, c, d.Address, session, frame.Sequence, Bad); return; }
         if (service != (incoming ? 3u : 2u) || payload.Length == 0) { Bad("Unsupported CoE service", evidence: "Payload preserved; not used as an SDO value"); return; }
@@ -293,7 +293,7 @@ public sealed class CoeDecoder
                 else
                 {
                     if ((head & 1) == 0 || U32(payload, 4) > 65536) { c.Transfer = null; Bad("Unresolved SDO size", index, sub); return; }
-                    x.Size = U32(payload, 4); x.Data.AddRange(payload[8..]);
+                    x.Size = U32(payload, 4); x.Data.AddRange(payload.AsSpan()[8..]);
                 }
             }
             if (x.Data.Count > x.Size) { c.Transfer = null; Bad("SDO length mismatch", index, sub); return; }

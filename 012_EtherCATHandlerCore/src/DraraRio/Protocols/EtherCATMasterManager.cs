@@ -99,7 +99,7 @@ public sealed class EtherCatMaster : IDisposable
             var data = new byte[maximumBytes];
             var count = Api.ReadSdo(slave, index, subindex, data, data.Length, timeoutMilliseconds * 1000);
             if (count < 0) throw new InvalidOperationException(Api.Error());
-            return data[..count].ToArray();
+            return data.AsSpan()[..count].ToArray();
         }
     }
 
@@ -191,7 +191,7 @@ public sealed class EtherCatMaster : IDisposable
             var bytes = Api.Snapshot(data, data.Length, stats, stats.Length);
             if (bytes < 0) throw new InvalidOperationException("Map the process image before reading cyclic I/O.");
             var cycle = stats[8] / 1_000_000.0;
-            return new EtherCatMasterSnapshot(data[..bytes].ToArray(), stats[0] != 0, (int)stats[1], stats[2], (int)stats[3], (int)stats[4], stats[5], stats[6], stats[7], cycle, operationUtc.AddSeconds(cycle));
+            return new EtherCatMasterSnapshot(data.AsSpan()[..bytes].ToArray(), stats[0] != 0, (int)stats[1], stats[2], (int)stats[3], (int)stats[4], stats[5], stats[6], stats[7], cycle, operationUtc.AddSeconds(cycle));
         }
     }
 

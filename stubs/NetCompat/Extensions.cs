@@ -1,0 +1,154 @@
+// Stand-in: members of newer .NET (5 to 10) that the program calls and .NET Framework 4.8 lacks,
+// written as C# 14 extension members on the framework's own types. Each does the real work.
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace System
+{
+    public static class NetCompatExtensions
+    {
+        extension(Convert)
+        {
+            public static string ToHexString(byte[] bytes) => ToHex(bytes, 0, bytes.Length);
+            public static string ToHexString(byte[] bytes, int offset, int length) => ToHex(bytes, offset, length);
+            public static string ToHexString(ReadOnlySpan<byte> bytes) => ToHex(bytes.ToArray(), 0, bytes.Length);
+
+            public static byte[] FromHexString(string text)
+            {
+                if (text == null) throw new ArgumentNullException(nameof(text));
+                if (text.Length % 2 != 0) throw new FormatException("The input is not a valid hex string as its length is not a multiple of 2.");
+                var bytes = new byte[text.Length / 2];
+                for (int i = 0; i < bytes.Length; i++)
+                    bytes[i] = (byte)(HexDigit(text[2 * i]) << 4 | HexDigit(text[2 * i + 1]));
+                return bytes;
+            }
+        }
+
+        static string ToHex(byte[] bytes, int offset, int length)
+        {
+            if (bytes == null) throw new ArgumentNullException(nameof(bytes));
+            var builder = new StringBuilder(length * 2);
+            for (int i = offset; i < offset + length; i++) builder.Append(bytes[i].ToString("X2"));
+            return builder.ToString();
+        }
+
+        static int HexDigit(char c)
+        {
+            if (c >= '0' && c <= '9') return c - '0';
+            if (c >= 'a' && c <= 'f') return c - 'a' + 10;
+            if (c >= 'A' && c <= 'F') return c - 'A' + 10;
+            throw new FormatException("The input is not a valid hex string as it contains a non-hex character.");
+        }
+
+        extension(SHA256)
+        {
+            public static byte[] HashData(byte[] source) { using var sha = SHA256.Create(); return sha.ComputeHash(source); }
+            public static byte[] HashData(ReadOnlySpan<byte> source) => HashData(source.ToArray());
+        }
+
+        extension(HMACSHA256)
+        {
+            public static byte[] HashData(byte[] key, byte[] source) { using var hmac = new HMACSHA256(key); return hmac.ComputeHash(source); }
+        }
+
+        extension(Math)
+        {
+            public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
+            public static long Clamp(long value, long min, long max) => value < min ? min : value > max ? max : value;
+            public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
+        }
+
+        extension(double)
+        {
+            public static bool IsFinite(double d) => !double.IsNaN(d) && !double.IsInfinity(d);
+        }
+
+        extension(float)
+        {
+            public static bool IsFinite(float f) => !float.IsNaN(f) && !float.IsInfinity(f);
+        }
+
+        extension(OperatingSystem)
+        {
+            public static bool IsWindows() => Environment.OSVersion.Platform == PlatformID.Win32NT;
+        }
+
+        extension(BitConverter)
+        {
+            public static float Int32BitsToSingle(int value) => BitConverter.ToSingle(BitConverter.GetBytes(value), 0);
+            public static int SingleToInt32Bits(float value) => BitConverter.ToInt32(BitConverter.GetBytes(value), 0);
+        }
+
+        extension(DateTime)
+        {
+            public static DateTime UnixEpoch => new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        }
+
+        extension(ObjectDisposedException)
+        {
+            public static void ThrowIf(bool condition, object instance)
+            {
+                if (condition) throw new ObjectDisposedException(instance?.GetType().FullName);
+            }
+        }
+
+        extension(string text)
+        {
+            public string[] Split(char separator, StringSplitOptions options) => text.Split(new[] { separator }, options);
+        }
+
+        extension(IO.Path)
+        {
+            public static bool IsPathFullyQualified(string path) =>
+                path.Length >= 3 && path[1] == ':' && (path[2] == '\\' || path[2] == '/')
+                || path.StartsWith("\\\\", StringComparison.Ordinal)
+                || IO.Path.DirectorySeparatorChar == '/' && path.StartsWith("/", StringComparison.Ordinal);
+        }
+
+        extension(IO.File)
+        {
+            public static void Move(string source, string destination, bool overwrite)
+            {
+                if (overwrite && IO.File.Exists(destination)) IO.File.Delete(destination);
+                IO.File.Move(source, destination);
+            }
+        }
+
+        extension<TKey, TValue>(Dictionary<TKey, TValue> dictionary)
+        {
+            public TValue GetValueOrDefault(TKey key) => dictionary.TryGetValue(key, out var value) ? value : default;
+            public TValue GetValueOrDefault(TKey key, TValue defaultValue) => dictionary.TryGetValue(key, out var value) ? value : defaultValue;
+
+            public bool Remove(TKey key, out TValue value)
+            {
+                if (!dictionary.TryGetValue(key, out value)) return false;
+                dictionary.Remove(key);
+                return true;
+            }
+        }
+
+        extension<T>(List<T> list)
+        {
+            public void AddRange(ReadOnlySpan<T> items) { foreach (var item in items) list.Add(item); }
+        }
+
+        extension<TFirst>(IEnumerable<TFirst> first)
+        {
+            public IEnumerable<(TFirst First, TSecond Second)> Zip<TSecond>(IEnumerable<TSecond> second) => first.Zip(second, (a, b) => (a, b));
+        }
+    }
+}
+
+namespace System.Collections.Generic
+{
+    /// <summary>Stand-in: compares objects by reference.</summary>
+    public sealed class ReferenceEqualityComparer : IEqualityComparer<object>, Collections.IEqualityComparer
+    {
+        public static ReferenceEqualityComparer Instance { get; } = new ReferenceEqualityComparer();
+        ReferenceEqualityComparer() { }
+        public new bool Equals(object x, object y) => ReferenceEquals(x, y);
+        public int GetHashCode(object obj) => Runtime.CompilerServices.RuntimeHelpers.GetHashCode(obj);
+    }
+}
