@@ -152,3 +152,166 @@ namespace System.Collections.Generic
         public int GetHashCode(object obj) => Runtime.CompilerServices.RuntimeHelpers.GetHashCode(obj);
     }
 }
+
+// ---- Updater (part 009): members its Core and UpdateWorkflow call, and the Mono mends they need. ----
+namespace System
+{
+    using Collections.ObjectModel;
+    using Diagnostics;
+    using IO;
+    using Net.Http;
+    using Runtime.InteropServices;
+    using Security.Cryptography;
+    using Text.RegularExpressions;
+    using Threading;
+    using Threading.Tasks;
+    using Org.BouncyCastle.Crypto;
+    using Org.BouncyCastle.Crypto.Engines;
+    using Org.BouncyCastle.Crypto.Parameters;
+    using Org.BouncyCastle.Crypto.Signers;
+    using Org.BouncyCastle.OpenSsl;
+    using Org.BouncyCastle.Security;
+
+    public static class UpdaterCompatExtensions
+    {
+        extension(SHA256)
+        {
+            public static byte[] HashData(Stream source) { using var sha = SHA256.Create(); return sha.ComputeHash(source); }
+        }
+
+        extension(string text)
+        {
+            public bool StartsWith(char value) => text.Length > 0 && text[0] == value;
+            public bool EndsWith(char value) => text.Length > 0 && text[text.Length - 1] == value;
+        }
+
+        extension(Stream stream)
+        {
+            public int Read(Span<byte> buffer)
+            {
+                var bytes = new byte[buffer.Length];
+                int read = stream.Read(bytes, 0, bytes.Length);
+                bytes.AsSpan(0, read).CopyTo(buffer);
+                return read;
+            }
+
+            public void Write(ReadOnlySpan<byte> buffer) { var bytes = buffer.ToArray(); stream.Write(bytes, 0, bytes.Length); }
+
+            public async Task<int> ReadAsync(Memory<byte> buffer, CancellationToken token = default)
+            {
+                if (MemoryMarshal.TryGetArray((ReadOnlyMemory<byte>)buffer, out ArraySegment<byte> segment))
+                    return await stream.ReadAsync(segment.Array, segment.Offset, segment.Count, token);
+                var bytes = new byte[buffer.Length];
+                int read = await stream.ReadAsync(bytes, 0, bytes.Length, token);
+                bytes.AsSpan(0, read).CopyTo(buffer.Span);
+                return read;
+            }
+
+            public Task WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken token = default) =>
+                MemoryMarshal.TryGetArray(buffer, out ArraySegment<byte> segment)
+                    ? stream.WriteAsync(segment.Array, segment.Offset, segment.Count, token)
+                    : stream.WriteAsync(buffer.ToArray(), 0, buffer.Length, token);
+        }
+
+        extension(HttpContent content)
+        {
+            public Task<Stream> ReadAsStreamAsync(CancellationToken token) => content.ReadAsStreamAsync();
+        }
+
+        extension(Path)
+        {
+            public static string GetRelativePath(string relativeTo, string path)
+            {
+                string from = Path.GetFullPath(relativeTo).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                string to = Path.GetFullPath(path);
+                if (to.StartsWith(from, StringComparison.Ordinal)) return to.Substring(from.Length);
+                if (to + Path.DirectorySeparatorChar == from) return ".";
+                string relative = Uri.UnescapeDataString(new Uri(from).MakeRelativeUri(new Uri(to)).ToString());
+                return relative.Replace('/', Path.DirectorySeparatorChar);
+            }
+        }
+
+        extension(RSA rsa)
+        {
+            /// <summary>Imports a PEM public key ("PUBLIC KEY" or "RSA PUBLIC KEY").</summary>
+            public void ImportFromPem(string input)
+            {
+                if (new PemReader(new StringReader(input)).ReadObject() is not RsaKeyParameters key)
+                    throw new ArgumentException("No supported key formats were found in the PEM text.");
+                rsa.ImportParameters(DotNetUtilities.ToRSAParameters(key));
+            }
+
+            /// <summary>Mono: its RSA cannot verify RSASignaturePadding.Pss; this verifies RSA-PSS (salt = hash length).</summary>
+            public bool VerifyPss(byte[] data, byte[] signature, HashAlgorithmName hash)
+            {
+                var signer = new PssSigner(new RsaEngine(), DigestUtilities.GetDigest(hash.Name));
+                signer.Init(false, DotNetUtilities.GetRsaPublicKey(rsa.ExportParameters(false)));
+                signer.BlockUpdate(data, 0, data.Length);
+                try { return signer.VerifySignature(signature); }
+                catch (CryptoException) { return false; }
+            }
+        }
+
+        extension(Process process)
+        {
+            public Task WaitForExitAsync(CancellationToken token = default) =>
+                Task.Run(() => { while (!process.WaitForExit(100)) token.ThrowIfCancellationRequested(); });
+        }
+
+        extension(ProcessStartInfo info)
+        {
+            /// <summary>Each added argument is quoted onto Arguments (Windows rules; shell-like rules under Mono).</summary>
+            public Collection<string> ArgumentList => new ProcessArguments(info);
+        }
+
+        sealed class ProcessArguments(ProcessStartInfo info) : Collection<string>
+        {
+            protected override void InsertItem(int index, string item)
+            {
+                base.InsertItem(index, item);
+                string quoted = Type.GetType("Mono.Runtime") != null
+                    ? Regex.Replace(item, "[\\\\\"$`]", "\\$0")
+                    : Regex.Replace(Regex.Replace(item, "(\\\\*)\"", "$1$1\\\""), "(\\\\+)$", "$1$1");
+                info.Arguments += (info.Arguments.Length > 0 ? " \"" : "\"") + quoted + "\"";
+            }
+        }
+    }
+}
+
+namespace System.Threading
+{
+    /// <summary>Mono: named mutexes are process-local. A lock on a file named after the mutex (in the temp folder)
+    /// is seen by every process; once taken it is held until this process ends.</summary>
+    public static class ProcessLock
+    {
+        static readonly Collections.Generic.Dictionary<string, IO.FileStream> held = new();
+
+        static IO.FileStream Open(string name) => new(IO.Path.Combine(IO.Path.GetTempPath(), name + ".lock"),
+            IO.FileMode.OpenOrCreate, IO.FileAccess.ReadWrite, IO.FileShare.ReadWrite);
+
+        public static bool Take(string name)
+        {
+            lock (held)
+            {
+                if (held.ContainsKey(name)) return true;
+                var file = Open(name);
+                try { file.Lock(0, 1); }
+                catch (IO.IOException) { file.Dispose(); return false; }
+                held.Add(name, file);
+                return true;
+            }
+        }
+
+        /// <summary>True when no process holds the lock.</summary>
+        public static bool Free(string name)
+        {
+            lock (held)
+            {
+                if (held.ContainsKey(name)) return false;
+                using var file = Open(name);
+                try { file.Lock(0, 1); file.Unlock(0, 1); return true; }
+                catch (IO.IOException) { return false; }
+            }
+        }
+    }
+}

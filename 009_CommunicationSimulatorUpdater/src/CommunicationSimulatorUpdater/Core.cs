@@ -167,7 +167,7 @@ internal static class Core
         );
         using RSA rsa = RSA.Create();
         rsa.ImportFromPem(publicKey);
-        if (!rsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pss))
+        if (!rsa.VerifyPss(payload, signature, HashAlgorithmName.SHA256)) // Mono: RSA cannot verify RSASignaturePadding.Pss
             throw new CryptographicException("Release signature is invalid.");
         using JsonDocument metadata = JsonDocument.Parse(
             payload,
@@ -230,7 +230,7 @@ internal static class Core
             if (
                 response.StatusCode is HttpStatusCode.MovedPermanently or HttpStatusCode.Redirect
                     or HttpStatusCode.RedirectMethod or HttpStatusCode.TemporaryRedirect
-                    or HttpStatusCode.PermanentRedirect
+                    or (HttpStatusCode)308 // PermanentRedirect (not in net48)
             )
             {
                 if (redirect == 5 || response.Headers.Location is null)
@@ -630,7 +630,7 @@ internal static class Core
     {
         Mutex mutex = new(false, "Global\\CommunicationSimulator." + purpose + "." + Identity(root));
         bool owned;
-        try { owned = mutex.WaitOne(0); }
+        try { owned = ProcessLock.Take("CommunicationSimulator." + purpose + "." + Identity(root)) && mutex.WaitOne(0); } // Mono: named mutexes are process-local
         catch (AbandonedMutexException) { owned = true; }
         if (!owned)
         {

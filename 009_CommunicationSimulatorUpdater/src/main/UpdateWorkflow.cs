@@ -20,7 +20,7 @@ internal static class UpdateWorkflow
     {
         if (parent is null || parent.HasExited) return;
         var expected = Path.Combine(root, "CommunicationSimulator.exe");
-        if (!string.Equals(parent.MainModule!.FileName, expected, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(parent.ProgramPath(), expected, StringComparison.OrdinalIgnoreCase))
             throw new IOException("The running simulator does not match this folder.");
         if (!parent.CloseMainWindow())
             throw new IOException("Could not request a normal simulator close. Close it yourself and try again.");
