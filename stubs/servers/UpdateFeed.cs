@@ -8,6 +8,7 @@ using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
@@ -62,13 +63,12 @@ public static class UpdateFeed
         new PemWriter(pem).WriteObject(signing.Public);
         if (Option("--settings") is string settings)
             File.WriteAllText(settings, JsonSerializer.Serialize(new Dictionary<string, string>
-                { ["feed"] = address + "release.json", ["publicKey"] = pem.ToString() }));
+                { ["feed"] = address + "release.json", ["publicKey"] = pem.ToString() },
+                new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
 
         X509Certificate2 certificate = Certificate();
-        using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-        store.Open(OpenFlags.ReadWrite);
-        store.Add(new X509Certificate2(certificate.RawData));
-        Console.CancelKeyPress += (_, _) => store.Remove(new X509Certificate2(certificate.RawData));
+        Trust(certificate, "Import");
+        Console.CancelKeyPress += (_, _) => Trust(certificate, "Remove");
         Console.WriteLine($"Update feed {address}release.json serves version {version} ({package.Length} bytes).");
         Console.WriteLine("Release public key:\n" + pem);
         _ = Task.Run(() =>
@@ -80,8 +80,27 @@ public static class UpdateFeed
             }
         });
         Console.ReadLine();
-        store.Remove(new X509Certificate2(certificate.RawData));
+        Trust(certificate, "Remove");
         return 0;
+    }
+
+    /// <summary>Adds or removes the certificate in this user's trusted roots: under Mono the store its TLS
+    /// reads (~/.config/.mono/new-certs/Trust), which X509Store does not write.</summary>
+    static void Trust(X509Certificate2 certificate, string change)
+    {
+        Type manager = Type.GetType("Mono.Security.X509.X509StoreManager, Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
+        if (manager is null)
+        {
+            using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            if (change == "Import") store.Add(new X509Certificate2(certificate.RawData));
+            else store.Remove(new X509Certificate2(certificate.RawData));
+            return;
+        }
+        Type type = manager.Assembly.GetType("Mono.Security.X509.X509Certificate");
+        object stores = manager.GetProperty("NewCurrentUser").GetValue(null);
+        object root = stores.GetType().GetProperty("TrustedRoot").GetValue(stores);
+        root.GetType().GetMethod(change, [type]).Invoke(root, [Activator.CreateInstance(type, certificate.RawData)]);
     }
 
     static void Serve(TcpClient client, X509Certificate2 certificate, byte[] envelope, byte[] package)
@@ -123,9 +142,10 @@ public static class UpdateFeed
                 { ["Application"] = "CommunicationSimulator", ["Version"] = version, ["RuntimeIdentifier"] = "win-x64", ["SelfContained"] = true });
             Add("SupportFiles/build-info.json", build);
             files["SupportFiles/build-info.json"] = Hex(SHA256.Create().ComputeHash(build));
-            foreach (string path in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories))
+            string root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            foreach (string path in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
             {
-                string name = path.Substring(Path.GetFullPath(folder).TrimEnd('/').Length + 1).Replace('\\', '/');
+                string name = path.Substring(root.Length).Replace('\\', '/');
                 if (name is "updater-inventory.json" or "SupportFiles/build-info.json") continue;
                 byte[] data = File.ReadAllBytes(path);
                 Add(name, data);
