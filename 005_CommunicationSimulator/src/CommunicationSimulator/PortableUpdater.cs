@@ -53,7 +53,7 @@ namespace CommunicationSimulator
             }
             var identity = FolderInstanceGuard.FolderIdentity(root);
             using var locked = new Mutex(false, @"Global\CommunicationSimulator.Update." + identity);
-            bool owned; try { owned = locked.WaitOne(0); } catch (AbandonedMutexException) { owned = true; }
+            bool owned; try { owned = ProcessLock.Free("CommunicationSimulator.Update." + identity) && locked.WaitOne(0); } catch (AbandonedMutexException) { owned = true; } // Mono: named mutexes are process-local
             if (owned) locked.ReleaseMutex();
             if (!owned || File.Exists(pending))
             {
