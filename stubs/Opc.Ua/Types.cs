@@ -73,7 +73,6 @@ namespace Opc.Ua
         internal readonly List<string> Uris;
         public NamespaceTable(IEnumerable<string> uris) { Uris = uris.ToList(); }
         public int GetIndex(string uri) => Uris.IndexOf(uri);
-        public string GetString(uint index) => index < Uris.Count ? Uris[(int)index] : null;
         internal ushort Append(string uri) { if (GetIndex(uri) < 0) Uris.Add(uri); return (ushort)GetIndex(uri); }
     }
 
@@ -82,7 +81,6 @@ namespace Opc.Ua
         public QualifiedName(string name, ushort namespaceIndex) { Name = name; NamespaceIndex = namespaceIndex; }
         public string Name { get; }
         public ushort NamespaceIndex { get; }
-        public override string ToString() => (NamespaceIndex == 0 ? "" : NamespaceIndex + ":") + Name;
     }
 
     public sealed class LocalizedText
@@ -90,7 +88,6 @@ namespace Opc.Ua
         public LocalizedText(string text) { Text = text; }
         public string Text { get; }
         public static implicit operator LocalizedText(string text) => new LocalizedText(text);
-        public override string ToString() => Text;
     }
     #endregion
 
@@ -139,7 +136,6 @@ namespace Opc.Ua
     {
         public Variant(object value) { Value = value; }
         public object Value { get; }
-        public override string ToString() => Convert.ToString(Value);
     }
 
     public sealed class DataValue
@@ -149,7 +145,6 @@ namespace Opc.Ua
         public object Value { get; set; }
         public StatusCode StatusCode { get; set; }
         public DateTime SourceTimestamp { get; set; }
-        public override string ToString() => Convert.ToString(Value);
     }
 
     public readonly struct Uuid
@@ -267,7 +262,6 @@ namespace Opc.Ua
         public QualifiedName BrowseName { get; set; }
         public LocalizedText DisplayName { get; set; }
         public NodeClass NodeClass { get; set; }
-        public override string ToString() => DisplayName?.Text;
     }
 
     public sealed class ReadValueId { public NodeId NodeId { get; set; } public uint AttributeId { get; set; } }

@@ -115,7 +115,7 @@ namespace Opc.Ua
         {
             var data = new byte[count];
             for (int done = 0, n; done < count; done += n)
-                if ((n = stream.Read(data, done, count - done)) == 0) throw new EndOfStreamException("The OPC UA peer closed the connection.");
+                if ((n = stream.Read(data, done, count - done)) == 0) throw new EndOfStreamException("The OPC UA peer closed the connection");
             return data;
         }
 
