@@ -352,7 +352,7 @@ namespace Common_UI
 
   public class CanDeviceSelector : Form
     {
-        private Timer mRefresh;
+        private System.Windows.Forms.Timer mRefresh;
         private bool scanning, closing;
         private readonly string savedIdentity;
         private System.ComponentModel.IContainer components;
@@ -423,7 +423,7 @@ namespace Common_UI
         private void ComPortSelector_Load(object sender, EventArgs e)
         {
             components ??= new System.ComponentModel.Container();
-			mRefresh = new Timer(components) { Interval = 1500 };
+			mRefresh = new System.Windows.Forms.Timer(components) { Interval = 1500 };
             mRefresh.Tick += Refresh_Tick;
             mRefresh.Start();
             Refresh_Tick(this, EventArgs.Empty);
@@ -501,7 +501,7 @@ namespace Common_UI
     /// </summary>
     public class ComPortSelector : Form
     {
-        private Timer mRefresh;
+        private System.Windows.Forms.Timer mRefresh;
         private string[] mCurrentComPorts;
 
 

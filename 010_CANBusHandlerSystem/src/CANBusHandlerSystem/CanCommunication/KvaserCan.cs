@@ -7,6 +7,13 @@ namespace CanCommunication
 	internal static class KvaserNative
 	{
 		private const string Dll = "canlib32.dll";
+		// Constant values of canlib.h.
+		internal const int canBITRATE_1M = -1, canBITRATE_500K = -2, canBITRATE_250K = -3, canBITRATE_125K = -4, canBITRATE_100K = -5,
+			canBITRATE_62K = -6, canBITRATE_50K = -7, canBITRATE_83K = -8, canBITRATE_10K = -9;
+		internal const int canCHANNELDATA_CAPABILITIES = 1, canCHANNELDATA_CARD_SERIAL_NO = 7, canCHANNELDATA_CARD_UPC_NO = 11, canCHANNELDATA_DEVDESCR_ASCII = 26;
+		internal const uint canCHANNEL_CAP_VIRTUAL = 0x10000, canIOCTL_SET_TIMER_SCALE = 6, canIOCTL_SET_TXACK = 7, canDRIVER_NORMAL = 4, canSTAT_BUS_OFF = 2;
+		internal const int canERR_NOMSG = -2;
+		internal const uint canMSG_RTR = 1, canMSG_STD = 2, canMSG_EXT = 4;
 		[DllImport(Dll)] internal static extern void canInitializeLibrary();
 		[DllImport(Dll)] internal static extern int canEnumHardwareEx(out int count);
 		[DllImport(Dll)] internal static extern int canGetNumberOfChannels(out int count);

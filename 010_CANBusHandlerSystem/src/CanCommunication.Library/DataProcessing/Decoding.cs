@@ -1,4 +1,3 @@
-using CanCommunication.Calibration;
 using System.Diagnostics;
 using System.Globalization;
 

@@ -136,7 +136,8 @@ namespace Common
       Decimal,
       DecimalSkipSpaces,
       Hex,
-      HexSkipSpaces
+      HexSkipSpaces,
+      Alphabetical,
     }
     #endregion
 

@@ -1,0 +1,15 @@
+using System.ComponentModel;
+
+namespace Common
+{
+    /// <summary>
+    /// Common end-of-message byte sequences for a text setting, written in <see cref="BracketDataType.Alphabetical"/> codes.
+    /// </summary>
+    public class EtxDropDownConverter : StringConverter
+    {
+        public override bool GetStandardValuesSupported(ITypeDescriptorContext context) => true;
+        public override bool GetStandardValuesExclusive(ITypeDescriptorContext context) => false;
+        public override StandardValuesCollection GetStandardValues(ITypeDescriptorContext context) =>
+            new StandardValuesCollection(new[] { "", "<ETX>", "<CR>", "<LF>", "<CR><LF>", "<LF><CR>" });
+    }
+}
