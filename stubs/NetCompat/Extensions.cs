@@ -94,6 +94,12 @@ namespace System
             }
         }
 
+        extension(Enum)
+        {
+            public static bool IsDefined<TEnum>(TEnum value) where TEnum : struct, Enum => Enum.IsDefined(typeof(TEnum), value);
+            public static TEnum[] GetValues<TEnum>() where TEnum : struct, Enum => (TEnum[])Enum.GetValues(typeof(TEnum));
+        }
+
         extension(string text)
         {
             public string[] Split(char separator, StringSplitOptions options) => text.Split(new[] { separator }, options);

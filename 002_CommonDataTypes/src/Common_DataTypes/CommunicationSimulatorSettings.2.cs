@@ -190,7 +190,7 @@ namespace Common_DataTypes
                     value = CommunicationType.Ethernet_Sniffer;
                 }
                 mCommunication_Type = value;
-                if (PropertyChanged != null) PropertyChanged(this, new PropertyChangedEventArgs("Simulator_Type"));
+                if (PropertyChanged != null) PropertyChanged(this, new PropertyChangedEventArgs("Communication_Type"));
             } 
         }
 

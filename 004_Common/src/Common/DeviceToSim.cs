@@ -126,7 +126,7 @@ namespace Common
             set
             {
                 mStaticVariablesKeyValuePairs = AutoResponseStaticVariablesAsStringToList(value);
-                NotifyPropertyChanged("ReceivedMessage");   
+                NotifyPropertyChanged("StaticVariables");   
                 
                 // for updating datagridview
            }
@@ -248,7 +248,7 @@ namespace Common
             set
             {
                 mReceivedMessagePattern = value;
-                NotifyPropertyChanged("ReceivedMessage");
+                NotifyPropertyChanged("ReceivedMessagePattern");
             }
         }
 

@@ -119,7 +119,7 @@ namespace Common
             set
             {
                 mApplyToRemoteOrDevice2 = value;
-                NotifyPropertyChanged("ApplyToLocalOrDevice1");
+                NotifyPropertyChanged("ApplyToRemoteOrDevice2");
             }
         }
       

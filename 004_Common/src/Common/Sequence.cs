@@ -12,6 +12,8 @@ namespace Common
             return ModelCloner.Clone<T>(obj);
         }
 
+        public Sequences DeepClone() => ModelCloner.Clone(this);
+
         public Sequences()
         {
 

@@ -138,7 +138,7 @@ namespace Common
             set
             {
                 mArguments = value;
-                NotifyPropertyChanged("MatchPattern");
+                NotifyPropertyChanged("Arguments");
             }
         }
 
@@ -152,7 +152,7 @@ namespace Common
             set
             {
                 mIfPassGoto = value;
-                NotifyPropertyChanged("mIfPassGoto");
+                NotifyPropertyChanged("IfPassGoto");
             }
         }
 
@@ -180,6 +180,7 @@ namespace Common
             set
             {
                 mTimeout = value;
+                NotifyPropertyChanged("Timeout");
             }
         }
 

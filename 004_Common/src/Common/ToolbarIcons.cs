@@ -52,7 +52,7 @@ namespace Common
                 toolbar.HandleCreated += RefreshOnEvent;
 
                 // Covers every later DPI change.
-                toolbar.DpiChangedAfterParent += RefreshOnEvent;
+                toolbar.WhenDpiChangedAfterParent(RefreshOnEvent);
 
                 // Free the attached images when the toolbar is disposed.
                 toolbar.Disposed += delegate
@@ -80,7 +80,7 @@ namespace Common
                 }
 
                 float dpi = 96f;
-                dpi = toolbar.DeviceDpi;
+                dpi = toolbar.CurrentDpi;
 
                 // Scale the 16 pixel base size in float and round, so a fractional DPI is not
                 // truncated.

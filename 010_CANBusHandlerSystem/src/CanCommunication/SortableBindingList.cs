@@ -19,7 +19,7 @@ namespace CanCommunication
 
 		protected override void ApplySortCore(PropertyDescriptor property, ListSortDirection direction)
 		{
-			var sorted = (direction == ListSortDirection.Ascending ? this.OrderBy(property.GetValue) : this.OrderByDescending(property.GetValue)).ToList();
+			var sorted = (direction == ListSortDirection.Ascending ? this.OrderBy(i => property.GetValue(i)) : this.OrderByDescending(i => property.GetValue(i))).ToList();
 			bool raise = RaiseListChangedEvents;
 			RaiseListChangedEvents = false;
 			for (int i = 0; i < sorted.Count; i++) Items[i] = sorted[i];

@@ -42,7 +42,7 @@ namespace Common
                         return (Icon)icon.Clone();
                     }
                 }
-                finally { DestroyIcon(handle); }
+                finally { try { DestroyIcon(handle); } catch (Exception e) when (e is EntryPointNotFoundException || e is DllNotFoundException) { } } // no user32 on Mono
             }
         }
 
@@ -110,13 +110,13 @@ namespace Common
         {
             Icon ownedIcon = null;
             form.Shown += (sender, e) => { Visit(form); SetSmallPng_Icon(); };
-            form.DpiChanged += (sender, e) => SetSmallPng_Icon();
+            form.WhenDpiChanged((sender, e) => SetSmallPng_Icon());
             form.Disposed += (sender, e) => { if (ownedIcon != null) ownedIcon.Dispose(); };
 
             void SetSmallPng_Icon()
             {
                 string kind = RoleKind(form.Text); if (kind == null) return;
-                var dpiSize = Math.Max(16, (int)Math.Round((double)16 * form.DeviceDpi / 96f));
+                var dpiSize = Math.Max(16, (int)Math.Round((double)16 * form.CurrentDpi / 96f));
                 var icon = CreateWindowIcon(kind, dpiSize); if (icon == null) return;
                 form.Icon = icon; if (ownedIcon != null) ownedIcon.Dispose(); ownedIcon = icon;
             }
@@ -133,7 +133,7 @@ namespace Common
                 Index();
                 Refresh(strip.Items);
                 // Re-read the owner DPI whenever the parent's DPI changes.
-                strip.DpiChangedAfterParent += (_, __) => Refresh(strip.Items);
+                strip.WhenDpiChangedAfterParent((_, __) => Refresh(strip.Items));
                 strip.Disposed += (_, __) =>
                 {
                     foreach (var image in owned.Values) image.Dispose();
@@ -144,7 +144,7 @@ namespace Common
             // belong to this strip, but replace recognised images at the current scale.
             private void Refresh(ToolStripItemCollection items)
             {
-                int scale = Math.Max(16, (int)Math.Round(16f * strip.DeviceDpi / 96f));
+                int scale = Math.Max(16, (int)Math.Round(16f * strip.CurrentDpi / 96f));
                 strip.ImageScalingSize = new Size(scale, scale);
                 foreach (ToolStripItem item in items)
                 {

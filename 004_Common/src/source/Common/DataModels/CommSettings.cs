@@ -31,15 +31,18 @@ namespace Common
     TCP_Connect = TCP_Client,
     TCP_Listen = TCP_Server,
     LAN_Sniffer = Ethernet_Sniffer,
+    TCPConnect = TCP_Client, TCPListen = TCP_Server, UDPMulticast = UDP_Multicast, CANBUS = CAN, Ethernet_IP = Ethernet_Sniffer, EtherCAT = EtherCAT_Sniffer,
   }
   #endregion
 
   #region (Lan_Protocol) Lan_Protocol
+  [System.ComponentModel.TypeConverter(typeof(CanonicalEnumConverter))]
   public enum Lan_Protocol
   {
     TCP,
     UDP,
     TCP_UDP,
+    Both = TCP_UDP,
   }
   #endregion
 
@@ -50,6 +53,7 @@ namespace Common
     Hex,
     Binary,
     Script,
+    Text_ASCII = Ascii, Text_HEX = Hex, Text_BINARY = Binary,
   }
   #endregion
 
@@ -63,15 +67,18 @@ namespace Common
   #endregion
 
     #region (SendBoxConverter) SendBoxConverter
+    [System.ComponentModel.TypeConverter(typeof(CanonicalEnumConverter))]
     public enum SendBoxConverter
     {
         Ascii,
         Hex,
         Script,
+        Text = Ascii, Unicode = Ascii,
     }
     #endregion
 
     #region (ReceiveTermMode) ReceiveTermMode
+    [System.ComponentModel.TypeConverter(typeof(CanonicalEnumConverter))]
     public enum ReceiveTermMode
   {
     STX_ETX_Bytes,
@@ -81,6 +88,8 @@ namespace Common
     Script,
     RegEx,
     CommandResponse,
+    TimeoutTerminator = Timeout, DelayTerminator = Timeout, AllAvailableBytes = Packet, AlwaysPrintWhatIsReceived = Packet,
+    FixedByteLength = Byte_Count, StartEndTerminators = STX_ETX_Bytes, RegExPattern = RegEx,
   }
   #endregion
 
@@ -127,6 +136,7 @@ namespace Common
     Listening,
     ConnectionTimeout,
     Ping,
+    ConnectSuccess = Opened, ConnectFail = Error, Disconnected = Closed, ConnectionClosed = Closed, Waiting = Listening,
   }
   #endregion
 
@@ -142,20 +152,24 @@ namespace Common
     #endregion
 
     #region (PacketLogging_Options) PacketLogging_Options
+    [System.ComponentModel.TypeConverter(typeof(CanonicalEnumConverter))]
     public enum PacketLogging_Options
     {
       None,
       All,
       Selected_IP,
+      Off = None, Capture_All_Packets = All, TCP_UDP_Only = Selected_IP,
     }
     #endregion
 
     #region (UdpMulticastOperation) UdpMulticastOperation
+    [System.ComponentModel.TypeConverter(typeof(CanonicalEnumConverter))]
     public enum UdpMulticastOperation
     {
       ReceiveOnly,
       SendOnly,
       SendAndReceive,
+      Receive = ReceiveOnly, Transmit = SendOnly,
     }
     #endregion
 

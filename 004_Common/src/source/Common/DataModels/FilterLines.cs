@@ -13,14 +13,17 @@ namespace Common
     NoMatchResponse,
     RegEx,
     StartsWith,
+    HasSubstring = Contains, NoMatch = NoMatchResponse,
   }
   #endregion
 
   #region (FilterSystemMode) FilterSystemMode
+  [System.ComponentModel.TypeConverter(typeof(CanonicalEnumConverter))]
   public enum FilterSystemMode
   {
     Whitelist,
     Blacklist,
+    inOnly = Whitelist,
   }
   #endregion
 }

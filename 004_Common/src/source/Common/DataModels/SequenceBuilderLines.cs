@@ -21,6 +21,9 @@ namespace Common
     SetVar,
     IncrementVar,
     DecrementVar,
+    SendMessage = Send, Wait = Wait_Milliseconds, Match = Wait_ResponseExact, Contains = Wait_ResponseContains, RegexCapture = Wait_ResponseRegExMatch,
+    StartsWith = Wait_ResponseStartsWith, PrintToMessageFrame = WriteToMsgWindow, GOTOIfGreaterThan = IfVarGreaterThan, GOTOIfEquals = IfVarEquals,
+    GOTOIfLessThan = IfVarLessThan, AssignVariable = SetVar, IncrementVariable = IncrementVar, DecrementVariable = DecrementVar,
   }
   #endregion
 }
