@@ -115,7 +115,7 @@ namespace Common
         private static string BracketCode(int value, BracketDataType bdt)
         {
             if (bdt == BracketDataType.Alphabetical && (value <= 32 || value == 127)) return "<" + (value == 127 ? "DEL" : mControlNames[value]) + ">";
-            return "<" + (IsHex(bdt) ? value.ToString("X2") : value.ToString(CultureInfo.InvariantCulture)) + ">";
+            return "<" + value.ToString(IsHex(bdt) ? "X2" : "D2", CultureInfo.InvariantCulture) + ">";
         }
 
         /// <summary>Replaces bracket codes such as &lt;13&gt; (decimal) or &lt;0D&gt; (hex) with the characters they stand for.</summary>

@@ -53,7 +53,7 @@ namespace Common
     Hex,
     Binary,
     Script,
-    Text_ASCII = Ascii, Text_HEX = Hex, Text_BINARY = Binary,
+    Text_ASCII = Ascii, Text_HEX = Hex,
   }
   #endregion
 
