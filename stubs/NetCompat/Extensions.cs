@@ -152,3 +152,47 @@ namespace System.Collections.Generic
         public int GetHashCode(object obj) => Runtime.CompilerServices.RuntimeHelpers.GetHashCode(obj);
     }
 }
+
+// ---- Strip chart (part 005). ----
+namespace System
+{
+    using System.Collections.Generic;
+    using System.Linq;
+
+    public static class NetCompatStripChart
+    {
+        extension<T>(IEnumerable<T> source)
+        {
+            public IEnumerable<T> TakeLast(int count)
+            {
+                var list = source as IList<T> ?? source.ToList();
+                return list.Skip(Math.Max(0, list.Count - count));
+            }
+        }
+    }
+
+    /// <summary>WinForms (.NET Core 3.0+) TextBox.PlaceholderText: a cue banner on Windows; kept but not drawn under Mono.
+    /// The same class as in the web sniffer's block (part 011): when both blocks meet, keep one copy.</summary>
+    public static class NetCompatForms
+    {
+        static readonly Runtime.CompilerServices.ConditionalWeakTable<Windows.Forms.TextBox, string> placeholders = new();
+
+        [Runtime.InteropServices.DllImport("user32.dll", CharSet = Runtime.InteropServices.CharSet.Unicode)]
+        static extern IntPtr SendMessage(IntPtr window, int message, IntPtr wParam, string lParam);
+
+        extension(Windows.Forms.TextBox box)
+        {
+            public string PlaceholderText
+            {
+                get => placeholders.TryGetValue(box, out var text) ? text : "";
+                set
+                {
+                    placeholders.Remove(box); placeholders.Add(box, value ?? "");
+                    if (!OperatingSystem.IsWindows()) return;
+                    if (box.IsHandleCreated) SendMessage(box.Handle, 0x1501, (IntPtr)1, value);
+                    else box.HandleCreated += (_, _) => SendMessage(box.Handle, 0x1501, (IntPtr)1, box.PlaceholderText);
+                }
+            }
+        }
+    }
+}

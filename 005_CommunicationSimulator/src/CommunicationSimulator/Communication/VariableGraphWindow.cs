@@ -403,7 +403,7 @@ namespace CommunicationSimulator
             var sources = new ComboBox { Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList, AccessibleName = "Channel source" };
             sources.Items.AddRange(["All sources", "Local variables (including CAN Watch)", "EtherCAT channels"]);
             sources.SelectedIndex = 0;
-            var list = new ListBox { Dock = DockStyle.Fill, HorizontalScrollbar = true, SelectionMode = SelectionMode.MultiExtended };
+            var list = new ListBox { Dock = DockStyle.Fill, HorizontalScrollbar = true, SelectionMode = System.Windows.Forms.SelectionMode.MultiExtended };
             string[] candidates = Recorder.AvailableNames.Where(name => !channelOrder.Contains(name)).ToArray();
             var selection = new HashSet<string>(StringComparer.Ordinal);
             string[] visible = []; bool filtering = false;

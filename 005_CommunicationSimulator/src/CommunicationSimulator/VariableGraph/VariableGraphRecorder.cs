@@ -20,7 +20,7 @@ internal sealed class VariableGraphRecorder : IDisposable
     private readonly Dictionary<string, string> aliases = new(StringComparer.Ordinal);
     private readonly HashSet<AutoResponseStaticVariable> subscribed = new();
     private readonly int capacity;
-    private readonly Timer samplingTimer;
+    private readonly System.Threading.Timer samplingTimer;
     private long origin = Stopwatch.GetTimestamp();
     private bool capturing = true;
     private readonly Dictionary<string, string> processValues = new();
@@ -41,7 +41,7 @@ internal sealed class VariableGraphRecorder : IDisposable
         this.variables = variables;
         variables.ListChanged += VariablesChanged;
         SynchronizeSubscriptions();
-        samplingTimer = new Timer(_ => SampleCurrentValues(), null, 500, 500);
+        samplingTimer = new System.Threading.Timer(_ => SampleCurrentValues(), null, 500, 500);
     }
 
     private void SampleCurrentValues()
@@ -318,7 +318,7 @@ internal sealed class VariableGraphRecorder : IDisposable
         AddNamedProcessSample(name, sample, elapsedOffset, null);
     }
 
-    internal void AddNamedProcessSample(string name, DiagnosticSample sample, double elapsedOffset, string? alias)
+    internal void AddNamedProcessSample(string name, DiagnosticSample sample, double elapsedOffset = 0, string? alias = null)
     {
         lock (gate)
         {
