@@ -690,7 +690,7 @@ namespace CommunicationSimulator
                 graphDisposed = true;
                 recordingLoad?.Cancel();
                 redraw.Stop(); redraw.Dispose(); Recorder.Dispose(); tips.Dispose();
-                chartMenu.Dispose(); follow.Image?.Dispose();
+                chartMenu.Dispose(); var trackIcon = follow.Image; follow.Dispose(); trackIcon?.Dispose(); // Mono: off the toolbar before its image goes
             }
             base.Dispose(disposing);
         }
