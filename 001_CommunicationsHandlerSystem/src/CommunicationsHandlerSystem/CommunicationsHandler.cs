@@ -541,7 +541,7 @@ namespace CommunicationsHandlerSystem
         {
             var data = mUDP_Receive_DataBuffer;
             data.receiveEndpoint = new IPEndPoint(IPAddress.Any, 0);
-            data.receiveSocket.BeginReceiveMessageFrom(data.receiveBuffer, 0, data.receiveBuffer.Length,
+            data.receiveSocket.BeginReceiveFrom(data.receiveBuffer, 0, data.receiveBuffer.Length,
                 SocketFlags.None, ref data.receiveEndpoint, UDP_Receive, data);
         }
 
@@ -578,6 +578,10 @@ namespace CommunicationsHandlerSystem
             return null;
         }
 
+        // Mono has no ReceiveMessageFrom: a datagram counts as sent to the bound address on the joined interface.
+        private IPPacketInformation UdpPacketInformation() => (IPPacketInformation)Activator.CreateInstance(typeof(IPPacketInformation),
+            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, new object[] { mUDP_Local_EndPoint.Address, udpMulticastInterfaceIndex }, null);
+
         private void UDP_Receive(IAsyncResult result)
         {
             var data = (UDPData)result.AsyncState;
@@ -588,7 +592,7 @@ namespace CommunicationsHandlerSystem
             try
             {
                 SocketFlags flags = SocketFlags.None;
-                int bytesRead = data.receiveSocket.EndReceiveMessageFrom(result, ref flags, ref data.receiveEndpoint, out IPPacketInformation info);
+                int bytesRead = data.receiveSocket.EndReceiveFrom(result, ref data.receiveEndpoint); IPPacketInformation info = UdpPacketInformation();
                 source = (IPEndPoint)data.receiveEndpoint;
                 if (IsIpv4Multicast(mUDP_Local_EndPoint.Address) && !info.Address.Equals(mUDP_Local_EndPoint.Address)) { if (ReferenceEquals(owningClient, mUDP_Client)) StartUdpReceive(); return; }
                 if (mCommunicationType == CommunicationType.UDPMulticast && udpMulticastInterfaceIndex != 0 && info.Interface != udpMulticastInterfaceIndex) { if (ReferenceEquals(owningClient, mUDP_Client)) StartUdpReceive(); return; }
@@ -1977,6 +1981,7 @@ namespace CommunicationsHandlerSystem
                         }
                         rVal.Add(pcapAdapter);
                     }
+                    catch (PcapException) { } // list the adapters that can be opened
                     finally
                     {
                         device.Close();
@@ -2478,7 +2483,7 @@ namespace CommunicationsHandlerSystem
                 {
                     while (!Stopping)
                     {
-                        ready.WaitOne();
+                        ready.WaitOne(20); // Mono never raises DataReceived: poll as well
                         while (!Stopping && Port.IsOpen && Port.BytesToRead > 0)
                             owner.ReceiveSerialBytes(this);
                     }
