@@ -1114,7 +1114,7 @@ namespace CommunicationsHandlerSystem
             mTimer_AutoDisconnectTCP.Stop();
             ConnectionEvents.Invoke(this, new ConnectionArgs
             {
-                connectionEventTypes = ConnectionEventTypes.Disconnected,
+                connectionEventTypes = ConnectionEventTypes.ConnectionTimeout, // the main window closes and listens again
                 Message = "Connection closed due to timeout: " + AutoTCPListenDisconnectTimeMS.ToString()
             });
         }
