@@ -17,6 +17,7 @@ using System.Runtime.InteropServices;
 using SharpPcap;
 using SharpPcap.LibPcap;
 using PacketDotNet;
+using ProtocolType = System.Net.Sockets.ProtocolType;
 using System.Net.NetworkInformation;
 using CanCommunication;
 using Common;
