@@ -162,7 +162,8 @@ namespace Common
       Decimal,
       DecimalSkipSpaces,
       Hex,
-      HexSkipSpaces
+      HexSkipSpaces,
+      Alphabetical,
     }
     #endregion
 
