@@ -31,16 +31,6 @@ namespace Common
     TCP_Connect = TCP_Client,
     TCP_Listen = TCP_Server,
     LAN_Sniffer = Ethernet_Sniffer,
-    TCPConnect = TCP_Client,
-    TCPListen = TCP_Server,
-    UDPMulticast = UDP_Multicast,
-    CANBUS = CAN,
-    Ethernet_IP = Ethernet_Sniffer,
-    EtherCAT = EtherCAT_Sniffer,
-    [System.ComponentModel.Browsable(false)] RAWSOCKET = -1,
-    [System.ComponentModel.Browsable(false)] IP = -2,
-    [System.ComponentModel.Browsable(false)] ModbusTCP = -3,
-    [System.ComponentModel.Browsable(false)] ModbusRTU = -4,
   }
   #endregion
 
@@ -50,7 +40,6 @@ namespace Common
     TCP,
     UDP,
     TCP_UDP,
-    Both = TCP_UDP,
   }
   #endregion
 
@@ -61,9 +50,6 @@ namespace Common
     Hex,
     Binary,
     Script,
-    Text_ASCII = Ascii,
-    Text_HEX = Hex,
-    Text_BINARY = -1,
   }
   #endregion
 
@@ -95,13 +81,6 @@ namespace Common
     Script,
     RegEx,
     CommandResponse,
-    TimeoutTerminator = Timeout,
-    DelayTerminator = Timeout,
-    AllAvailableBytes = Packet,
-    FixedByteLength = Byte_Count,
-    StartEndTerminators = STX_ETX_Bytes,
-    RegExPattern = RegEx,
-    [System.ComponentModel.Browsable(false)] DropItAll = -1,
   }
   #endregion
 
@@ -148,11 +127,6 @@ namespace Common
     Listening,
     ConnectionTimeout,
     Ping,
-    ConnectSuccess = Opened,
-    ConnectFail = Error,
-    Disconnected = Closed,
-    ConnectionClosed = Closed,
-    Waiting = Listening,
   }
   #endregion
 
@@ -173,8 +147,6 @@ namespace Common
       None,
       All,
       Selected_IP,
-      Capture_All_Packets = All,
-      TCP_UDP_Only = Selected_IP,
     }
     #endregion
 
@@ -184,8 +156,6 @@ namespace Common
       ReceiveOnly,
       SendOnly,
       SendAndReceive,
-      Receive = ReceiveOnly,
-      Transmit = SendOnly,
     }
     #endregion
 
