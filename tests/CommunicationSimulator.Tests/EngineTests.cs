@@ -4,11 +4,13 @@ using System.IO;
 using System.IO.Ports;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Common;
 using Common_DataTypes;
 using CommunicationsHandlerSystem;
 using EtherCatCommunication;
+using SharpPcap;
 using SharpPcap.LibPcap;
 
 namespace CommunicationSimulator.Tests;
