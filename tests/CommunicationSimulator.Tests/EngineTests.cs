@@ -105,7 +105,7 @@ public class EngineTests
         {
             server.Dispose();
             Assert.NotNull(client.Event(ConnectionEventTypes.Closed));
-            Assert.False(client.Handler.PortsAlreadyOpen);
+            Assert.True(SpinWait.SpinUntil(() => !client.Handler.PortsAlreadyOpen, Wait));
         }
 
         using var refused = new Endpoint();

@@ -32,6 +32,8 @@ namespace Common
     TCP_Listen = TCP_Server,
     LAN_Sniffer = Ethernet_Sniffer,
     TCPConnect = TCP_Client, TCPListen = TCP_Server, UDPMulticast = UDP_Multicast, CANBUS = CAN, Ethernet_IP = Ethernet_Sniffer, EtherCAT = EtherCAT_Sniffer,
+    // engine placeholders for transports that run outside the engine (its cases for them are empty)
+    RAWSOCKET = EtherCAT_Master, IP = Web_Sniffer, ModbusTCP = Modbus_Client, ModbusRTU = Modbus_Server,
   }
   #endregion
 
@@ -53,7 +55,7 @@ namespace Common
     Hex,
     Binary,
     Script,
-    Text_ASCII = Ascii, Text_HEX = Hex, Text_BINARY = Binary,
+    Text_ASCII = Ascii, Text_HEX = Hex, Text_BINARY = Script + 1, // binary-digit text; Binary stays raw (no text)
   }
   #endregion
 
@@ -90,6 +92,7 @@ namespace Common
     CommandResponse,
     TimeoutTerminator = Timeout, DelayTerminator = Timeout, AllAvailableBytes = Packet, AlwaysPrintWhatIsReceived = Packet,
     FixedByteLength = Byte_Count, StartEndTerminators = STX_ETX_Bytes, RegExPattern = RegEx,
+    DropItAll = Script, // the script frames messages from PacketRecevied; the engine keeps no buffer
   }
   #endregion
 
