@@ -2439,6 +2439,8 @@ namespace CommunicationsHandlerSystem
             Device2 = 1,
             Local = 2,
             Remote = 3,
+            // names the main window uses (Source_AUTOSECOND: TCP MITM opens its destination once Device1 is open)
+            SendBox = Local, API = Local, Channel_1 = Device1, Source1 = Device1, Source2 = Device2, Source_AUTOSECOND = Device1,
         }
 
         // Reads a serial port on its own background thread; DataReceived only
