@@ -17,6 +17,7 @@ using System.Runtime.InteropServices;
 using SharpPcap;
 using SharpPcap.LibPcap;
 using PacketDotNet;
+using ProtocolType = System.Net.Sockets.ProtocolType;
 using System.Net.NetworkInformation;
 using CanCommunication;
 using Common;
@@ -541,7 +542,7 @@ namespace CommunicationsHandlerSystem
         {
             var data = mUDP_Receive_DataBuffer;
             data.receiveEndpoint = new IPEndPoint(IPAddress.Any, 0);
-            data.receiveSocket.BeginReceiveMessageFrom(data.receiveBuffer, 0, data.receiveBuffer.Length,
+            data.receiveSocket.BeginReceiveFrom(data.receiveBuffer, 0, data.receiveBuffer.Length,
                 SocketFlags.None, ref data.receiveEndpoint, UDP_Receive, data);
         }
 
@@ -578,6 +579,10 @@ namespace CommunicationsHandlerSystem
             return null;
         }
 
+        // Mono has no ReceiveMessageFrom: a datagram counts as sent to the bound address on the joined interface.
+        private IPPacketInformation UdpPacketInformation() => (IPPacketInformation)Activator.CreateInstance(typeof(IPPacketInformation),
+            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, new object[] { mUDP_Local_EndPoint.Address, udpMulticastInterfaceIndex }, null);
+
         private void UDP_Receive(IAsyncResult result)
         {
             var data = (UDPData)result.AsyncState;
@@ -588,7 +593,7 @@ namespace CommunicationsHandlerSystem
             try
             {
                 SocketFlags flags = SocketFlags.None;
-                int bytesRead = data.receiveSocket.EndReceiveMessageFrom(result, ref flags, ref data.receiveEndpoint, out IPPacketInformation info);
+                int bytesRead = data.receiveSocket.EndReceiveFrom(result, ref data.receiveEndpoint); IPPacketInformation info = UdpPacketInformation();
                 source = (IPEndPoint)data.receiveEndpoint;
                 if (IsIpv4Multicast(mUDP_Local_EndPoint.Address) && !info.Address.Equals(mUDP_Local_EndPoint.Address)) { if (ReferenceEquals(owningClient, mUDP_Client)) StartUdpReceive(); return; }
                 if (mCommunicationType == CommunicationType.UDPMulticast && udpMulticastInterfaceIndex != 0 && info.Interface != udpMulticastInterfaceIndex) { if (ReferenceEquals(owningClient, mUDP_Client)) StartUdpReceive(); return; }
@@ -1110,7 +1115,7 @@ namespace CommunicationsHandlerSystem
             mTimer_AutoDisconnectTCP.Stop();
             ConnectionEvents.Invoke(this, new ConnectionArgs
             {
-                connectionEventTypes = ConnectionEventTypes.Disconnected,
+                connectionEventTypes = ConnectionEventTypes.ConnectionTimeout, // the main window closes and listens again
                 Message = "Connection closed due to timeout: " + AutoTCPListenDisconnectTimeMS.ToString()
             });
         }
@@ -1977,6 +1982,7 @@ namespace CommunicationsHandlerSystem
                         }
                         rVal.Add(pcapAdapter);
                     }
+                    catch (PcapException) { } // list the adapters that can be opened
                     finally
                     {
                         device.Close();
@@ -2433,6 +2439,8 @@ namespace CommunicationsHandlerSystem
             Device2 = 1,
             Local = 2,
             Remote = 3,
+            // names the main window uses (Source_AUTOSECOND: TCP MITM opens its destination once Device1 is open)
+            SendBox = Local, API = Local, Channel_1 = Device1, Source1 = Device1, Source2 = Device2, Source_AUTOSECOND = Device1,
         }
 
         // Reads a serial port on its own background thread; DataReceived only
@@ -2478,7 +2486,7 @@ namespace CommunicationsHandlerSystem
                 {
                     while (!Stopping)
                     {
-                        ready.WaitOne();
+                        ready.WaitOne(20); // Mono never raises DataReceived: poll as well
                         while (!Stopping && Port.IsOpen && Port.BytesToRead > 0)
                             owner.ReceiveSerialBytes(this);
                     }
