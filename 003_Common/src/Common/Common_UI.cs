@@ -176,7 +176,7 @@ namespace Common_UI
 
                 foreach (var networkInterface in NetworkInterface.GetAllNetworkInterfaces())
                 {
-                    if (networkInterface.OperationalStatus == OperationalStatus.Up)
+                    if (networkInterface.OperationalStatus == OperationalStatus.Up || networkInterface.NetworkInterfaceType == NetworkInterfaceType.Loopback) // Mono reports lo as Unknown
                     {
                         foreach (var ipInfo in networkInterface.GetIPProperties().UnicastAddresses)
                         {

@@ -27,12 +27,13 @@ namespace Multimedia
 	/// <summary>
 	/// Periodic or one-shot timer with millisecond periods (the winmm multimedia timer's interface), built on
 	/// System.Threading so it runs where winmm does not. Ticks arrive on a pool thread, or on the
-	/// SynchronizingObject's thread when one is set; a tick is skipped while the previous one still runs.
+	/// SynchronizingObject's thread when one is set; a tick is skipped while the previous one is queued or running.
 	/// </summary>
 	public sealed class Timer : IDisposable
 	{
 		private System.Threading.Timer mTimer;
 		private int mPeriod = 1, mBusy;
+		private volatile object mToken; // identifies the running period, so a late callback of a stopped one is dropped
 		private readonly object mLock = new object();
 
 		public event EventHandler Tick;
@@ -46,23 +47,25 @@ namespace Multimedia
 		public void Start()
 		{
 			lock (mLock)
-				if (mTimer == null) mTimer = new System.Threading.Timer(OnTimer, null, mPeriod, Mode == TimerMode.Periodic ? mPeriod : Timeout.Infinite);
+				if (mTimer == null) mTimer = new System.Threading.Timer(OnTimer, mToken = new object(), mPeriod, Mode == TimerMode.Periodic ? mPeriod : Timeout.Infinite);
 		}
 
-		public void Stop() { lock (mLock) { mTimer?.Dispose(); mTimer = null; } }
+		public void Stop() { lock (mLock) { mTimer?.Dispose(); mTimer = null; mToken = null; } }
 
 		public void Dispose() => Stop();
 
 		private void OnTimer(object state)
 		{
-			if (Interlocked.Exchange(ref mBusy, 1) == 1) return;
-			try
-			{
-				if (Mode == TimerMode.OneShot) Stop();
-				var sync = SynchronizingObject;
-				if (sync != null && sync.InvokeRequired) sync.BeginInvoke(new EventHandler((s, e) => Tick?.Invoke(s, e)), new object[] { this, EventArgs.Empty });
-				else Tick?.Invoke(this, EventArgs.Empty);
-			}
+			if (state != mToken || Interlocked.Exchange(ref mBusy, 1) == 1) return;
+			if (Mode == TimerMode.OneShot) Stop();
+			var sync = SynchronizingObject;
+			if (sync != null && sync.InvokeRequired) sync.BeginInvoke(new Action<object>(RaiseTick), new[] { state });
+			else RaiseTick(state);
+		}
+
+		private void RaiseTick(object state)
+		{
+			try { if (state == mToken || Mode == TimerMode.OneShot) Tick?.Invoke(this, EventArgs.Empty); }
 			finally { mBusy = 0; }
 		}
 	}
