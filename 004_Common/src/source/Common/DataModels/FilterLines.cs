@@ -6,6 +6,7 @@ namespace Common
   public delegate void FilterRuleLinesUpdatedEventArgs(Object sender, FilterSystemMode filterMode, FilterRuleLines filterRuleLines);
 
   #region (PatternMatchMode) PatternMatchMode
+  [System.ComponentModel.TypeConverter(typeof(CanonicalEnumConverter))]
   public enum PatternMatchMode
   {
     Exact,

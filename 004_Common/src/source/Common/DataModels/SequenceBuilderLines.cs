@@ -6,6 +6,7 @@ namespace Common
   public delegate void SequenceLinesUpdatedEventArgs(Object sender, SequenceLines sequenceLines);
 
   #region (SequenceLineMode) SequenceLineMode
+  [System.ComponentModel.TypeConverter(typeof(CanonicalEnumConverter))]
   public enum SequenceLineMode
   {
     Send,
