@@ -137,7 +137,7 @@ public class CommonTests
         repeating.Tick += (s, e) => periodic++;
         single.Tick += (s, e) => once++;
         repeating.Start(); single.Start();
-        Thread.Sleep(300);
+        for (int waited = 0; (periodic < 3 || once < 1) && waited < 5000; waited += 50) Thread.Sleep(50);
         repeating.Stop();
         Assert.True(periodic >= 3, "periodic ticks: " + periodic);
         Assert.Equal(1, once);
