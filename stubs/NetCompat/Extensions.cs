@@ -359,3 +359,32 @@ namespace System
         }
     }
 }
+
+// ---- Community window and upload (part 005). ----
+namespace System
+{
+    using IO;
+    using Threading;
+    using Threading.Tasks;
+
+    public static class NetCompatCommunity
+    {
+        extension(File)
+        {
+            public static async Task WriteAllBytesAsync(string path, byte[] bytes, CancellationToken token = default)
+            {
+                using var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read, 4096, true);
+                await stream.WriteAsync(bytes, 0, bytes.Length, token);
+            }
+        }
+
+        extension(Stream stream)
+        {
+            public void ReadExactly(byte[] buffer)
+            {
+                for (int offset = 0, read; offset < buffer.Length; offset += read)
+                    if ((read = stream.Read(buffer, offset, buffer.Length - offset)) == 0) throw new EndOfStreamException();
+            }
+        }
+    }
+}

@@ -25,7 +25,7 @@ namespace CommunicationSimulator
     internal static class UpdateCheck
     {
         internal const int MaximumBytes = 64 * 1024;
-        internal static readonly Uri Endpoint = new Uri("https://obreren.com/updates/latest.json");
+        internal static readonly Uri Endpoint = new Uri(System.Configuration.ConfigurationManager.AppSettings["UpdateCheckEndpoint"] ?? "https://obreren.com/updates/latest.json");
         internal static readonly Uri DownloadPage = new Uri("https://obreren.com/communicationsimulator/");
         internal static HttpClient CreateClient()
         {

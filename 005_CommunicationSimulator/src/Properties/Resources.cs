@@ -11,6 +11,7 @@ namespace CommunicationSimulator.Properties
         internal static Bitmap open => Blank();
         internal static Bitmap info => Blank();
         internal static Icon StripChartIcon => BlankIcon();
+        internal static Bitmap AsciiTable => Blank();
 
         #region Placeholder
         private static Bitmap Blank()

@@ -156,6 +156,7 @@ namespace CommunicationSimulator
         }
 
         internal static void Stop() { Write("INFO", "Application", "Stopped"); Interlocked.Exchange(ref writer, null)?.Dispose(); }
+        internal static Task StopAsync() => Task.Run(Stop);
     }
 
     // Bounded asynchronous file writer for application diagnostics.
