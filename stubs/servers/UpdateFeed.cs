@@ -86,7 +86,7 @@ public static class UpdateFeed
 
     /// <summary>Adds or removes the certificate in this user's trusted roots: under Mono the store its TLS
     /// reads (~/.config/.mono/new-certs/Trust), which X509Store does not write.</summary>
-    static void Trust(X509Certificate2 certificate, string change)
+    internal static void Trust(X509Certificate2 certificate, string change)
     {
         Type manager = Type.GetType("Mono.Security.X509.X509StoreManager, Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
         if (manager is null)
@@ -165,7 +165,7 @@ public static class UpdateFeed
     }
 
     /// <summary>A self-signed certificate for 127.0.0.1, made for the run.</summary>
-    static X509Certificate2 Certificate()
+    internal static X509Certificate2 Certificate()
     {
         AsymmetricCipherKeyPair key = NewKey();
         var name = new X509Name("CN=127.0.0.1");
