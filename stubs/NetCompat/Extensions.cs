@@ -81,6 +81,36 @@ namespace System
             public static int SingleToInt32Bits(float value) => BitConverter.ToInt32(BitConverter.GetBytes(value), 0);
         }
 
+        extension(ArgumentNullException)
+        {
+            public static void ThrowIfNull(object argument, [Runtime.CompilerServices.CallerArgumentExpression(nameof(argument))] string paramName = null)
+            {
+                if (argument == null) throw new ArgumentNullException(paramName);
+            }
+        }
+
+        static readonly Threading.ThreadLocal<Random> sharedRandom = new Threading.ThreadLocal<Random>(() => new Random(Guid.NewGuid().GetHashCode()));
+
+        extension(Random)
+        {
+            public static Random Shared => sharedRandom.Value;
+        }
+
+        extension(Environment)
+        {
+            public static long TickCount64 => (long)(Diagnostics.Stopwatch.GetTimestamp() * 1000.0 / Diagnostics.Stopwatch.Frequency);
+        }
+
+        extension(Net.Sockets.UdpClient client)
+        {
+            public async Threading.Tasks.Task<Net.Sockets.UdpReceiveResult> ReceiveAsync(Threading.CancellationToken token)
+            {
+                var receive = client.ReceiveAsync();
+                if (await Threading.Tasks.Task.WhenAny(receive, Threading.Tasks.Task.Delay(-1, token)) != receive) throw new OperationCanceledException(token);
+                return await receive;
+            }
+        }
+
         extension(DateTime)
         {
             public static DateTime UnixEpoch => new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);

@@ -81,7 +81,7 @@ public sealed class DiscoveryEndpoint : IDisposable
     public static string[] Adapters() => CaptureDeviceList.Instance.Select(d => d.Name + " — " + d.Description).ToArray();
     public void Open()
     {
-        if (settings.Transport == ProfinetTransport.LoopbackTest)
+        if (settings.Transport == ProfinetTransport.Local_Test_UDP)
         {
             if (settings.TestPort < 1024 || settings.TestPort > 65535)
                 throw new ArgumentException("Test port must be 1024–65535.");
@@ -94,7 +94,7 @@ public sealed class DiscoveryEndpoint : IDisposable
             capture.Open(DeviceModes.Promiscuous, 100); mac = capture.MacAddress.GetAddressBytes(); capture.Filter = "ether proto 0x8892 or (vlan and ether proto 0x8892)";
         }
         if (server) device = new(mac, new(settings.StationName, settings.VendorId, settings.DeviceId));
-        if (settings.Transport == ProfinetTransport.LoopbackTest)
+        if (settings.Transport == ProfinetTransport.Local_Test_UDP)
         {
             udp = new(new IPEndPoint(IPAddress.Loopback, server ? settings.TestPort : 0)); ReceiveLoop();
         }
