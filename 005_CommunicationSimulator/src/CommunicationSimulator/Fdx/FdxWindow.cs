@@ -29,7 +29,7 @@ namespace CommunicationSimulator
         readonly ConcurrentQueue<string> messages = new ConcurrentQueue<string>();
         readonly ConcurrentDictionary<int, string> received =
             new ConcurrentDictionary<int, string>();
-        readonly Timer timer = new Timer { Interval = 100 };
+        readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
         readonly ToolStrip tools = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden };
         readonly ToolStripButton add;
         readonly ToolStripButton remove;
