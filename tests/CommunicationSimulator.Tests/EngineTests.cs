@@ -34,7 +34,7 @@ public class EngineTests
             Handler.EndTerminatorsForReading = [3];
             Handler.Term_Byte_Count = 3;
             Handler.ReceiveTermMode = mode;
-            Handler.TerminatorTimeout = 300;
+            Handler.TerminatorTimeout = 1000;
             Handler.BufferCheckTimeout = 1000;
         }
 

@@ -22,8 +22,12 @@ public class StripChartTests
         recorder.SetSelected("speed", true);
         speed.Value = "2.5";
         speed.Value = "fast";
-        Thread.Sleep(700);
         var trace = recorder.Snapshot().Single(t => t.Name == "speed");
+        for (int waited = 0; trace.Samples.Length < 4 && waited < 5000; waited += 100)
+        {
+            Thread.Sleep(100);
+            trace = recorder.Snapshot().Single(t => t.Name == "speed");
+        }
         Assert.Equal([1, 2.5], trace.Samples.Take(2).Select(s => s.Value));
         Assert.True(double.IsNaN(trace.Samples[2].Value));
         Assert.True(trace.Samples.Length >= 4, "the 2 Hz timer repeats the current value");
