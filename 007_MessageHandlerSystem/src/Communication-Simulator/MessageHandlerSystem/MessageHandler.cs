@@ -236,7 +236,7 @@ public class MessageHandler
             {
                 string response;
                 // Check if the test sendbox is text or hex
-                if ((TextMode == SendBoxConverter.Text) || (TextMode == SendBoxConverter.Unicode))
+                if ((TextMode == SendBoxConverter.Ascii) || (TextMode == SendBoxConverter.Script))
                 {
                     response = ReplaceAllTokensInString(arl.ReceivedMessagePattern!, bdt);
                 }
@@ -260,7 +260,7 @@ public class MessageHandler
             {
                 string response;
                 // Check if the test sendbox is text or hex
-                if ((TextMode == SendBoxConverter.Text) || (TextMode == SendBoxConverter.Unicode))
+                if ((TextMode == SendBoxConverter.Ascii) || (TextMode == SendBoxConverter.Script))
                 {
                     response = ReplaceAllTokensInString(arl.ReceivedMessagePattern!, bdt);
                 }
@@ -280,11 +280,11 @@ public class MessageHandler
             }
 
             /* Try HAS */
-            if (arl.Mode == PatternMatchMode.HasSubstring && arl.ReceivedMessagePattern != "") // HAS
+            if (arl.Mode == PatternMatchMode.Contains && arl.ReceivedMessagePattern != "") // HAS
             {
                 string contains;
                 // Check if the test sendbox is text or hex
-                if ((TextMode == SendBoxConverter.Text) || (TextMode == SendBoxConverter.Unicode))
+                if ((TextMode == SendBoxConverter.Ascii) || (TextMode == SendBoxConverter.Script))
                 {
                     contains = ReplaceAllTokensInString(arl.ReceivedMessagePattern!, bdt);
                 }
@@ -310,7 +310,7 @@ public class MessageHandler
                 {
                     string response;
                     // Check if the test sendbox is text or hex
-                    if ((TextMode == SendBoxConverter.Text) || (TextMode == SendBoxConverter.Unicode))
+                    if ((TextMode == SendBoxConverter.Ascii) || (TextMode == SendBoxConverter.Script))
                     {
                         response = ReplaceAllTokensInString(arl.ReceivedMessagePattern!, bdt);
                     }
@@ -351,7 +351,7 @@ public class MessageHandler
         /* NO MATCH */
         foreach (AutoResponseLine arl in mAutoResponseLines)
         {
-            if (arl.Mode == PatternMatchMode.NoMatch) // NO MATCH
+            if (arl.Mode == PatternMatchMode.NoMatchResponse) // NO MATCH
             {
                 return GenerateResponseBytes(arl, TextMode, bdt);
             }
@@ -381,7 +381,7 @@ public class MessageHandler
         byte[] ResponseAsBytes;
 
         /* Check if the Simulator is in text or hex mode */
-        if ((TextMode == SendBoxConverter.Text) || (TextMode == SendBoxConverter.Unicode))
+        if ((TextMode == SendBoxConverter.Ascii) || (TextMode == SendBoxConverter.Script))
         {
             ResponseAsBytes = mEncoder.GetBytes(test);
         }
@@ -518,7 +518,7 @@ public class MessageHandler
 
         /* ROW HAS */
         arl = new AutoResponseLine();
-        arl.Mode = PatternMatchMode.HasSubstring;
+        arl.Mode = PatternMatchMode.Contains;
         arl.ReceivedMessagePattern = "cool";
         arl.ResponseMessage = "Found Message that contains cool";
         mAutoResponseLines.Add(arl);
@@ -533,7 +533,7 @@ public class MessageHandler
 
         /* NO MATCH MESSAGE */
         arl = new AutoResponseLine();
-        arl.Mode = PatternMatchMode.NoMatch;
+        arl.Mode = PatternMatchMode.NoMatchResponse;
         arl.ReceivedMessagePattern = "";
         arl.ResponseMessage = "Error No Match Found";
         mAutoResponseLines.Add(arl);

@@ -321,7 +321,7 @@ namespace SequenceHandlerSystem
                 .DefaultCellStyle.BackColor = Color.LightBlue;
 
             // if mode 0 Send: , send packet
-            if (l.Mode == SequenceLineMode.SendMessage)
+            if (l.Mode == SequenceLineMode.Send)
             {
                 string messageToSend = ReplaceMostTokensInString(l.Command, CommunicationSimulatorSettings.Bracket_DataType);
 
@@ -349,7 +349,7 @@ namespace SequenceHandlerSystem
                 }
             }
             // if mode 1 is Wait:, sleep for the number of milliseconds before processing the next sequence line
-            else if (l.Mode == SequenceLineMode.Wait)
+            else if (l.Mode == SequenceLineMode.Wait_Milliseconds)
             {
                 int delay_time_ms = 1000;
                 if (Int32.TryParse(l.Command, out int sleep_time_ms)) delay_time_ms = sleep_time_ms;
@@ -376,7 +376,7 @@ namespace SequenceHandlerSystem
                 }
             }
             // if mode 10 is AssignVariable:, Assign the right-hand value to the left-hand variable
-            else if (l.Mode == SequenceLineMode.AssignVariable)
+            else if (l.Mode == SequenceLineMode.SetVar)
             {
                 string expansionVal = ReplaceMostTokensInString(l.Arguments, CommunicationSimulatorSettings.Bracket_DataType);
 
@@ -400,7 +400,7 @@ namespace SequenceHandlerSystem
                     .BackColor = Color.LightGreen;
             }
             // if mode 11 is IncrementVariable:, increment the left-hand variable by 1
-            else if (l.Mode == SequenceLineMode.IncrementVariable)
+            else if (l.Mode == SequenceLineMode.IncrementVar)
             {
                 string expansionVal = MessageHandler.GetVariableValue(l.Command.Trim()); // get the variable
 
@@ -434,7 +434,7 @@ namespace SequenceHandlerSystem
                     .BackColor = Color.LightGreen;
             }
             // if mode 12 is DecrementVariable:, decrement the left-hand variable by 1
-            else if (l.Mode == SequenceLineMode.DecrementVariable)
+            else if (l.Mode == SequenceLineMode.DecrementVar)
             {
                 string expansionVal = MessageHandler.GetVariableValue(l.Command.Trim()); // get the variable
 
@@ -467,7 +467,7 @@ namespace SequenceHandlerSystem
                     .DefaultCellStyle
                     .BackColor = Color.LightGreen;
             } // if mode 7 is GOTOIfGreaterThan, check lhs > rhs and jump if true
-            else if (l.Mode == SequenceLineMode.GOTOIfGreaterThan)
+            else if (l.Mode == SequenceLineMode.IfVarGreaterThan)
             {
                 string lhs = l.Command.Trim();
                 string lhs_eval = MessageHandler.GetVariableValue(lhs);  // lhs can be variable
@@ -478,7 +478,7 @@ namespace SequenceHandlerSystem
                 string gotoTrue = l.IfPassGoto.Trim();
                 switch (l.Mode)
                 {
-                    case SequenceLineMode.GOTOIfGreaterThan when int.TryParse(lhs_eval, out int left_int) && int.TryParse(rhs_eval, out int right_int):
+                    case SequenceLineMode.IfVarGreaterThan when int.TryParse(lhs_eval, out int left_int) && int.TryParse(rhs_eval, out int right_int):
                         if (left_int > right_int)
                         {
                             if (int.TryParse(gotoTrue, out int jumpTo))
@@ -568,7 +568,7 @@ namespace SequenceHandlerSystem
                 }
             }
             // if mode 9 is GOTOIfLessThan, check lhs < rhs and jump if true
-            else if (l.Mode == SequenceLineMode.GOTOIfLessThan)
+            else if (l.Mode == SequenceLineMode.IfVarLessThan)
             {
                 string lhs = l.Command.Trim();
                 string lhs_eval = MessageHandler.GetVariableValue(lhs);  // lhs can be variable
@@ -579,7 +579,7 @@ namespace SequenceHandlerSystem
                 string gotoTrue = l.IfPassGoto.Trim();
                 switch (l.Mode)
                 {
-                    case SequenceLineMode.GOTOIfLessThan when int.TryParse(lhs_eval, out int left_int) && int.TryParse(rhs_eval, out int right_int):
+                    case SequenceLineMode.IfVarLessThan when int.TryParse(lhs_eval, out int left_int) && int.TryParse(rhs_eval, out int right_int):
                         if (left_int < right_int)
                         {
                             if (int.TryParse(gotoTrue, out int jumpTo))
@@ -671,10 +671,10 @@ namespace SequenceHandlerSystem
             // if mode 3 Contains:, keep processing lines until IC, then next line
             // if mode 5 StartsWith:, keep processing lines until IC, then next line
             // if mode 4 RegexCapture:, keep processing lines until IC, then next line
-            else if ((l.Mode == SequenceLineMode.Match) // 2
-                     | (l.Mode == SequenceLineMode.Contains) // 3
-                     | (l.Mode == SequenceLineMode.StartsWith) // 5
-                     | (l.Mode == SequenceLineMode.RegexCapture)) //4 
+            else if ((l.Mode == SequenceLineMode.Wait_ResponseExact) // 2
+                     | (l.Mode == SequenceLineMode.Wait_ResponseContains) // 3
+                     | (l.Mode == SequenceLineMode.Wait_ResponseStartsWith) // 5
+                     | (l.Mode == SequenceLineMode.Wait_ResponseRegExMatch)) //4 
             {
                 // timer expired without a match
                 if (waitingOnMatch)
@@ -728,7 +728,7 @@ namespace SequenceHandlerSystem
                     seqTimer.Start(); // wait for time X and check
                 }
             }
-            else if (l.Mode == SequenceLineMode.PrintToMessageFrame)
+            else if (l.Mode == SequenceLineMode.WriteToMsgWindow)
             {
                 string m = Utilities.ReplaceVariablesNameWithValues(l.Command);
                 PrintToMessageWindow(m);
@@ -751,7 +751,7 @@ namespace SequenceHandlerSystem
                     .BackColor = Color.LightGreen;
             }
             // if mode 8 is GOTOIfEquals, check lhs == rhs and jump if true
-            else if (l.Mode == SequenceLineMode.GOTOIfEquals)
+            else if (l.Mode == SequenceLineMode.IfVarEquals)
             {
                 string lhsRaw = l.Command.Trim();
                 string lhsVal = MessageHandler.GetVariableValue(lhsRaw);
@@ -764,7 +764,7 @@ namespace SequenceHandlerSystem
 
                 switch (l.Mode)
                 {
-                    case SequenceLineMode.GOTOIfEquals when lhsVal == rhsVal:
+                    case SequenceLineMode.IfVarEquals when lhsVal == rhsVal:
                         if (Int32.TryParse(gotoTrue, out int jumpTo))
                         {
                             currentLineIndex = jumpTo - 1;
@@ -890,7 +890,7 @@ namespace SequenceHandlerSystem
 
 
                         // ----------------------------Mode = 2, MATCH CHECK. -----RECEIVED PACKET DATA EVALUATION SECTION.
-                        if (l.Mode == SequenceLineMode.Match)
+                        if (l.Mode == SequenceLineMode.Wait_ResponseExact)
                         {
                             string gotoTrue = l.IfPassGoto.Trim();
                             if (dataInMessage == l.Command)
@@ -941,7 +941,7 @@ namespace SequenceHandlerSystem
                                 }
                             }
                         } // ---------------------Mode = 4, Regex.MATCH CHECK. -----
-                        else if (l.Mode == SequenceLineMode.RegexCapture) // handle regex mapping
+                        else if (l.Mode == SequenceLineMode.Wait_ResponseRegExMatch) // handle regex mapping
                         {
                             try
                             {
@@ -954,7 +954,7 @@ namespace SequenceHandlerSystem
 
                                 switch (l.Mode)
                                 {
-                                    case SequenceLineMode.RegexCapture when m.Success:
+                                    case SequenceLineMode.Wait_ResponseRegExMatch when m.Success:
                                     {
                                         seqTimer.Stop();
                                         // MATCH MET, let's stop the timer, create map's from captured group name to group value
@@ -1031,14 +1031,14 @@ namespace SequenceHandlerSystem
                             }
                         }
                             // ---------------------Mode = 3, CONTAINS CHECK. ----- 
-                        else if (l.Mode == SequenceLineMode.Contains)
+                        else if (l.Mode == SequenceLineMode.Wait_ResponseContains)
                         {
                             string gotoFalse = l.IfFailGoto.Trim();
                             string gotoTrue = l.IfPassGoto.Trim();
 
                             switch (l.Mode)
                             {
-                                case SequenceLineMode.Contains when dataInMessage.Contains(l.Command):
+                                case SequenceLineMode.Wait_ResponseContains when dataInMessage.Contains(l.Command):
                                     seqTimer.Stop();
                                     waitingOnMatch = false;
                                     if (Int32.TryParse(gotoTrue, out int jumpTo))
@@ -1087,7 +1087,7 @@ namespace SequenceHandlerSystem
                                     break;
                             }
                         }
-                        else if (l.Mode == SequenceLineMode.StartsWith)
+                        else if (l.Mode == SequenceLineMode.Wait_ResponseStartsWith)
                         {
                             string gotoFalse = l.IfFailGoto.Trim();
                             string gotoTrue = l.IfPassGoto.Trim();
