@@ -1,7 +1,7 @@
 namespace ScriptingHandlerSystem
 {
     /// <summary>
-    /// The simulator file's script source (XML-serialised with the settings).
+    /// The user's C# script as saved in the simulator file.
     /// </summary>
     public class ScriptWrapper
     {
