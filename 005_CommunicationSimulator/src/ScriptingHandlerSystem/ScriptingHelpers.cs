@@ -40,7 +40,7 @@ namespace ScriptingHandlerSystem
                 foreach (Diagnostic d in emitted.Diagnostics.Where(d => d.Severity >= DiagnosticSeverity.Warning))
                 {
                     var position = d.Location.GetLineSpan().StartLinePosition;
-                    results.Errors.Add(new CompilerError("", position.Line + 1, position.Character + 1, d.Id, d.GetMessage())
+                    results.Errors.Add(new CompilerError("Script", position.Line + 1, position.Character + 1, d.Id, d.GetMessage())
                     {
                         IsWarning = d.Severity == DiagnosticSeverity.Warning
                     });

@@ -15,8 +15,7 @@ internal static class EditorGrid
             Name = "dataGridView",
             Dock = DockStyle.Fill,
             AutoGenerateColumns = false,
-            AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
-            EditMode = DataGridViewEditMode.EditOnEnter
+            AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill
         };
         foreach (string name in properties)
         {

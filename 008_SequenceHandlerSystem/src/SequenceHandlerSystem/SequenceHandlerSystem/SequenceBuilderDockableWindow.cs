@@ -15,7 +15,6 @@ namespace SequenceHandlerSystem
         #region Fields
         private readonly DataGridView mGrid;
         private readonly ToolStripComboBox mSequenceBox = new ToolStripComboBox { DropDownStyle = ComboBoxStyle.DropDownList, ToolTipText = "Sequence to edit and run" };
-        private readonly ToolStripTextBox mName = new ToolStripTextBox { ToolTipText = "Name of the selected sequence" };
         private readonly ToolStripLabel mStatus = new ToolStripLabel();
         private Sequences mDraft = new Sequences();
         private int mSelectedSeqIndex;
@@ -71,15 +70,6 @@ namespace SequenceHandlerSystem
                 ShowSequence(mSequenceBox.SelectedIndex);
                 SequenceSelected?.Invoke(mSelectedSeqIndex);
             };
-            mName.TextChanged += (_, _) =>
-            {
-                if (mLoading) return;
-                mDraft[mSelectedSeqIndex].Name = mName.Text;
-                mLoading = true;
-                mSequenceBox.Items[mSelectedSeqIndex] = mName.Text;
-                mLoading = false;
-                Changed();
-            };
             PlayButton.Click += (_, _) =>
             {
                 if (HasUnappliedChanges) Apply();
@@ -88,7 +78,14 @@ namespace SequenceHandlerSystem
             StopButton.Click += (_, _) => StopSequence?.Invoke(mSelectedSeqIndex);
             var tools = new ToolStrip { Dock = DockStyle.Top, GripStyle = ToolStripGripStyle.Hidden };
             tools.Items.Add(mSequenceBox);
-            tools.Items.Add(mName);
+            tools.Items.Add("Rename", null, (_, _) =>
+            {
+                string name = mDraft[mSelectedSeqIndex].Name;
+                if (Common_UI.Dialogs.InputBox("Rename Sequence", "Name:", ref name) != DialogResult.OK) return;
+                mDraft[mSelectedSeqIndex].Name = name;
+                ShowSequence(mSelectedSeqIndex);
+                Changed();
+            }).ToolTipText = "Rename the selected sequence";
             tools.Items.Add("New", null, (_, _) => { mDraft.Add(new Sequence()); ShowSequence(mDraft.Count - 1); Changed(); }).ToolTipText = "Add a sequence";
             tools.Items.Add("Delete", null, (_, _) =>
             {
@@ -121,7 +118,6 @@ namespace SequenceHandlerSystem
             mSequenceBox.Items.Clear();
             mSequenceBox.Items.AddRange(mDraft.Select(s => (object)(s.Name ?? "")).ToArray());
             mSequenceBox.SelectedIndex = mSelectedSeqIndex;
-            mName.Text = mDraft[mSelectedSeqIndex].Name;
             mGrid.DataSource = mDraft[mSelectedSeqIndex].SequenceLines;
             mLoading = false;
         }
