@@ -31,20 +31,14 @@ namespace Common
     TCP_Connect = TCP_Client,
     TCP_Listen = TCP_Server,
     LAN_Sniffer = Ethernet_Sniffer,
-    TCPConnect = TCP_Client,
-    TCPListen = TCP_Server,
-    UDPMulticast = UDP_Multicast,
-    CANBUS = CAN,
-    Ethernet_IP = Ethernet_Sniffer,
-    EtherCAT = EtherCAT_Sniffer,
-    [System.ComponentModel.Browsable(false)] RAWSOCKET = -1,
-    [System.ComponentModel.Browsable(false)] IP = -2,
-    [System.ComponentModel.Browsable(false)] ModbusTCP = -3,
-    [System.ComponentModel.Browsable(false)] ModbusRTU = -4,
+    TCPConnect = TCP_Client, TCPListen = TCP_Server, UDPMulticast = UDP_Multicast, CANBUS = CAN, Ethernet_IP = Ethernet_Sniffer, EtherCAT = EtherCAT_Sniffer,
+    // engine placeholders for transports that run outside the engine (its cases for them are empty)
+    RAWSOCKET = EtherCAT_Master, IP = Web_Sniffer, ModbusTCP = Modbus_Client, ModbusRTU = Modbus_Server,
   }
   #endregion
 
   #region (Lan_Protocol) Lan_Protocol
+  [System.ComponentModel.TypeConverter(typeof(CanonicalEnumConverter))]
   public enum Lan_Protocol
   {
     TCP,
@@ -61,9 +55,7 @@ namespace Common
     Hex,
     Binary,
     Script,
-    Text_ASCII = Ascii,
-    Text_HEX = Hex,
-    Text_BINARY = -1,
+    Text_ASCII = Ascii, Text_HEX = Hex, Text_BINARY = Script + 1, // binary-digit text; Binary stays raw (no text)
   }
   #endregion
 
@@ -77,15 +69,18 @@ namespace Common
   #endregion
 
     #region (SendBoxConverter) SendBoxConverter
+    [System.ComponentModel.TypeConverter(typeof(CanonicalEnumConverter))]
     public enum SendBoxConverter
     {
         Ascii,
         Hex,
         Script,
+        Text = Ascii, Unicode = Ascii,
     }
     #endregion
 
     #region (ReceiveTermMode) ReceiveTermMode
+    [System.ComponentModel.TypeConverter(typeof(CanonicalEnumConverter))]
     public enum ReceiveTermMode
   {
     STX_ETX_Bytes,
@@ -95,13 +90,9 @@ namespace Common
     Script,
     RegEx,
     CommandResponse,
-    TimeoutTerminator = Timeout,
-    DelayTerminator = Timeout,
-    AllAvailableBytes = Packet,
-    FixedByteLength = Byte_Count,
-    StartEndTerminators = STX_ETX_Bytes,
-    RegExPattern = RegEx,
-    [System.ComponentModel.Browsable(false)] DropItAll = -1,
+    TimeoutTerminator = Timeout, DelayTerminator = Timeout, AllAvailableBytes = Packet, AlwaysPrintWhatIsReceived = Packet,
+    FixedByteLength = Byte_Count, StartEndTerminators = STX_ETX_Bytes, RegExPattern = RegEx,
+    DropItAll = Script, // the script frames messages from PacketRecevied; the engine keeps no buffer
   }
   #endregion
 
@@ -148,11 +139,7 @@ namespace Common
     Listening,
     ConnectionTimeout,
     Ping,
-    ConnectSuccess = Opened,
-    ConnectFail = Error,
-    Disconnected = Closed,
-    ConnectionClosed = Closed,
-    Waiting = Listening,
+    ConnectSuccess = Opened, ConnectFail = Error, Disconnected = Closed, ConnectionClosed = Closed, Waiting = Listening,
   }
   #endregion
 
@@ -168,24 +155,24 @@ namespace Common
     #endregion
 
     #region (PacketLogging_Options) PacketLogging_Options
+    [System.ComponentModel.TypeConverter(typeof(CanonicalEnumConverter))]
     public enum PacketLogging_Options
     {
       None,
       All,
       Selected_IP,
-      Capture_All_Packets = All,
-      TCP_UDP_Only = Selected_IP,
+      Off = None, Capture_All_Packets = All, TCP_UDP_Only = Selected_IP,
     }
     #endregion
 
     #region (UdpMulticastOperation) UdpMulticastOperation
+    [System.ComponentModel.TypeConverter(typeof(CanonicalEnumConverter))]
     public enum UdpMulticastOperation
     {
       ReceiveOnly,
       SendOnly,
       SendAndReceive,
-      Receive = ReceiveOnly,
-      Transmit = SendOnly,
+      Receive = ReceiveOnly, Transmit = SendOnly,
     }
     #endregion
 

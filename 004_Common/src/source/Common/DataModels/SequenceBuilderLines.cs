@@ -6,6 +6,7 @@ namespace Common
   public delegate void SequenceLinesUpdatedEventArgs(Object sender, SequenceLines sequenceLines);
 
   #region (SequenceLineMode) SequenceLineMode
+  [System.ComponentModel.TypeConverter(typeof(CanonicalEnumConverter))]
   public enum SequenceLineMode
   {
     Send,
@@ -21,6 +22,9 @@ namespace Common
     SetVar,
     IncrementVar,
     DecrementVar,
+    SendMessage = Send, Wait = Wait_Milliseconds, Match = Wait_ResponseExact, Contains = Wait_ResponseContains, RegexCapture = Wait_ResponseRegExMatch,
+    StartsWith = Wait_ResponseStartsWith, PrintToMessageFrame = WriteToMsgWindow, GOTOIfGreaterThan = IfVarGreaterThan, GOTOIfEquals = IfVarEquals,
+    GOTOIfLessThan = IfVarLessThan, AssignVariable = SetVar, IncrementVariable = IncrementVar, DecrementVariable = DecrementVar,
   }
   #endregion
 }
