@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Linq;
 using Common;
 using MessageHandlerSystem;
@@ -34,10 +35,10 @@ namespace FilterHandlerSystem
 
         public FilterSystemMode FilterSystemMode
         {
-            get { return (FilterSystemMode)mMode.SelectedItem; }
+            get { return (FilterSystemMode)Enum.Parse(typeof(FilterSystemMode), (string)mMode.SelectedItem); }
             set
             {
-                mMode.SelectedItem = value;
+                mMode.SelectedItem = TypeDescriptor.GetConverter(typeof(FilterSystemMode)).ConvertToString(value);
                 HasUnappliedChanges = false;
             }
         }
@@ -58,7 +59,8 @@ namespace FilterHandlerSystem
             HideOnClose = true;
             mGrid = EditorGrid.Create(typeof(FilterRuleLine), () => HasUnappliedChanges = true,
                 "Mode", "MatchPattern", "ApplyToLocalOrDevice1", "ApplyToRemoteOrDevice2", "Disable");
-            mMode.Items.AddRange(Enum.GetValues(typeof(FilterSystemMode)).Cast<object>().ToArray());
+            var names = TypeDescriptor.GetConverter(typeof(FilterSystemMode));
+            mMode.Items.AddRange(names.GetStandardValues().Cast<object>().Select(names.ConvertToString).ToArray());
             mMode.SelectedIndex = 0;
             mMode.SelectedIndexChanged += (_, _) => HasUnappliedChanges = true;
             mMode.ToolTipText = "Whitelist shows only matching messages; Blacklist hides matching messages";

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Text.RegularExpressions;
 
 namespace MessageHandlerSystem;
@@ -24,7 +25,7 @@ internal static class EditorGrid
             if (type.IsEnum)
             {
                 var combo = new DataGridViewComboBoxColumn { ValueType = type, FlatStyle = FlatStyle.Flat };
-                combo.Items.AddRange(Enum.GetValues(type).Cast<object>().ToArray());
+                combo.Items.AddRange(TypeDescriptor.GetConverter(type).GetStandardValues().Cast<object>().ToArray());
                 column = combo;
             }
             else
