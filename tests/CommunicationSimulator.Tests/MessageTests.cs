@@ -10,7 +10,12 @@ using Source = CommunicationsHandlerSystem.CommunicationsHandler.MessageSource;
 
 namespace CommunicationSimulator.Tests;
 
+/// <summary>Run alone: the tests share the static simulator variable list and output-window event with other classes.</summary>
+[CollectionDefinition(nameof(MessageTests), DisableParallelization = true)]
+public class MessageTestsCollection { }
+
 /// <summary>Auto responses, scripts, filters and sequences, joined as the main window joins them.</summary>
+[Collection(nameof(MessageTests))]
 public class MessageTests
 {
     static readonly Encoding Latin1 = Encoding.GetEncoding("iso-8859-1");
