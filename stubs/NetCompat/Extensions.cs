@@ -94,6 +94,13 @@ namespace System
             }
         }
 
+        extension(Enum)
+        {
+            public static bool IsDefined<TEnum>(TEnum value) where TEnum : struct, Enum => Enum.IsDefined(typeof(TEnum), value);
+            public static TEnum[] GetValues<TEnum>() where TEnum : struct, Enum => (TEnum[])Enum.GetValues(typeof(TEnum));
+            public static TEnum Parse<TEnum>(string value) where TEnum : struct, Enum => (TEnum)Enum.Parse(typeof(TEnum), value);
+        }
+
         extension(string text)
         {
             public string[] Split(char separator, StringSplitOptions options) => text.Split(new[] { separator }, options);
@@ -311,6 +318,28 @@ namespace System.Threading
                 using var file = Open(name);
                 try { file.Lock(0, 1); file.Unlock(0, 1); return true; }
                 catch (IO.IOException) { return false; }
+            }
+        }
+    }
+}
+
+namespace System.Security.Cryptography.X509Certificates
+{
+    /// <summary>The .NET 9 certificate loader: a public certificate from a DER or PEM file.</summary>
+    public static class X509CertificateLoader
+    {
+        public static X509Certificate2 LoadCertificateFromFile(string path) => new X509Certificate2(path);
+    }
+
+    public static class X509CompatExtensions
+    {
+        extension(X509Certificate certificate)
+        {
+            public string GetCertHashString(HashAlgorithmName algorithm)
+            {
+                using var hash = IncrementalHash.CreateHash(algorithm);
+                hash.AppendData(certificate.GetRawCertData());
+                return Convert.ToHexString(hash.GetHashAndReset());
             }
         }
     }

@@ -40,7 +40,7 @@ namespace CommunicationSimulator
             var window = server ? opcUaServerWindow : opcUaClientWindow;
             if (window == null || window.IsDisposed)
             {
-                window = new OpcUaWindow(server, () => mSimulatorSettings.OpcUa, SetDirtyFlag)
+                window = new OpcUaWindow(server, () => server ? mSimulatorSettings.OpcUa_Server : mSimulatorSettings.OpcUa_Client, SetDirtyFlag)
                 {
                     ValidateScriptMethod = ModuleCatalog().ValidateMethod,
                     InvokeScriptMethod = ModuleCatalog().InvokeMethod,
