@@ -64,6 +64,22 @@ namespace CommunicationSimulator
                 Toolbar("Watch", "Add the selected variable to the saved watches and subscribe it.", () => _ = Run(WatchSelected))
             };
 
+            grid.AutoGenerateColumns = false;
+            if (server)
+            {
+                Column(new DataGridViewTextBoxColumn(), nameof(OpcUaNodeDefinition.Identifier), "Identifier");
+                Column(new DataGridViewComboBoxColumn { DataSource = Enum.GetValues(typeof(OpcUaValueType)), ValueType = typeof(OpcUaValueType) }, nameof(OpcUaNodeDefinition.DataType), "Type");
+                Column(new DataGridViewTextBoxColumn(), nameof(OpcUaNodeDefinition.InitialValue), "Initial value");
+                Column(new DataGridViewCheckBoxColumn(), nameof(OpcUaNodeDefinition.Writable), "Writable");
+            }
+            else
+            {
+                Column(new DataGridViewTextBoxColumn(), nameof(OpcUaWatchDefinition.Label), "Label");
+                Column(new DataGridViewTextBoxColumn(), nameof(OpcUaWatchDefinition.NodeId), "Node");
+            }
+            Column(new DataGridViewTextBoxColumn(), "", server ? "Current value" : "Value", "Live");
+            if (!server) { Column(new DataGridViewTextBoxColumn(), "", "Status", "Status"); Column(new DataGridViewTextBoxColumn(), "", "Source time (UTC)", "Time"); }
+
             if (!server)
             {
                 tree.BeforeExpand += (_, e) => { if (e.Node.Nodes.Count == 1 && e.Node.Nodes[0].Tag == null) _ = Run(() => Expand(e.Node)); };
@@ -117,15 +133,18 @@ namespace CommunicationSimulator
 
         object Source() => server ? configuration().Nodes : configuration().Watches;
 
-        /// <summary>Binds the grid to the saved variables (server) or watches (client) and adds the live columns.</summary>
+        void Column(DataGridViewColumn column, string property, string header, string name = null)
+        {
+            column.DataPropertyName = property;
+            column.HeaderText = header;
+            column.Name = name ?? property;
+            grid.Columns.Add(column);
+        }
+
+        /// <summary>Binds the grid to the saved variables (server) or watches (client).</summary>
         void Reload()
         {
-            grid.DataSource = null;
-            grid.Columns.Clear();
             grid.DataSource = Source();
-            grid.Columns.Add("Live", server ? "Current value" : "Value");
-            if (!server) { grid.Columns.Add("Status", "Status"); grid.Columns.Add("Time", "Source time (UTC)"); }
-            foreach (DataGridViewColumn column in grid.Columns) column.ReadOnly = column.Name is "Status" or "Time" || (!server && column.Name == "Live");
             UpdateControls();
         }
 
@@ -138,8 +157,7 @@ namespace CommunicationSimulator
             grid.AllowUserToAddRows = server && !Connected;
             grid.AllowUserToDeleteRows = !server || !Connected;
             foreach (DataGridViewColumn column in grid.Columns)
-                if (column.DataPropertyName != "") column.ReadOnly = server ? Connected : column.DataPropertyName == nameof(OpcUaWatchDefinition.NodeId);
-            if (server && grid.Columns.Contains("Live")) grid.Columns["Live"].ReadOnly = uaServer == null;
+                column.ReadOnly = column.DataPropertyName == "" ? uaServer == null : server ? Connected : column.Name == nameof(OpcUaWatchDefinition.NodeId);
         }
 
         public async Task ConnectAsync()

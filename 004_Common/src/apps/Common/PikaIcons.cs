@@ -42,7 +42,7 @@ namespace Common
                         return (Icon)icon.Clone();
                     }
                 }
-                finally { DestroyIcon(handle); }
+                finally { if (OperatingSystem.IsWindows()) DestroyIcon(handle); }
             }
         }
 
