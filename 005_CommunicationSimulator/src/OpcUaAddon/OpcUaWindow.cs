@@ -28,6 +28,7 @@ namespace CommunicationSimulator
         bool opening;
         int generation;
 
+        // Set by ChromeForm.ShowOpcUa from the main window's ModuleCatalog() (the applied script's methods).
         public Action<OpcUaMethodDefinition> ValidateScriptMethod;
         public Func<OpcUaMethodDefinition, object[], object[]> InvokeScriptMethod;
         public Func<bool> SelectMode;
@@ -71,28 +72,23 @@ namespace CommunicationSimulator
                 Column(new DataGridViewComboBoxColumn { DataSource = Enum.GetValues(typeof(OpcUaValueType)), ValueType = typeof(OpcUaValueType) }, nameof(OpcUaNodeDefinition.DataType), "Type");
                 Column(new DataGridViewTextBoxColumn(), nameof(OpcUaNodeDefinition.InitialValue), "Initial value");
                 Column(new DataGridViewCheckBoxColumn(), nameof(OpcUaNodeDefinition.Writable), "Writable");
+                Column(new DataGridViewTextBoxColumn(), "", "Current value", "Live");
+                grid.CellEndEdit += (_, e) => Guard(() => SetValue(e.RowIndex, e.ColumnIndex));
+                grid.UserDeletedRow += (_, _) => dirty();
+                Controls.Add(grid);
             }
             else
             {
                 Column(new DataGridViewTextBoxColumn(), nameof(OpcUaWatchDefinition.Label), "Label");
                 Column(new DataGridViewTextBoxColumn(), nameof(OpcUaWatchDefinition.NodeId), "Node");
-            }
-            Column(new DataGridViewTextBoxColumn(), "", server ? "Current value" : "Value", "Live");
-            if (!server) { Column(new DataGridViewTextBoxColumn(), "", "Status", "Status"); Column(new DataGridViewTextBoxColumn(), "", "Source time (UTC)", "Time"); }
-
-            if (!server)
-            {
+                Column(new DataGridViewTextBoxColumn(), "", "Value", "Live");
+                Column(new DataGridViewTextBoxColumn(), "", "Status");
+                Column(new DataGridViewTextBoxColumn(), "", "Source time (UTC)", "Time");
                 tree.BeforeExpand += (_, e) => { if (e.Node.Nodes.Count == 1 && e.Node.Nodes[0].Tag == null) _ = Run(() => Expand(e.Node)); };
                 grid.UserDeletedRow += (_, _) => { dirty(); _ = Run(Subscribe); };
                 Controls.Add(grid);
                 Controls.Add(new Splitter { Dock = DockStyle.Left });
                 Controls.Add(tree);
-            }
-            else
-            {
-                grid.CellEndEdit += (_, e) => Guard(() => SetValue(e.RowIndex, e.ColumnIndex));
-                grid.UserDeletedRow += (_, _) => dirty();
-                Controls.Add(grid);
             }
             grid.CellValueChanged += (_, e) => { if (e.ColumnIndex >= 0 && grid.Columns[e.ColumnIndex].DataPropertyName != "") dirty(); };
             grid.DataError += (_, e) => { Append(e.Exception.Message); e.Cancel = true; };
@@ -137,7 +133,7 @@ namespace CommunicationSimulator
         {
             column.DataPropertyName = property;
             column.HeaderText = header;
-            column.Name = name ?? property;
+            column.Name = name ?? (property == "" ? header : property);
             grid.Columns.Add(column);
         }
 
