@@ -11,7 +11,6 @@ using System.Diagnostics;
 using CanCommunication;
 using Common;
 using Common_UI;
-using EtherCATHandlerSystem;
 using Process = System.Diagnostics.Process;
 using FilterHandlerSystem;
 using MessageHandlerSystem;

@@ -2,16 +2,10 @@ using Common;
 using Common_DataTypes;
 using Common_UI;
 using DynamicTypeDescriptor;
-using Helper;
-using Helpers;
-using IPCarvingDetectionSystem;
-using MathematicalExpressionParser;
 using Microsoft.Win32;
 using Multimedia;
 using NetStatHelperSystem;
 using Newtonsoft.Json.Linq;
-using OpcUaCommunication;
-using QuickFont;
 using ScriptingHandlerSystem;
 using System;
 using System.CodeDom.Compiler;
@@ -40,10 +34,8 @@ using System.Timers;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 using WeifenLuo.WinFormsUI.Docking;
-using WindowsProxy;
 using static CommunicationsHandlerSystem.CommunicationsHandler;
 using Timer = System.Timers.Timer;
-using Widgets;
 using static System.Collections.Specialized.BitVector32;
 
 namespace CommunicationSimulator

@@ -14,7 +14,6 @@ using System.Xml.Serialization;
 using System.Security.Cryptography;
 using Common;
 using Common_DataTypes;
-using HelperWindowsSystem;
 using CommunicationsHandlerSystem;
 using System.Xml.Linq;
 using FilterHandlerSystem;

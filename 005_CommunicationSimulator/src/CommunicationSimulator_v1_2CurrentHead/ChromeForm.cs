@@ -19,7 +19,6 @@ using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis;
 using CommunicationsHandlerSystem;
 using Common_UI;
-using CommunicationSimulator.DebugHelper;
 using ScriptingHandlerSystem;
 using FilterHandlerSystem;
 using MessageHandlerSystem;
@@ -28,7 +27,6 @@ using Common;
 using Common_DataTypes;
 using SharpPcap;
 using System.ComponentModel.Design;
-using static SharpPcap.PcapDevice;
 using System.Text.Json;
 using System.Xml.Linq;
 using UglyToad.PdfPig;
@@ -36,13 +34,10 @@ using System.Text.Json.Nodes;
 using System.Linq;
 using PacketDotNet;
 using PacketDotNet.Tcp;
-using HexNetSerial;
 using WeifenLuo.WinFormsUI.Docking;
 using System.Xml;
 using JsonException = System.Text.Json.JsonException;
 
-using Modbus.Device;
-using Common_UI.SnifferJson;
 
 namespace CommunicationSimulator
 {

@@ -26,7 +26,6 @@ using Common_DataTypes;
 using CommunicationsHandlerSystem;
 using DynamicTypeDescriptor;
 using FilterHandlerSystem;
-using HelperWindowsSystem;
 using MessageHandlerSystem;
 using Microsoft.VisualBasic.CompilerServices;
 using Newtonsoft.Json;

@@ -17,7 +17,6 @@ using CommunicationsHandlerSystem;
 using EtherCatCommunication;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using OpcUaCommunication;
 using WebHttpClient;
 
 namespace CommunicationSimulator

@@ -2,15 +2,11 @@ using System.Runtime.Versioning;
 using System.Text.Json;
 using System.Windows.Forms;
 using Common;
-using CommunicationsHandlerSystem.BasicSettings;
 using Common_UI;
-using EtherCATHandlerSystem;
 using MessageHandlerSystem;
-using NetStatistics;
 using OxyPlot.WindowsForms;
 using ScriptingHandlerSystem;
 using WeifenLuo.WinFormsUI.Docking;
-using WinFormsTabControl.CustomView;
 
 namespace CommunicationSimulator
 {

@@ -6,11 +6,8 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Common;
 using Common_DataTypes;
-using EtherCATHandlerSystem;
 using FilterHandlerSystem;
-using HelperWindowsSystem;
 using MessageHandlerSystem;
-using Common_UI.Docking;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Opc.Ua;
@@ -22,7 +19,6 @@ using WeifenLuo.WinFormsUI.Docking;
 using System.Linq;
 using static System.Net.Mime.MediaTypeNames;
 using CommunicationsHandlerSystem;
-using CommunicationSimulator.Source3.CommunicationSimulator;
 
 namespace CommunicationSimulator
 {
