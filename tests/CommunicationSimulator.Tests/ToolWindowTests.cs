@@ -1,0 +1,61 @@
+using Common_DataTypes;
+using CommunicationSimulator;
+
+public class ToolWindowTests
+{
+    static MessagePacket Packet(string text) => new MessagePacket { Data = System.Text.Encoding.ASCII.GetBytes(text) };
+
+    [Fact]
+    public void TracerPairsResponsesWithTheirCommandAndCountsRepeats()
+    {
+        var tracer = new CommandAndResponsesHandler();
+        tracer.CurrentCommand = Packet("PING");
+        tracer.CurrentResponse = Packet("PONG");
+        tracer.CurrentCommand = Packet("PING");
+        tracer.CurrentResponse = Packet("PONG");
+        tracer.CurrentCommand = Packet("STATUS");
+        tracer.CurrentCommand = Packet("PING");
+
+        var rows = tracer.CommandsAndResponses.CommandsAndResponsesList;
+        Assert.Equal(2, rows.Count);
+        Assert.Equal(3, rows[0].command.count);
+        Assert.Equal(2, Assert.Single(rows[0].responses).count);
+        Assert.Equal(1, rows[1].command.UnansweredCount);
+        Assert.Empty(rows[1].responses);
+        Assert.Null(tracer.CurrentResponse);
+    }
+
+    [Fact]
+    public void TracerKeepsLockedEntriesWithinTheLimitAndOnClearAndRecordsNothingWhenDisabled()
+    {
+        var tracer = new CommandAndResponsesHandler { MaxStoredResponseCountDefault = 2 };
+        tracer.CurrentCommand = Packet("READ");
+        tracer.CurrentResponse = Packet("A");
+        tracer.CommandsAndResponses.CommandsAndResponsesList[0].responses[0].locked = true;
+        tracer.CurrentResponse = Packet("B");
+        tracer.CurrentResponse = Packet("C");
+        var responses = tracer.CommandsAndResponses.CommandsAndResponsesList[0].responses;
+        Assert.Equal(new[] { "A", "C" }, responses.Select(r => System.Text.Encoding.ASCII.GetString(r.data)));
+
+        tracer.CommandsAndResponses.CommandsAndResponsesList[0].command.locked = true;
+        tracer.CurrentCommand = Packet("WRITE");
+        tracer.Clear();
+        var kept = Assert.Single(tracer.CommandsAndResponses.CommandsAndResponsesList);
+        Assert.Equal("A", System.Text.Encoding.ASCII.GetString(Assert.Single(kept.responses).data));
+
+        tracer.Enabled = false;
+        tracer.CurrentCommand = Packet("IGNORED");
+        Assert.Single(tracer.CommandsAndResponses.CommandsAndResponsesList);
+    }
+
+    [Fact]
+    public void MessageWindowDropsTextWhilePaused()
+    {
+        using var window = new CommunicationsDockableWindow();
+        window.AppendTextToLog("shown\n");
+        window.PauseOutputWindowToolBarButton.PerformClick();
+        window.AppendTextToLog("frozen\n");
+        Assert.True(window.Paused);
+        Assert.Equal("shown\n", window.OutputWindow.Text);
+    }
+}
