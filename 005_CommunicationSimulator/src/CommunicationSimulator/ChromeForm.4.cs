@@ -324,7 +324,7 @@ public partial class ChromeForm : Form
                     IfInCatagoryMakeBrowsable(css, "Simulator Settings", pd);
                     if (css.ShowOpcUaProperty(pd.Name)) IfInCatagoryMakeBrowsable(css, "OPC UA Settings", pd);
                     break;
-                case CommunicationType.SERIAL_MITM:
+                case CommunicationType.TCP_MITM:
                     IfInCatagoryMakeBrowsable(css, "Simulator Settings", pd);
                     IfInCatagoryMakeBrowsable(css, "MITM Settings", pd);
                     IfInCatagoryMakeBrowsable(css, "Send And Auto Response Settings", pd);
@@ -333,7 +333,7 @@ public partial class ChromeForm : Form
                     IfInCatagoryMakeBrowsable(css, "Message Termination", pd);
                     IfInCatagoryMakeBrowsable(css, "Heartbeat Settings", pd);
                     break;
-                case CommunicationType.SERIAL_INOUT:
+                case CommunicationType.Serial_MITM:
                     IfInCatagoryMakeBrowsable(css, "Simulator Settings", pd);
                     IfInCatagoryMakeBrowsable(css, "Primary Serial Port Settings", pd);
                     IfInCatagoryMakeBrowsable(css, "Secondary Serial Port Settings", pd);

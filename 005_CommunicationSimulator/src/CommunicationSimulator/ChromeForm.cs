@@ -204,7 +204,7 @@ namespace CommunicationSimulator
                     string ecfPath = Path.GetFullPath(TextArg(args, "path"));
                     return StartModuleJob(module, async () =>
                     {
-                        await mVariableGraphWindow.LoadRecordingAsync(ecfPath);
+                        await mVariableGraphWindow.LoadEtherCatRecordingAsync(ecfPath);
                         return Object(new { path = ecfPath, loaded = true });
                     }, mVariableGraphWindow.CancelRecordingLoad);
                 case "can_receive":

@@ -12,6 +12,9 @@ namespace CommunicationSimulator.Properties
         internal static Bitmap info => Blank();
         internal static Icon StripChartIcon => BlankIcon();
         internal static Bitmap AsciiTable => Blank();
+        internal static Bitmap StripChart => Blank();
+        internal static Bitmap gotofolder => Blank();
+        internal static Bitmap web => Blank();
 
         #region Placeholder
         private static Bitmap Blank()

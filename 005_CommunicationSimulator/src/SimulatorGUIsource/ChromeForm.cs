@@ -47,7 +47,7 @@ public partial class ChromeForm : Form
 		}
 		try
 		{
-			BeginInvoke(delegate
+			BeginInvoke((System.Windows.Forms.MethodInvoker)delegate
 			{
 				try
 				{
@@ -86,7 +86,7 @@ public partial class ChromeForm : Form
 		}
 		try
 		{
-			BeginInvoke(delegate
+			BeginInvoke((System.Windows.Forms.MethodInvoker)delegate
 			{
 				try
 				{
@@ -467,7 +467,7 @@ public partial class ChromeForm : Form
 		}
 		try
 		{
-			BeginInvoke(delegate
+			BeginInvoke((System.Windows.Forms.MethodInvoker)delegate
 			{
 				try
 				{
@@ -749,7 +749,7 @@ public partial class ChromeForm : Form
 		}
 		if (flag)
 		{
-			SetupAndOpenCommunications(openComms: true);
+			SetupAndOpenCommunications(true);
 		}
 		return result;
 	}
@@ -818,7 +818,7 @@ public partial class ChromeForm : Form
 	{
 		Invoke(new System.Windows.Forms.MethodInvoker(delegate
 		{
-			SetupAndOpenCommunications(openComms: true);
+			SetupAndOpenCommunications(true);
 		}));
 	}
 

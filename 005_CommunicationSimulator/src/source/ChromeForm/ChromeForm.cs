@@ -37,9 +37,9 @@ namespace CommunicationSimulator
                 {
                     HideOrExposePropertyGridSections();
                     UpdateSupportSystemsWithCurrentSettings(mCommunicationsHandler1,
-                        restoreUserBaudRateOnModeSwitch: false, 1);
+                        false, 1);
                     UpdateSupportSystemsWithCurrentSettings(mCommunicationsHandler2,
-                        restoreUserBaudRateOnModeSwitch: false, 2);
+                        false, 2);
                     mFilterHandlerSystem.FilterSystemMode = mSimulatorSettings.FilteringMode;
                     mEditFiltersDockableWindow.FilterSystemMode = mSimulatorSettings.FilteringMode;
                     mCommunicationsDockableWindow.FilterOutputWindowToolBarButton.Checked =
@@ -278,7 +278,7 @@ namespace CommunicationSimulator
                     return AiConnectionStatus();
                 AiActivateScript(mScriptingSystemEditorDockableWindow.ScriptCode);
                 mSimulatorSettings.ScriptingCode.ScriptCode = mScriptingSystemEditorDockableWindow.ScriptCode;
-                SetupAndOpenCommunications(restoreUserBaudRateOnOpenClose: false);
+                SetupAndOpenCommunications(false);
                 return AiConnectionStatus();
             }
             if (name == "send_text")
@@ -297,7 +297,7 @@ namespace CommunicationSimulator
                 if (!mCommunicationsDockableWindow.SendButton.Enabled || !mCommunicationsHandler1.PortsAlreadyOpen)
                     throw new InvalidOperationException("Device is not ready to send. Connect and check connection_status first.");
                 mCommunicationsDockableWindow.SendText.Text = text;
-                var source = IsMitmBufferMode ? SendSource.SIM_TO_PORT2 : SendSource.SIM_TO_PORT1;
+                var source = IsMitmBufferMode ? 2 : 1;
                 var submitted = CommunicationsFormSendToDevice(text, source);
                 if (!submitted)
                     throw new InvalidOperationException("Send rejected by the configured converter. Check the Message Window.");

@@ -34,6 +34,17 @@ namespace Common
     TCPConnect = TCP_Client, TCPListen = TCP_Server, UDPMulticast = UDP_Multicast, CANBUS = CAN, Ethernet_IP = Ethernet_Sniffer, EtherCAT = EtherCAT_Sniffer,
     // engine placeholders for transports that run outside the engine (its cases for them are empty)
     RAWSOCKET = EtherCAT_Master, IP = Web_Sniffer, ModbusTCP = Modbus_Client, ModbusRTU = Modbus_Server,
+    // names the main window's parts use
+    CAN_Bus = CAN, CAN_Simulation = CAN, CAN_Replay = CAN, CAN_Monitor_Receive_Only = CAN, ETHERNET_Sniffer = Ethernet_Sniffer, TCP_Sniffer = Ethernet_Sniffer,
+    PCAP_Sniffer = Ethernet_Sniffer, Pcap = Ethernet_Sniffer, PCAP_Capture = EtherCAT_Sniffer, Pcapv2 = EtherCAT_Sniffer, EtherCat = EtherCAT_Sniffer,
+    EtherCATECAT = EtherCAT_Sniffer, EtherCatSniffer = EtherCAT_Sniffer, EtherCATMaster = EtherCAT_Master, EtherCatMaster = EtherCAT_Master,
+    SERIAL = Serial, Serial_CommandLine = Serial, SERIAL_SNIFFER = Serial_Sniffer, SERIAL_Sniffer = Serial_Sniffer, Any_Serial = Serial_Sniffer,
+    Serial_NCBE = Serial_Sniffer, SERIAL_MITM = Serial_MITM, Serial_LocalRemote = Serial_MITM, TCP = TCP_Client, TCP_ASCII_Client = TCP_Client,
+    UDP_ASCII = UDP, UDP_CommandLine = UDP, UDP_ASCII_Multicast = UDP_Multicast, UDP_LocalRemote = UDP_MITM, Web = Web_Sniffer, WebSniffer = Web_Sniffer,
+    WebSocketClient = Web_Sniffer, ModbusClient = Modbus_Client, Modbus_TCP_Master = Modbus_Client, ModbusServer = Modbus_Server,
+    Modbus_TCP_Slave = Modbus_Server, OpcUaClient = OPC_UA_Client, OpcUa_Client = OPC_UA_Client, OpcUaServer = OPC_UA_Server,
+    OpcUa_Server = OPC_UA_Server, Fdx_Client = FDX_Client, FDXSimulator = FDX_Client, Fdx_Server = FDX_Server, FDXSniffer = FDX_Server,
+    ProfinetController = PROFINET_Client, Profinet_Controller = PROFINET_Client, ProfinetDevice = PROFINET_Server, Profinet_Device = PROFINET_Server,
   }
   #endregion
 
@@ -44,7 +55,7 @@ namespace Common
     TCP,
     UDP,
     TCP_UDP,
-    Both = TCP_UDP,
+    Both = TCP_UDP, IP = TCP, Modbus = TCP, Modbus_TCP = TCP,
   }
   #endregion
 
@@ -60,11 +71,13 @@ namespace Common
   #endregion
 
   #region (MessageWindowConverter) MessageWindowConverter
+  [System.ComponentModel.TypeConverter(typeof(CanonicalEnumConverter))]
   public enum MessageWindowConverter
   {
     Ascii,
     Hex,
     Script,
+    Normal = Ascii, Custom_Converter = Script, Scripted = Script, SECOND = Script, Plot = Script,
   }
   #endregion
 
@@ -75,7 +88,7 @@ namespace Common
         Ascii,
         Hex,
         Script,
-        Text = Ascii, Unicode = Ascii,
+        Text = Ascii, Unicode = Ascii, Standard_Encoded = Ascii, HexStringToByteArray = Hex, ViaScript = Script, SECOND = Script,
     }
     #endregion
 
@@ -93,6 +106,7 @@ namespace Common
     TimeoutTerminator = Timeout, DelayTerminator = Timeout, AllAvailableBytes = Packet, AlwaysPrintWhatIsReceived = Packet,
     FixedByteLength = Byte_Count, StartEndTerminators = STX_ETX_Bytes, RegExPattern = RegEx,
     DropItAll = Script, // the script frames messages from PacketRecevied; the engine keeps no buffer
+    Datagram = Packet, UDP = Packet, Message = Packet, CarriageReturnTimeSinceLast = Packet, DeviceSwitch = CommandResponse, PACKET_RECEIVED = Script,
   }
   #endregion
 
@@ -118,6 +132,8 @@ namespace Common
     NetStat,
     AiAgent,
     VariableGraph,
+    Communications = MessageWindow, Properties = Settings, DeviceCommandsSidebar = DeviceCommands, DeviceCommandsEditor = DeviceCommandEditor,
+    InitVariables = InitialVariables, LocalVariables = Variables, NetworkStatistics = NetStat, AiAssistant = AiAgent, RealtimeGraph = VariableGraph,
   }
   #endregion
 
@@ -126,6 +142,7 @@ namespace Common
   {
     Start,
     Stop,
+    PleaseStart = Start, PleaseStop = Stop, START = Start, STOP = Stop,
   }
   #endregion
 
@@ -140,6 +157,7 @@ namespace Common
     ConnectionTimeout,
     Ping,
     ConnectSuccess = Opened, ConnectFail = Error, Disconnected = Closed, ConnectionClosed = Closed, Waiting = Listening,
+    PortFailedToOpen = Error, ForceDisconnect = ForcedClosed, Timeout = ConnectionTimeout,
   }
   #endregion
 
@@ -161,7 +179,7 @@ namespace Common
       None,
       All,
       Selected_IP,
-      Off = None, Capture_All_Packets = All, TCP_UDP_Only = Selected_IP,
+      Off = None, Capture_All_Packets = All, TCP_UDP_Only = Selected_IP, Nothing = None,
     }
     #endregion
 

@@ -14,7 +14,7 @@ namespace Common
     NoMatchResponse,
     RegEx,
     StartsWith,
-    HasSubstring = Contains, NoMatch = NoMatchResponse,
+    HasSubstring = Contains, NoMatch = NoMatchResponse, REGEX = RegEx,
   }
   #endregion
 

@@ -25,6 +25,7 @@ namespace Common
     SendMessage = Send, Wait = Wait_Milliseconds, Match = Wait_ResponseExact, Contains = Wait_ResponseContains, RegexCapture = Wait_ResponseRegExMatch,
     StartsWith = Wait_ResponseStartsWith, PrintToMessageFrame = WriteToMsgWindow, GOTOIfGreaterThan = IfVarGreaterThan, GOTOIfEquals = IfVarEquals,
     GOTOIfLessThan = IfVarLessThan, AssignVariable = SetVar, IncrementVariable = IncrementVar, DecrementVariable = DecrementVar,
+    RxMsgCompare = Wait_ResponseRegExMatch,
   }
   #endregion
 }

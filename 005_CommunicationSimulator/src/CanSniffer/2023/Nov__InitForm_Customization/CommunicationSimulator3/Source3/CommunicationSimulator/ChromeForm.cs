@@ -42,7 +42,7 @@ namespace CommunicationSimulator
             if (OpcUaActive || FdxActive || ModbusActive || mCommunicationsHandler1.PortsAlreadyOpen || mCommunicationsHandler2.PortsAlreadyOpen || !toolStripButtonOpenConnect.Enabled || webSniffer.ProxyRunning || mWebHttpClientDockableWindow.RequestRunning || moduleJobs.Values.Any(j => j.State == "running")) throw new InvalidOperationException("Stop communications, capture and jobs before workspace operations.");
             var path = action == "save" ? mCurrentFullPathForSimulator : args["path"] is null ? null : Path.GetFullPath(TextArg(args, "path"));
             if ((action == "new" || action == "open" || action == "open_layout") && mSettingsDirty && !((bool?)args["discardUnsaved"] ?? false)) throw new InvalidOperationException("Save changes first or explicitly pass discardUnsaved:true.");
-            if ((action == "new" || action == "open" || action == "open_layout") && (mSequenceBuilderDockableWindow.HasUnappliedChanges || mEditFiltersDockableWindow.HasUnappliedChanges || mMessageHandler.AutoRespondEditor.HasUnappliedChanges)) throw new InvalidOperationException("Apply or discard editor drafts first.");
+            if ((action == "new" || action == "open" || action == "open_layout") && (mSequenceBuilderDockableWindow.HasUnappliedChanges || mEditFiltersDockableWindow.HasUnappliedChanges || mMessageHandler.are.HasUnappliedChanges)) throw new InvalidOperationException("Apply or discard editor drafts first.");
 
             if (action == "new")
             {

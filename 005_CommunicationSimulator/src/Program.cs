@@ -1,0 +1,28 @@
+namespace CommunicationSimulator
+{
+    internal static class Program
+    {
+        /// <summary>The program's entry point: the main window, after the web sniffer restart and updater checks.</summary>
+        [STAThread]
+        static void Main()
+        {
+            var args = Environment.GetCommandLineArgs();
+            if (!WebSnifferRestart.Handle(args)) return;
+            if (!PortableUpdater.StartupAllowed(args)) return;
+            Application.EnableVisualStyles();
+            var form = new ChromeForm();
+            form.Shown += (_, _) => PortableUpdater.ConfirmStartup();
+            CloseOnSigterm(form);
+            Application.Run(form);
+        }
+
+        /// <summary>On Mono the updater's Process.CloseMainWindow sends SIGTERM: close the window normally then.</summary>
+        static void CloseOnSigterm(Form form)
+        {
+            var signal = Type.GetType("Mono.Unix.UnixSignal, Mono.Posix, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
+            if (signal == null) return;
+            var sigterm = (WaitHandle)Activator.CreateInstance(signal, Enum.Parse(signal.Assembly.GetType("Mono.Unix.Native.Signum"), "SIGTERM"));
+            new Thread(() => { if (sigterm.WaitOne()) form.BeginInvoke((Action)form.Close); }) { IsBackground = true }.Start();
+        }
+    }
+}
