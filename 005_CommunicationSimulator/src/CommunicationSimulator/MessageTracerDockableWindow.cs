@@ -24,7 +24,7 @@ namespace CommunicationSimulator
         /// <summary>How the trace shows bytes that have bracket codes.</summary>
         public BracketDataType BracketMode { get; set; }
 
-        public object MessageHandlerRef { get; set; }
+        public MessageHandlerSystem.MessageHandler MessageHandlerRef { get; set; }
 
         public DeviceCommandsEditorDockableWindow DeviceCommandsEditorDockableWindowRef { get; set; }
         #endregion
