@@ -34,6 +34,7 @@ namespace Common
     TCPConnect = TCP_Client, TCPListen = TCP_Server, UDPMulticast = UDP_Multicast, CANBUS = CAN, Ethernet_IP = Ethernet_Sniffer, EtherCAT = EtherCAT_Sniffer,
     // engine placeholders for transports that run outside the engine (its cases for them are empty)
     RAWSOCKET = EtherCAT_Master, IP = Web_Sniffer, ModbusTCP = Modbus_Client, ModbusRTU = Modbus_Server,
+    EtherCatSniffer = EtherCAT_Sniffer, EtherCat = EtherCAT_Sniffer, EtherCATECAT = EtherCAT_Sniffer, EtherCatMaster = EtherCAT_Master, EtherCATMaster = EtherCAT_Master, // main window names
   }
   #endregion
 

@@ -355,7 +355,7 @@ namespace CommunicationSimulator {
             if(mSimulatorSettings.EffectiveCommunicationType==Common.CommunicationType.EtherCat)
             {
                 var capturePath=Path.ChangeExtension(messagePath,".pcap");
-                etherCatRawRecorder=new EtherCatCommunication.RawRecorder(capturePath,error=>RecordingFailed(generation,error));
+                etherCatRawRecorder=new EtherCatCommunication.RawRecorder(capturePath,error=>RecordingFailed(generation,error),splitSessions:true);
             }
             messageRecorder=new MessageFileRecorder(messagePath,error=>
                 RecordingFailed(generation,error),33_554_432L,1_044_000L,

@@ -65,7 +65,7 @@ namespace CommunicationSimulator
                 using (var reader = XmlReader.Create(f, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, CloseInput = false }))
                 {
                     var opened = (CommunicationSimulatorSettings)new XmlSerializer(typeof(CommunicationSimulatorSettings)).Deserialize(reader)!;
-                    if (opened.Communication_Type == CommunicationType.EtherCAT && !ApplicationFeatures.EtherCatMasterEnabled) throw new InvalidOperationException("The requested communication feature is disabled in application settings.");
+                    if (opened.Communication_Type == CommunicationType.EtherCAT_Master && !ApplicationFeatures.EtherCatMasterEnabled) throw new InvalidOperationException("The requested communication feature is disabled in application settings.");
                     if (TypeDescriptor.GetProperties(opened).Cast<PropertyDescriptor>().Any(p => p.Name.StartsWith("AI_") && p.PropertyType == typeof(bool) && (bool)p.GetValue(opened)! && !(bool)p.GetValue(mSimulatorSettings)!)) throw new InvalidOperationException("Opening this file would enable AI permissions/preferences. Open it manually to review them.");
                     if (opened.VariableMulticast || opened.Auto_Respond || opened.Heartbeat_Enabled) throw new InvalidOperationException("Open this file manually to review its enabled runtime features.");
                     if (!LoadSimulatorFile(path)) throw new InvalidOperationException("Simulator file did not load. Read the Message Window.");
