@@ -89,5 +89,5 @@ internal sealed class EtherCatSnifferWindow:WeifenLuo.WinFormsUI.Docking.DockCon
 
     private static System.Drawing.Bitmap CreatePauseIcon()=>Common.PikaIcons.Create("pause",16);
 
-    protected override void Dispose(bool disposing){if(disposing){poll.Dispose();tips.Dispose();pauseView.Image?.Dispose();}base.Dispose(disposing);}
+    protected override void Dispose(bool disposing){if(disposing){poll.Dispose();tips.Dispose();var pauseIcon=pauseView.Image;pauseView.Dispose();pauseIcon?.Dispose();/* Mono: off the toolbar before its image goes */}base.Dispose(disposing);}
 }
