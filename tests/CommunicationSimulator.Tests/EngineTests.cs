@@ -16,6 +16,7 @@ using SharpPcap.LibPcap;
 namespace CommunicationSimulator.Tests;
 
 // The transport engine (part 001) set up as the main window does: events subscribed, framing set, then opened.
+[Collection("Loopback capture")]
 public class EngineTests
 {
     const int Wait = 5000;

@@ -9,6 +9,7 @@ using WeifenLuo.WinFormsUI.Docking;
 namespace CommunicationSimulator.Tests;
 
 // The EtherCAT sniffer, recording inspector and master window, wired as the main window wires them.
+[Collection("Loopback capture")]
 public class EtherCatWindowTests
 {
     const ushort Station = 0x1001;
