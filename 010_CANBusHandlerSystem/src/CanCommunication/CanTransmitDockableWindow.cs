@@ -118,7 +118,7 @@ namespace CanCommunication
                     }
                 }
             };
-            messageIdColumn.DataPropertyName = "MessageID";  // This is the database property's name.
+            messageIdColumn.DataPropertyName = "MessageId";  // This is the database property's name.
             dataGridView_CanBusTransmit.Columns.Add(messageIdColumn);
 
 
@@ -131,7 +131,7 @@ namespace CanCommunication
             dataTypeComboBoxColumn.SortMode = DataGridViewColumnSortMode.NotSortable;
             dataTypeComboBoxColumn.Width = 100;            
             dataTypeComboBoxColumn.DataPropertyName = "DataType";  // This is the database property's name.
-            dataTypeComboBoxColumn.DataSource = Enum.GetValues(typeof(CanBusDataType)).Cast<CanBusDataType>().Select(p => new f<string, string> (((DescriptionAttribute)p.GetType().GetField(p.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false).FirstOrDefault()).Description, p.ToString())).ToList();
+            dataTypeComboBoxColumn.DataSource = Enum.GetValues(typeof(CanBusDataType)).Cast<CanBusDataType>().Distinct().Select(p => new f<string, string> (((DescriptionAttribute)p.GetType().GetField(p.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false).FirstOrDefault()).Description, p.ToString())).ToList();
             dataTypeComboBoxColumn.DisplayMember = "Name";
             dataTypeComboBoxColumn.ValueMember = "Value";
             dataGridView_CanBusTransmit.Columns.Add(dataTypeComboBoxColumn);
@@ -184,7 +184,7 @@ namespace CanCommunication
             byteOrderComboBoxColumn.SortMode = DataGridViewColumnSortMode.NotSortable;
             byteOrderComboBoxColumn.ToolTipText = "Endianness: MSB (Motorola) / LSB (Intel)";
             byteOrderComboBoxColumn.Width = 80;
-            byteOrderComboBoxColumn.DataSource = Enum.GetValues(typeof(CanBusByteOrder)).Cast<CanBusByteOrder>().Select(p => new f<string, string> (((DescriptionAttribute)p.GetType().GetField(p.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false).FirstOrDefault()).Description, p.ToString())).ToList();
+            byteOrderComboBoxColumn.DataSource = Enum.GetValues(typeof(CanBusByteOrder)).Cast<CanBusByteOrder>().Distinct().Select(p => new f<string, string> (((DescriptionAttribute)p.GetType().GetField(p.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false).FirstOrDefault()).Description, p.ToString())).ToList();
             byteOrderComboBoxColumn.DisplayMember = "Name";
             byteOrderComboBoxColumn.ValueMember = "Value";
             byteOrderComboBoxColumn.DataPropertyName = "ByteOrder";  // This is the database property's name.

@@ -9,7 +9,8 @@ namespace CanCommunication
 			new CanDeviceProvider("intrepid", "Intrepid", ICanDevice_Neo.Discover, id => new ICanDevice_Neo { HardwareID = id }),
 			new CanDeviceProvider("kvaser", "Kvaser", KvaserCanDevice.Discover, id => new KvaserCanDevice { HardwareID = id }),
 			new CanDeviceProvider("vector", "Vector", VectorCanDevice.Discover, id => new VectorCanDevice { HardwareID = id }),
-			new CanDeviceProvider("peak", "PEAK", PeakCanDevice.Discover, id => new PeakCanDevice { HardwareID = id })
+			new CanDeviceProvider("peak", "PEAK", PeakCanDevice.Discover, id => new PeakCanDevice { HardwareID = id }),
+			new CanDeviceProvider("ixxat", "IXXAT", ICanDevice_IXXAT_V3.Discover, id => new ICanDevice_IXXAT_V3 { HardwareID = id })
 		};
 		internal static readonly object DiscoveryLock = new object();
 		private static readonly Dictionary<string, CanDeviceDescriptor> known = new Dictionary<string, CanDeviceDescriptor>();

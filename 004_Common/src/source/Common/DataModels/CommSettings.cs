@@ -32,6 +32,7 @@ namespace Common
     TCP_Listen = TCP_Server,
     LAN_Sniffer = Ethernet_Sniffer,
     TCPConnect = TCP_Client, TCPListen = TCP_Server, UDPMulticast = UDP_Multicast, CANBUS = CAN, Ethernet_IP = Ethernet_Sniffer, EtherCAT = EtherCAT_Sniffer,
+    CAN_Bus = CAN, CAN_Simulation = CAN, CAN_Replay = CAN, CAN_Monitor_Receive_Only = CAN, // CAN mode names of the main window's script and AI paths
     // engine placeholders for transports that run outside the engine (its cases for them are empty)
     RAWSOCKET = EtherCAT_Master, IP = Web_Sniffer, ModbusTCP = Modbus_Client, ModbusRTU = Modbus_Server,
   }
