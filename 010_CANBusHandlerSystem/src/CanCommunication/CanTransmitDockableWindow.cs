@@ -72,7 +72,7 @@ namespace CanCommunication
             dataGridView_CanBusTransmit.Columns.Add(CanChannelColumn);
             dataGridView_CanBusTransmit.CellValidating += (s,e) =>
             {
-                if(dataGridView_CanBusTransmit.Columns[e.ColumnIndex].Name != "CHANNELNUMBER" || canBus == null) return;
+                if(dataGridView_CanBusTransmit.Columns[e.ColumnIndex].Name != "CHANNELNUMBER" || canBus == null || e.RowIndex == dataGridView_CanBusTransmit.NewRowIndex) return;
                 if(!int.TryParse(Convert.ToString(e.FormattedValue), out int channel) || !canBus.AvailableChannels.Contains(channel))
                 {
                     e.Cancel = true;
