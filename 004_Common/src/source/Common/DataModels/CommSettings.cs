@@ -32,10 +32,11 @@ namespace Common
     TCP_Listen = TCP_Server,
     LAN_Sniffer = Ethernet_Sniffer,
     TCPConnect = TCP_Client, TCPListen = TCP_Server, UDPMulticast = UDP_Multicast, CANBUS = CAN, Ethernet_IP = Ethernet_Sniffer, EtherCAT = EtherCAT_Sniffer,
+    CAN_Bus = CAN, CAN_Simulation = CAN, CAN_Replay = CAN, CAN_Monitor_Receive_Only = CAN, // CAN mode names of the main window's script and AI paths
     // engine placeholders for transports that run outside the engine (its cases for them are empty)
     RAWSOCKET = EtherCAT_Master, IP = Web_Sniffer, ModbusTCP = Modbus_Client, ModbusRTU = Modbus_Server,
     // names the main window's parts use
-    CAN_Bus = CAN, CAN_Simulation = CAN, CAN_Replay = CAN, CAN_Monitor_Receive_Only = CAN, ETHERNET_Sniffer = Ethernet_Sniffer, TCP_Sniffer = Ethernet_Sniffer,
+    ETHERNET_Sniffer = Ethernet_Sniffer, TCP_Sniffer = Ethernet_Sniffer,
     PCAP_Sniffer = Ethernet_Sniffer, Pcap = Ethernet_Sniffer, PCAP_Capture = EtherCAT_Sniffer, Pcapv2 = EtherCAT_Sniffer, EtherCat = EtherCAT_Sniffer,
     EtherCATECAT = EtherCAT_Sniffer, EtherCatSniffer = EtherCAT_Sniffer, EtherCATMaster = EtherCAT_Master, EtherCatMaster = EtherCAT_Master,
     SERIAL = Serial, Serial_CommandLine = Serial, SERIAL_SNIFFER = Serial_Sniffer, SERIAL_Sniffer = Serial_Sniffer, Any_Serial = Serial_Sniffer,
