@@ -12,6 +12,8 @@ namespace CommunicationSimulator.Properties
         internal static Bitmap info => Blank();
         internal static Icon StripChartIcon => BlankIcon();
         internal static Bitmap AsciiTable => Blank();
+        internal static Bitmap StripChart => Blank();
+        internal static Bitmap gotofolder => Blank();
 
         #region Placeholder
         private static Bitmap Blank()

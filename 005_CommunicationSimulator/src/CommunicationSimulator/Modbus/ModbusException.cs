@@ -35,11 +35,11 @@ namespace CommunicationSimulator.Modbus
             if (pdu.Length < 1 || pdu.Length > 253) throw new ArgumentException("PDU length must be 1–253 bytes.");
             switch (framing)
             {
-                case ModbusFraming.Tcp:
+                case ModbusFraming.TCP:
                     {
                         var bytes = new byte[pdu.Length + 7]; Put(bytes, 0, transaction); Put(bytes, 4, pdu.Length + 1); bytes[6] = unit; pdu.CopyTo(bytes, 7); return bytes;
                     }
-                case ModbusFraming.Rtu:
+                case ModbusFraming.RTU:
                     {
                         var bytes = new byte[pdu.Length + 3]; bytes[0] = unit; pdu.CopyTo(bytes, 1); ushort crc = Crc(bytes, pdu.Length + 1); bytes[^2] = (byte)crc; bytes[^1] = (byte)(crc >> 8); return bytes;
                     }
@@ -55,14 +55,14 @@ namespace CommunicationSimulator.Modbus
         public static Frame Read(Stream stream, ModbusFraming framing, bool response)
         {
             byte[] ReadExact(int count) { var value = new byte[count]; stream.ReadExactly(value); return value; }
-            if (framing == ModbusFraming.Tcp)
+            if (framing == ModbusFraming.TCP)
             {
                 var head = ReadExact(7);
                 int length = Word(head, 4);
                 if (Word(head, 2) != 0 || length < 2 || length > 254) throw new IOException("Invalid Modbus MBAP protocol/length.");
                 return new Frame((ushort)Word(head, 0), head[6], ReadExact(length - 1));
             }
-            if (framing == ModbusFraming.Ascii)
+            if (framing == ModbusFraming.ASCII)
             {
                 if (ReadExact(1)[0] != ':') throw new IOException("ASCII frame must start with a colon.");
                 var hex = new List<byte>(); while (true)
@@ -209,7 +209,7 @@ namespace CommunicationSimulator.Modbus
         public override bool CanRead => true; public override bool CanWrite => true; public override bool CanSeek => false; public override long Length => throw new NotSupportedException(); public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
         public override void Flush() => inner.Flush(); public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException(); public override void SetLength(long value) => throw new NotSupportedException();
     }
-    internal sealed class SerialStream(SerialPort port) : Stream
+    internal sealed class SerialStream(CommunicationsHandlerSystem.SerialPort port) : Stream
     {
         public override int ReadTimeout { get => port.ReadTimeout; set => port.ReadTimeout = value; } public override int WriteTimeout { get => port.WriteTimeout; set => port.WriteTimeout = value; }
         public override int Read(byte[] buffer, int offset, int count) => port.Read(buffer, offset, count); public override void Write(byte[] buffer, int offset, int count) => port.Write(buffer, offset, count);

@@ -15,8 +15,8 @@ namespace CommunicationSimulator
     public partial class ChromeForm
     {
         private bool IsPassiveModbus =>
-            (mSimulatorSettings.Communication_Type == CommunicationType.Ethernet_Sniffer && mSimulatorSettings.Ethernet_Decode_Protocol == EthernetDecodeProtocol.Modbus)
-            || (mSimulatorSettings.Communication_Type == CommunicationType.Any_Serial && mSimulatorSettings.Serial_Decode_Protocol != SerialDecodeProtocol.None);
+            (mSimulatorSettings.Communication_Type == CommunicationType.Ethernet_Sniffer && mSimulatorSettings.Ethernet_Decode_Protocol == EthernetDecodeProtocol.Modbus_TCP)
+            || (mSimulatorSettings.Communication_Type == CommunicationType.Serial_Sniffer && mSimulatorSettings.Serial_Decode_Protocol != SerialDecodeProtocol.Raw);
 
         private bool SelectModbusMode(bool server)
         {
@@ -68,8 +68,8 @@ namespace CommunicationSimulator
             handler.SourcePortsFilters.Clear();
             handler.DestinationPortsFilters.Clear();
             handler.PassiveTcpDecoderOnly = true;
-            handler.SnifferProtocol = Lan_Protocol.IP;
-            handler.PacketLogging_Options = PacketLogging_Options.Nothing;
+            handler.SnifferProtocol = Lan_Protocol.TCP;
+            handler.PacketLogging_Options = PacketLogging_Options.None;
             handler.ShowPings = false;
             handler.ShowSynAckFin = false;
         }
@@ -94,7 +94,7 @@ namespace CommunicationSimulator
                 Volatile.Write(ref passiveModbus, decoder);
                 Volatile.Write(ref passiveCaptureRunning, 1);
                 ShowModbusSniffer();
-                if (mSimulatorSettings.Communication_Type == CommunicationType.Any_Serial)
+                if (mSimulatorSettings.Communication_Type == CommunicationType.Serial_Sniffer)
                     PassiveActivity("Serial Modbus capture uses the configured two passive channels. Windows receive timestamps do not prove wire-level RTU silent intervals.");
                 return true;
             }

@@ -12,7 +12,7 @@ public sealed class Session : IDisposable
   private CancellationTokenSource? cancellation;
   private TcpListener? listener;
   private TcpClient? client;
-  private System.IO.Ports.SerialPort? serial;
+  private CommunicationsHandlerSystem.SerialPort? serial;
   private System.IO.Stream? stream;
   private ushort transaction;
   private long requests, errors;
@@ -38,7 +38,7 @@ public sealed class Session : IDisposable
       cancellation = new();
       try
       {
-        if (settings.Connection == ModbusConnection.TcpIp)
+        if (settings.Connection == ModbusConnection.TCP)
         {
           if (server)
           {
@@ -137,7 +137,7 @@ public sealed class Session : IDisposable
     lock (requestGate)
     {
       if (!Running || server) throw new InvalidOperationException("Connect the Modbus client first.");
-      if (broadcast && (settings.Connection == ModbusConnection.TcpIp || pdu[0] is not (5 or 6 or 15 or 16 or 22)))
+      if (broadcast && (settings.Connection == ModbusConnection.TCP || pdu[0] is not (5 or 6 or 15 or 16 or 22)))
         throw new ArgumentException("Broadcast is available only for serial write functions.");
       try
       {
@@ -148,7 +148,7 @@ public sealed class Session : IDisposable
         stream!.Write(packet, 0, packet.Length); Report("TX unit " + unit + " " + Convert.ToHexString(pdu));
         if (broadcast) { Interlocked.Increment(ref requests); return []; }
         var response = ReadFrame(stream!, true);
-        if (response.Unit != unit || (settings.Framing == ModbusFraming.TcpIp && response.Transaction != id))
+        if (response.Unit != unit || (settings.Framing == ModbusFraming.TCP && response.Transaction != id))
           throw new IOException("Response unit/transaction mismatch.");
         Interlocked.Increment(ref requests); Report("RX " + Convert.ToHexString(response.Pdu));
         return Protocol.ValidateResponse(pdu, response.Pdu);
