@@ -30,6 +30,9 @@ return removed;
 static bool IsUserPrompt(JToken item)=>(string?)item["role"]=="user"&&(item["content"]?.Type==JTokenType.String||item["content"] is JArray parts&&parts.Any(p=>(string?)p["type"]=="text")||item["parts"] is JArray geminiParts&&geminiParts.Any(p=>p["text"]!=null));
  public string? SearchSuggestionsHtml{get;private set;}
  public const string RecommendationsEndpoint="https://developers.openai.com/api/docs/models.md";
+ /// <summary>App setting AiProviderBaseUrl: a stand-in that receives every provider request as &lt;base&gt;/&lt;provider host&gt;/&lt;path&gt;.</summary>
+ public static string? BaseUrl=System.Configuration.ConfigurationManager.AppSettings["AiProviderBaseUrl"];
+ static string Local(string url)=>BaseUrl==null?url:BaseUrl.TrimEnd('/')+"/"+new Uri(url).Host+new Uri(url).PathAndQuery;
  public async Task<string[]> RecommendedModelsAsync(AiProvider provider,string[] available,CancellationToken cancellation)
  {
   if(provider!=AiProvider.ChatGPT)return available;
@@ -42,10 +45,10 @@ static bool IsUserPrompt(JToken item)=>(string?)item["role"]=="user"&&(item["con
  async Task<string[]> FetchRecommendedModelsAsync(string[] available,CancellationToken cancellation)
  {
   using var timeout=CancellationTokenSource.CreateLinkedTokenSource(cancellation);timeout.CancelAfter(TimeSpan.FromSeconds(15));
-  using var request=new HttpRequestMessage(HttpMethod.Get,RecommendationsEndpoint){Headers={CacheControl=new CacheControlHeaderValue{NoCache=true}}};
+  using var request=new HttpRequestMessage(HttpMethod.Get,Local(RecommendationsEndpoint)){Headers={CacheControl=new CacheControlHeaderValue{NoCache=true}}};
   using var response=await http.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,timeout.Token);
   if(!response.IsSuccessStatusCode)throw new InvalidOperationException("OpenAI recommendations are unavailable. Try again or type a model ID.");
-  await using var stream=await response.Content.ReadAsStreamAsync(timeout.Token);
+  using var stream=await response.Content.ReadAsStreamAsync(timeout.Token);
   using var data=new MemoryStream();var buffer=new byte[8192];int read;
   while((read=await stream.ReadAsync(buffer,timeout.Token))>0)
   {if(data.Length+read>2_000_000)throw new InvalidOperationException("Recommendation response exceeds limit.");await data.WriteAsync(buffer.AsMemory(0,read),timeout.Token);} 
@@ -70,11 +73,11 @@ static bool IsUserPrompt(JToken item)=>(string?)item["role"]=="user"&&(item["con
    string endpoint=ModelsEndpoint(provider);
    if(provider==AiProvider.Claude)endpoint+="?limit=100"+(cursor==null?"":"&after_id="+Uri.EscapeDataString(cursor));
    else if(provider==AiProvider.Gemini)endpoint+="?pageSize=1000"+(cursor==null?"":"&pageToken="+Uri.EscapeDataString(cursor));
-   using var request=new HttpRequestMessage(HttpMethod.Get,endpoint);
+   using var request=new HttpRequestMessage(HttpMethod.Get,Local(endpoint));
    if(provider==AiProvider.Claude){request.Headers.Add("x-api-key",key);request.Headers.Add("anthropic-version","2023-06-01");}else if(provider==AiProvider.Gemini)request.Headers.Add("x-goog-api-key",key);else request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",key);
    using var response=await http.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,cancellation);
    if(!response.IsSuccessStatusCode)throw new InvalidOperationException("Model list returned HTTP "+(int)response.StatusCode+". Check API key, account permissions and rate limits. You can still type a model ID.");
-   await using var stream=await response.Content.ReadAsStreamAsync(cancellation);
+   using var stream=await response.Content.ReadAsStreamAsync(cancellation);
    using var data=new MemoryStream();var buffer=new byte[8192];int read;
    while((read=await stream.ReadAsync(buffer,cancellation))>0)
    {if(data.Length+read>2_000_000)throw new InvalidOperationException("Model list response exceeds limit.");await data.WriteAsync(buffer.AsMemory(0,read),cancellation);}
@@ -152,7 +155,7 @@ JObject Run(string name,JObject args)
    return result;
   }
   if(!share)return new(){["error"]="Context access disabled."};
-  if(name==AiAgentTools.ReadContext)
+  if(name=="read_context")
   {
    var context=call(name,args);
    return new(){["truncated"]=false,["context"]=context};
@@ -160,7 +163,7 @@ JObject Run(string name,JObject args)
   return call(name,args);
  }catch(Exception ex){return new(){["error"]=ex.Message};}
 }
-JArray? documentTools=manifest.Count==0?null:AiReferenceDocument.ToolSchemas();
+JArray? documentTools=manifest.Count==0?null:AiReferenceDocument.Schemas();
 int rounds=0;
 while(rounds++<toolRoundLimit)
 {
@@ -178,7 +181,7 @@ while(rounds++<toolRoundLimit)
    if(provider==AiProvider.ChatGPT||provider==AiProvider.Grok)result=await ReadResponseEvents(await response.Content.ReadAsStreamAsync(cancellation),progress,cancellation);
    else
    {
-    await using var stream=await response.Content.ReadAsStreamAsync(cancellation);
+    using var stream=await response.Content.ReadAsStreamAsync(cancellation);
     using var data=new MemoryStream();var buffer=new byte[8192];int read;
     while((read=await stream.ReadAsync(buffer,cancellation))>0)
     {if(data.Length+read>SavedConversationLimit)throw new InvalidOperationException("Provider response exceeds limit.");await data.WriteAsync(buffer.AsMemory(0,read),cancellation);}
@@ -207,7 +210,7 @@ private async Task<HttpResponseMessage> SendRoundAsync(AiProvider provider,strin
  LargestRequestCharacters=Math.Max(LargestRequestCharacters,payload.Length);
  for(int attempt=0;;attempt++)
  {
- using var request=new HttpRequestMessage(HttpMethod.Post,Endpoint(provider,model));
+ using var request=new HttpRequestMessage(HttpMethod.Post,Local(Endpoint(provider,model)));
  if(provider==AiProvider.Claude){request.Headers.Add("x-api-key",key);request.Headers.Add("anthropic-version","2023-06-01");}
  else if(provider==AiProvider.Gemini)request.Headers.Add("x-goog-api-key",key);
  else request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",key);
@@ -229,7 +232,7 @@ private async Task<HttpResponseMessage> SendRoundAsync(AiProvider provider,strin
  string? requestId=null;
  foreach(string requestHeader in new[]{"x-request-id","request-id"})if(response.Headers.TryGetValues(requestHeader,out var values)&&values.FirstOrDefault() is string value&&value.Length<=128&&value.All(c=>char.IsAsciiLetterOrDigit(c)||c=='-'||c=='_'))requestId=value;
  string detail="";
- try{await using var errorStream=await response.Content.ReadAsStreamAsync(cancellation);byte[] bounded=new byte[16*1024+1];int read=0;while(read<bounded.Length){int count=await errorStream.ReadAsync(bounded.AsMemory(read),cancellation);if(count<=0)break;read+=count;}
+ try{using var errorStream=await response.Content.ReadAsStreamAsync(cancellation);byte[] bounded=new byte[16*1024+1];int read=0;while(read<bounded.Length){int count=await errorStream.ReadAsync(bounded.AsMemory(read),cancellation);if(count<=0)break;read+=count;}
  if(read<bounded.Length){var error=JObject.Parse(Encoding.UTF8.GetString(bounded,0,read))["error"];string? code=(string?)error?["code"],param=(string?)error?["param"];
  if(code=="context_length_exceeded")detail=" The model context is full. Remove large PDFs or start a new chat; the transcript is retained until you start over.";
  else if(code=="insufficient_quota")detail=" API quota or credit is exhausted.";

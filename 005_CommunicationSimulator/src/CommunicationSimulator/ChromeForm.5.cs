@@ -38,7 +38,6 @@ namespace CommunicationSimulator
         #endregion
 
         #region Session jobs and closing
-        private sealed class ModuleJob { public string Id = Guid.NewGuid().ToString("N"), State = "running"; public DateTime StartedUtc = DateTime.UtcNow; public DateTime? FinishedUtc; public string? Module, Error; public object? Session; public Action? Cancel; }
         private static readonly object obj = new object();
         static object locker = new object();
         public class VariableBrodcast

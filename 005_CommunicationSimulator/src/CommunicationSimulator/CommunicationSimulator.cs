@@ -1,12 +1,5 @@
+global using AiProvider = Common_DataTypes.AiAgentProvider;
 namespace CommunicationSimulator;
-
-public enum AiProvider
-{
-    ChatGPT,
-    Claude,
-    Grok,
-    Gemini
-}
 
 public enum ModbusFunction
 {

@@ -32,6 +32,7 @@ namespace CommunicationSimulator
             public DateTime? FinishedUtc { get; set; }
             public string State { get; set; } = "running";
             public string Error { get; set; }
+            public JObject Result { get; set; }
             public Action Cancel { get; init; }
             public CommunicationSimulatorSettings Session { get; init; }
         }
@@ -47,7 +48,7 @@ namespace CommunicationSimulator
                     if (job.Cancel == null) throw new InvalidOperationException("This operation cannot be cancelled; inspect its status before retrying.");
                     job.Cancel();
                 }
-                return new JObject { ["jobId"] = id, ["module"] = job.Module, ["state"] = job.State, ["error"] = job.Error, ["startedUtc"] = job.StartedUtc, ["finishedUtc"] = job.FinishedUtc };
+                return new JObject { ["jobId"] = id, ["module"] = job.Module, ["state"] = job.State, ["error"] = job.Error, ["result"] = job.Result, ["startedUtc"] = job.StartedUtc, ["finishedUtc"] = job.FinishedUtc };
             }
             var moduleName = TextArg(args, "module");
             var module = AiModuleCatalog.Get(moduleName);
@@ -68,9 +69,10 @@ namespace CommunicationSimulator
             }
             throw new ArgumentException("Unknown module operation.");
         }
+        private JObject StartModuleJob(string module, Func<Task> work, Action cancel = null) => StartModuleJob(module, async () => { await work(); return null; }, cancel);
         private JObject StartModuleJob(
             string module,
-            Func<Task> work,
+            Func<Task<JObject>> work,
             Action cancel = null)
         {
             foreach (var old in moduleJobs.Values.Where(j => j.State != "running").OrderBy(j => j.StartedUtc).Take(Math.Max(0, moduleJobs.Count - 31)).ToArray()) moduleJobs.Remove(old.Id);
@@ -80,7 +82,7 @@ namespace CommunicationSimulator
             moduleJobs.Add(job.Id, job);
             _ = Task.Run(async () =>
             {
-                try { await work(); job.State = "succeeded"; }
+                try { job.Result = await work(); job.State = "succeeded"; }
                 catch (Exception x) { job.State = job.State == "cancelled" ? "cancelled" : "failed"; job.Error = x.Message; }
                 finally { job.FinishedUtc = DateTime.UtcNow; if (IsHandleCreated && !IsDisposed) BeginInvoke(() => mCommunicationsDockableWindow.AppendTextToLog("AI job " + job.Id + " " + job.State + Environment.NewLine)); }
             });
