@@ -16,8 +16,6 @@ using System.Text;
 using System.Text.Json;
 using System.Globalization;
 using System.Text.RegularExpressions;
-using static CanCommunication.CanPacket;
-using static CanCommunication.CanRxMessages.CanMessageHandler;
 using DynamicTypeDescriptor;
 using CommunicationsHandlerSystem;
 

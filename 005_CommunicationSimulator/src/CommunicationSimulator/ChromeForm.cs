@@ -229,7 +229,7 @@ namespace CommunicationSimulator
                     }
                     return StartModuleJob(module, () =>
                     {
-                        bool changed = CanStatisticsDockableWindow.GenerateDescriptors();
+                        bool changed = CanCommunication.CanStatisticsDockableWindow.GenerateDescriptors();
                         return Task.FromResult<JObject?>(Object(new { changed }));
                     });
                 case "can_transmit":

@@ -134,7 +134,7 @@ namespace Common
     AiAgent,
     VariableGraph,
     Communications = MessageWindow, Properties = Settings, DeviceCommandsSidebar = DeviceCommands, DeviceCommandsEditor = DeviceCommandEditor,
-    InitVariables = InitialVariables, LocalVariables = Variables, NetworkStatistics = NetStat, AiAssistant = AiAgent, RealtimeGraph = VariableGraph,
+    InitVariables = InitialVariables, LocalVariables = Variables, NetworkStatistics = NetStat, AiAssistant = AiAgent, RealtimeGraph = VariableGraph, Signals = CanWatch,
   }
   #endregion
 

@@ -8,7 +8,6 @@ using MessageHandlerSystem;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NetStatHelperSystem;
-using static NetStatHelperSystem.ServiceHelper;
 using SequenceHandlerSystem;
 using System;
 using System.Text.RegularExpressions;
