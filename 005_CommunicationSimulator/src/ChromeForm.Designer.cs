@@ -110,6 +110,7 @@ namespace CommunicationSimulator
             this.toolStripDropDownButton_Tools,
             this.toolStripButton_DataInBuffer,
             this.toolStripButton_DataInBuffer2});
+            this.toolStrip1.LayoutStyle = System.Windows.Forms.ToolStripLayoutStyle.Flow;
             this.toolStrip1.Name = "toolStrip1";
             this.toolStrip1.TabIndex = 1;
             //

@@ -220,6 +220,9 @@ namespace CommunicationSimulator
 
         static IEnumerable<Control> DescendantControls(Control control) => EnumerateControls(control);
 
+        /// <summary>SystemInformation.PowerStatus: Mono's X11 driver has none (NotImplementedException), so mains power then.</summary>
+        static bool OnBatteryPower() { try { return SystemInformation.PowerStatus.PowerLineStatus == PowerLineStatus.Offline; } catch (NotImplementedException) { return false; } }
+
         void ResetHeartbeatTimer()
         {
             if (mHeartbeatMessageTimer == null) { mHeartbeatMessageTimer = new System.Timers.Timer(); mHeartbeatMessageTimer.Elapsed += MHeartbeatMessageTimer_Elapsed; }

@@ -21,7 +21,7 @@ namespace CommunicationSimulator
                     string kind = menu.Text.Replace("&", "").StartsWith("Calculator", StringComparison.OrdinalIgnoreCase) ? "calculator" : menu.HasDropDownItems ? "window-group" : PikaIcons.RoleKind(menu.Text);
                     if (kind != null)
                     {
-                        int px = Math.Max(16, (int)Math.Round(16 * ((menu.Owner != null ? (float?)menu.Owner.DeviceDpi : null) ?? 96f) / 96f));
+                        int px = Math.Max(16, (int)Math.Round(16 * ((menu.Owner != null ? (float?)menu.Owner.CurrentDpi : null) ?? 96f) / 96f));
                         if (!(menu.Image != null && menu.Image.Tag as string == kind && menu.Image.Width == px))
                         {
                             Bitmap icon = PikaIcons.Create(kind, px);

@@ -680,7 +680,7 @@ public partial class ChromeForm : Form
 	private void GeneralStatus_Tick(object sender, EventArgs e)
 	{
 		((ToolStripItem)toolStripStatusLabel_IpAddresses).Text = "Local IPs:   " + NetworkTools.GetLocalIpAddressesAsString("  -  ");
-		if (SystemInformation.PowerStatus.PowerLineStatus == PowerLineStatus.Offline)
+		if (OnBatteryPower())
 		{
 			((ToolStripItem)toolStripStatusLabel_PowerStatus).Text = "Warning: On Battery Power";
 			((ToolStripItem)toolStripStatusLabel_PowerStatus).BackColor = Color.Yellow;
