@@ -72,7 +72,7 @@ namespace CanCommunication
             dataGridView_CanBusTransmit.Columns.Add(CanChannelColumn);
             dataGridView_CanBusTransmit.CellValidating += (s,e) =>
             {
-                if(dataGridView_CanBusTransmit.Columns[e.ColumnIndex].Name != "CHANNELNUMBER" || canBus == null) return;
+                if(dataGridView_CanBusTransmit.Columns[e.ColumnIndex].Name != "CHANNELNUMBER" || canBus == null || e.RowIndex == dataGridView_CanBusTransmit.NewRowIndex) return;
                 if(!int.TryParse(Convert.ToString(e.FormattedValue), out int channel) || !canBus.AvailableChannels.Contains(channel))
                 {
                     e.Cancel = true;
@@ -118,7 +118,7 @@ namespace CanCommunication
                     }
                 }
             };
-            messageIdColumn.DataPropertyName = "MessageID";  // This is the database property's name.
+            messageIdColumn.DataPropertyName = "MessageId";  // This is the database property's name.
             dataGridView_CanBusTransmit.Columns.Add(messageIdColumn);
 
 
@@ -131,7 +131,7 @@ namespace CanCommunication
             dataTypeComboBoxColumn.SortMode = DataGridViewColumnSortMode.NotSortable;
             dataTypeComboBoxColumn.Width = 100;            
             dataTypeComboBoxColumn.DataPropertyName = "DataType";  // This is the database property's name.
-            dataTypeComboBoxColumn.DataSource = Enum.GetValues(typeof(CanBusDataType)).Cast<CanBusDataType>().Select(p => new f<string, string> (((DescriptionAttribute)p.GetType().GetField(p.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false).FirstOrDefault()).Description, p.ToString())).ToList();
+            dataTypeComboBoxColumn.DataSource = Enum.GetValues(typeof(CanBusDataType)).Cast<CanBusDataType>().Distinct().Select(p => new f<string, string> (((DescriptionAttribute)p.GetType().GetField(p.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false).FirstOrDefault()).Description, p.ToString())).ToList();
             dataTypeComboBoxColumn.DisplayMember = "Name";
             dataTypeComboBoxColumn.ValueMember = "Value";
             dataGridView_CanBusTransmit.Columns.Add(dataTypeComboBoxColumn);
@@ -184,7 +184,7 @@ namespace CanCommunication
             byteOrderComboBoxColumn.SortMode = DataGridViewColumnSortMode.NotSortable;
             byteOrderComboBoxColumn.ToolTipText = "Endianness: MSB (Motorola) / LSB (Intel)";
             byteOrderComboBoxColumn.Width = 80;
-            byteOrderComboBoxColumn.DataSource = Enum.GetValues(typeof(CanBusByteOrder)).Cast<CanBusByteOrder>().Select(p => new f<string, string> (((DescriptionAttribute)p.GetType().GetField(p.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false).FirstOrDefault()).Description, p.ToString())).ToList();
+            byteOrderComboBoxColumn.DataSource = Enum.GetValues(typeof(CanBusByteOrder)).Cast<CanBusByteOrder>().Distinct().Select(p => new f<string, string> (((DescriptionAttribute)p.GetType().GetField(p.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false).FirstOrDefault()).Description, p.ToString())).ToList();
             byteOrderComboBoxColumn.DisplayMember = "Name";
             byteOrderComboBoxColumn.ValueMember = "Value";
             byteOrderComboBoxColumn.DataPropertyName = "ByteOrder";  // This is the database property's name.
