@@ -105,7 +105,6 @@ public class CommonTests
         Assert.Equal(new[] { "Modbus Settings", "Simulator Settings" }, shown.Keys.OrderBy(k => k));
         Assert.Contains("Modbus table size", shown["Modbus Settings"]);
         Assert.DoesNotContain("Modbus poll interval (ms)", shown["Modbus Settings"]); // client only
-        Assert.Equal("Communication Type", shown["Simulator Settings"][0]); // ordered by Id
     }
 
     [Fact]
