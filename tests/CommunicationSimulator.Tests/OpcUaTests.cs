@@ -3,15 +3,29 @@ using System.Net;
 using System.Net.Sockets;
 using Common_DataTypes;
 using CommunicationSimulator.OpcUa;
+using ScriptingHandlerSystem;
 
 namespace CommunicationSimulator.Tests;
 
-public sealed class OpcUaTests : IDisposable
+/// <summary>Certificate stores shared by the tests, so each role makes its key once.</summary>
+public sealed class OpcUaStores : IDisposable
 {
-    /// <summary>Stands in for the applied script until the script compiler is in the build.</summary>
-    public sealed class Script { public int Scale(int value, double factor) => (int)(value * factor); }
+    public readonly string Root = Path.Combine(Path.GetTempPath(), "OpcUaTests-" + Guid.NewGuid().ToString("N"));
+    public void Dispose() { try { Directory.Delete(Root, true); } catch (IOException) { } }
+}
 
-    readonly string root = Path.Combine(Path.GetTempPath(), "OpcUaTests-" + Guid.NewGuid().ToString("N"));
+/// <summary>Run alone: key generation and the script compile would slow the timing tests beside them.</summary>
+[CollectionDefinition(nameof(OpcUaTests), DisableParallelization = true)]
+public sealed class OpcUaCollection;
+
+[Collection(nameof(OpcUaTests))]
+public sealed class OpcUaTests(OpcUaStores stores) : IClassFixture<OpcUaStores>
+{
+    /// <summary>The applied script, compiled by the program's script compiler; its Scale answers the server method.</summary>
+    static readonly Lazy<object> Script = new(() => ScriptingHelpers.CompileAndCreateScript(
+        "public class SimulatorScripting { public int Scale(int value, double factor) => (int)(value * factor); }", "SimulatorScripting", false, Path.GetTempPath()).CompiledAssembly);
+
+    readonly string root = stores.Root;
     readonly string endpoint = "opc.tcp://127.0.0.1:" + FreePort() + "/CommunicationSimulator";
 
     static int FreePort()
@@ -38,7 +52,7 @@ public sealed class OpcUaTests : IDisposable
         method.Inputs.Add(new OpcUaArgumentDefinition { Name = "factor", DataType = OpcUaValueType.Double });
         method.Outputs.Add(new OpcUaArgumentDefinition { Name = "result", DataType = OpcUaValueType.Int32 });
         settings.Methods.Add(method);
-        var script = new Script();
+        var script = Script.Value;
         var server = new UaServer { ValidateMethod = m => UaServer.ResolveScript(script, m), InvokeMethod = (m, inputs) => UaServer.CallScript(script, m, inputs) };
         await server.StartAsync(settings, Path.Combine(root, "server"));
         return server;
@@ -96,6 +110,4 @@ public sealed class OpcUaTests : IDisposable
         Assert.Contains("No security downgrade was made", downgrade.Message);
         Assert.False(client.Connected);
     }
-
-    public void Dispose() { try { Directory.Delete(root, true); } catch (IOException) { } }
 }
