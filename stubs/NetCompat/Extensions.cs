@@ -81,6 +81,36 @@ namespace System
             public static int SingleToInt32Bits(float value) => BitConverter.ToInt32(BitConverter.GetBytes(value), 0);
         }
 
+        extension(ArgumentNullException)
+        {
+            public static void ThrowIfNull(object argument, [Runtime.CompilerServices.CallerArgumentExpression(nameof(argument))] string paramName = null)
+            {
+                if (argument == null) throw new ArgumentNullException(paramName);
+            }
+        }
+
+        static readonly Threading.ThreadLocal<Random> sharedRandom = new Threading.ThreadLocal<Random>(() => new Random(Guid.NewGuid().GetHashCode()));
+
+        extension(Random)
+        {
+            public static Random Shared => sharedRandom.Value;
+        }
+
+        extension(Environment)
+        {
+            public static long TickCount64 => (long)(Diagnostics.Stopwatch.GetTimestamp() * 1000.0 / Diagnostics.Stopwatch.Frequency);
+        }
+
+        extension(Net.Sockets.UdpClient client)
+        {
+            public async Threading.Tasks.Task<Net.Sockets.UdpReceiveResult> ReceiveAsync(Threading.CancellationToken token)
+            {
+                var receive = client.ReceiveAsync();
+                if (await Threading.Tasks.Task.WhenAny(receive, Threading.Tasks.Task.Delay(-1, token)) != receive) throw new OperationCanceledException(token);
+                return await receive;
+            }
+        }
+
         extension(DateTime)
         {
             public static DateTime UnixEpoch => new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
@@ -318,6 +348,79 @@ namespace System.Threading
                 using var file = Open(name);
                 try { file.Lock(0, 1); file.Unlock(0, 1); return true; }
                 catch (IO.IOException) { return false; }
+            }
+        }
+    }
+}
+
+// ---- Strip chart (part 005). ----
+namespace System
+{
+    using System.Collections.Generic;
+    using System.Linq;
+
+    public static class NetCompatStripChart
+    {
+        extension<T>(IEnumerable<T> source)
+        {
+            public IEnumerable<T> TakeLast(int count)
+            {
+                var list = source as IList<T> ?? source.ToList();
+                return list.Skip(Math.Max(0, list.Count - count));
+            }
+        }
+    }
+
+    /// <summary>WinForms (.NET Core 3.0+) TextBox.PlaceholderText: a cue banner on Windows; kept but not drawn under Mono.
+    /// The same class as in the web sniffer's block (part 011): when both blocks meet, keep one copy.</summary>
+    public static class NetCompatForms
+    {
+        static readonly Runtime.CompilerServices.ConditionalWeakTable<Windows.Forms.TextBox, string> placeholders = new();
+
+        [Runtime.InteropServices.DllImport("user32.dll", CharSet = Runtime.InteropServices.CharSet.Unicode)]
+        static extern IntPtr SendMessage(IntPtr window, int message, IntPtr wParam, string lParam);
+
+        extension(Windows.Forms.TextBox box)
+        {
+            public string PlaceholderText
+            {
+                get => placeholders.TryGetValue(box, out var text) ? text : "";
+                set
+                {
+                    placeholders.Remove(box); placeholders.Add(box, value ?? "");
+                    if (!OperatingSystem.IsWindows()) return;
+                    if (box.IsHandleCreated) SendMessage(box.Handle, 0x1501, (IntPtr)1, value);
+                    else box.HandleCreated += (_, _) => SendMessage(box.Handle, 0x1501, (IntPtr)1, box.PlaceholderText);
+                }
+            }
+        }
+    }
+}
+
+// ---- Community window and upload (part 005). ----
+namespace System
+{
+    using IO;
+    using Threading;
+    using Threading.Tasks;
+
+    public static class NetCompatCommunity
+    {
+        extension(File)
+        {
+            public static async Task WriteAllBytesAsync(string path, byte[] bytes, CancellationToken token = default)
+            {
+                using var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read, 4096, true);
+                await stream.WriteAsync(bytes, 0, bytes.Length, token);
+            }
+        }
+
+        extension(Stream stream)
+        {
+            public void ReadExactly(byte[] buffer)
+            {
+                for (int offset = 0, read; offset < buffer.Length; offset += read)
+                    if ((read = stream.Read(buffer, offset, buffer.Length - offset)) == 0) throw new EndOfStreamException();
             }
         }
     }

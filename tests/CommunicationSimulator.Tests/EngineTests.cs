@@ -16,6 +16,7 @@ using SharpPcap.LibPcap;
 namespace CommunicationSimulator.Tests;
 
 // The transport engine (part 001) set up as the main window does: events subscribed, framing set, then opened.
+[Collection("Loopback capture")]
 public class EngineTests
 {
     const int Wait = 5000;
@@ -34,7 +35,7 @@ public class EngineTests
             Handler.EndTerminatorsForReading = [3];
             Handler.Term_Byte_Count = 3;
             Handler.ReceiveTermMode = mode;
-            Handler.TerminatorTimeout = 300;
+            Handler.TerminatorTimeout = 1000;
             Handler.BufferCheckTimeout = 1000;
         }
 
