@@ -272,10 +272,14 @@ public sealed class AiAgentWindow : DockContent
 
     private void Edit(string propertyName, Action<CommunicationSimulatorSettings> change)
     {
-        try { change(mSettings()); ApplyConfiguration(propertyName); }
-        catch (Exception error) { SetActivity(error.Message); }
-        ConfigurationEdited?.Invoke(this, EventArgs.Empty);
-        ConfigurationChanged?.Invoke(this, EventArgs.Empty);
+        try
+        {
+            change(mSettings());
+            ApplyConfiguration(propertyName);
+            ConfigurationEdited?.Invoke(this, EventArgs.Empty);
+            ConfigurationChanged?.Invoke(this, EventArgs.Empty);
+        }
+        catch (Exception error) { SetActivity(error.Message); UpdateView(); }
     }
 
     private void UpdateView()
