@@ -6,6 +6,7 @@ namespace Common
   public delegate void FilterRuleLinesUpdatedEventArgs(Object sender, FilterSystemMode filterMode, FilterRuleLines filterRuleLines);
 
   #region (PatternMatchMode) PatternMatchMode
+  [System.ComponentModel.TypeConverter(typeof(CanonicalEnumConverter))]
   public enum PatternMatchMode
   {
     Exact,
@@ -13,14 +14,17 @@ namespace Common
     NoMatchResponse,
     RegEx,
     StartsWith,
+    HasSubstring = Contains, NoMatch = NoMatchResponse,
   }
   #endregion
 
   #region (FilterSystemMode) FilterSystemMode
+  [System.ComponentModel.TypeConverter(typeof(CanonicalEnumConverter))]
   public enum FilterSystemMode
   {
     Whitelist,
     Blacklist,
+    inOnly = Whitelist,
   }
   #endregion
 }
