@@ -321,3 +321,141 @@ namespace System.Threading
         }
     }
 }
+
+// ---- Web sniffer proxy (part 011): networking members of newer .NET. ----
+namespace System.Net.Http
+{
+    public enum HttpVersionPolicy { RequestVersionOrLower, RequestVersionOrHigher, RequestVersionExact }
+
+    /// <summary>Stand-in: the handler of newer .NET, on the framework's HttpClientHandler (HTTP/1.1).</summary>
+    public class SocketsHttpHandler : HttpClientHandler
+    {
+        public TimeSpan ConnectTimeout { get; set; } = Threading.Timeout.InfiniteTimeSpan;
+    }
+}
+
+namespace System.Net.Security
+{
+    using System.Collections.Generic;
+    using System.Security.Authentication;
+    using System.Security.Cryptography.X509Certificates;
+
+    public readonly struct SslApplicationProtocol
+    {
+        public static readonly SslApplicationProtocol Http11 = new("http/1.1");
+        public SslApplicationProtocol(string protocol) => Protocol = protocol;
+        public string Protocol { get; }
+    }
+
+    public class SslServerAuthenticationOptions
+    {
+        public X509Certificate ServerCertificate { get; set; }
+        public SslProtocols EnabledSslProtocols { get; set; }
+        public List<SslApplicationProtocol> ApplicationProtocols { get; set; }
+    }
+
+    public class SslClientAuthenticationOptions
+    {
+        public string TargetHost { get; set; }
+        public SslProtocols EnabledSslProtocols { get; set; }
+    }
+}
+
+namespace System.IO.Compression
+{
+    /// <summary>Stand-in: Brotli decoding by BrotliSharpLib.</summary>
+    public class BrotliStream(Stream stream, CompressionMode mode, bool leaveOpen) : BrotliSharpLib.BrotliStream(stream, mode, leaveOpen);
+
+    /// <summary>Stand-in: zlib (RFC 1950) decoding: skips the two-byte header and inflates the deflate data.</summary>
+    public class ZLibStream(Stream stream, CompressionMode mode, bool leaveOpen) : DeflateStream(SkipHeader(stream, mode), mode, leaveOpen)
+    {
+        static Stream SkipHeader(Stream stream, CompressionMode mode)
+        {
+            if (mode == CompressionMode.Decompress && (stream.ReadByte() < 0 || stream.ReadByte() < 0)) throw new InvalidDataException("Missing zlib header.");
+            return stream;
+        }
+    }
+}
+
+namespace System
+{
+    using System.IO;
+    using System.Net.Http;
+    using System.Net.Security;
+    using System.Net.Sockets;
+    using System.Threading;
+    using System.Threading.Tasks;
+
+    public static class NetCompatNetworking
+    {
+        extension(char)
+        {
+            public static bool IsAsciiLetter(char c) => (uint)((c | 0x20) - 'a') <= 'z' - 'a';
+            public static bool IsAsciiLetterOrDigit(char c) => char.IsAsciiLetter(c) || c >= '0' && c <= '9';
+        }
+
+        extension(HttpRequestMessage request)
+        {
+            /// <summary>HttpClient here speaks HTTP/1.x only, so the requested version is always exact.</summary>
+            public HttpVersionPolicy VersionPolicy { get => HttpVersionPolicy.RequestVersionExact; set { } }
+        }
+
+        extension(TcpListener listener)
+        {
+            public async Task<TcpClient> AcceptTcpClientAsync(CancellationToken token)
+            {
+                using (token.Register(listener.Stop)) return await listener.AcceptTcpClientAsync().ConfigureAwait(false);
+            }
+        }
+
+        extension(TcpClient client)
+        {
+            public async Task ConnectAsync(string host, int port, CancellationToken token)
+            {
+                using (token.Register(client.Close)) await client.ConnectAsync(host, port).ConfigureAwait(false);
+            }
+        }
+
+        extension(SslStream stream)
+        {
+            public Task AuthenticateAsServerAsync(SslServerAuthenticationOptions options, CancellationToken token) =>
+                stream.AuthenticateAsServerAsync(options.ServerCertificate, false, options.EnabledSslProtocols, false);
+            public Task AuthenticateAsClientAsync(SslClientAuthenticationOptions options, CancellationToken token) =>
+                stream.AuthenticateAsClientAsync(options.TargetHost, null, options.EnabledSslProtocols, false);
+        }
+
+        extension(Stream stream)
+        {
+            public Task CopyToAsync(Stream destination, CancellationToken token) => stream.CopyToAsync(destination, 81920, token);
+            public async Task ReadExactlyAsync(byte[] buffer, CancellationToken token)
+            {
+                for (int offset = 0, read; offset < buffer.Length; offset += read)
+                    if ((read = await stream.ReadAsync(buffer, offset, buffer.Length - offset, token).ConfigureAwait(false)) == 0) throw new EndOfStreamException();
+            }
+        }
+    }
+
+    /// <summary>WinForms (.NET Core 3.0+) TextBox.PlaceholderText: a cue banner on Windows; kept but not drawn under Mono.</summary>
+    public static class NetCompatForms
+    {
+        static readonly Runtime.CompilerServices.ConditionalWeakTable<Windows.Forms.TextBox, string> placeholders = new();
+
+        [Runtime.InteropServices.DllImport("user32.dll", CharSet = Runtime.InteropServices.CharSet.Unicode)]
+        static extern IntPtr SendMessage(IntPtr window, int message, IntPtr wParam, string lParam);
+
+        extension(Windows.Forms.TextBox box)
+        {
+            public string PlaceholderText
+            {
+                get => placeholders.TryGetValue(box, out var text) ? text : "";
+                set
+                {
+                    placeholders.Remove(box); placeholders.Add(box, value ?? "");
+                    if (!OperatingSystem.IsWindows()) return;
+                    if (box.IsHandleCreated) SendMessage(box.Handle, 0x1501, (IntPtr)1, value);
+                    else box.HandleCreated += (_, _) => SendMessage(box.Handle, 0x1501, (IntPtr)1, box.PlaceholderText);
+                }
+            }
+        }
+    }
+}

@@ -116,7 +116,7 @@ public sealed class WebSnifferProxy : IDisposable
                         && !request.Headers.TryAddWithoutValidation(h.Key, h.Value))
                         (request.Content ??= new ByteArrayContent([])).Headers.TryAddWithoutValidation(h.Key, h.Value);
                     using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
-                    await using var responseStream = await response.Content.ReadAsStreamAsync(token);
+                    using var responseStream = await response.Content.ReadAsStreamAsync(token);
                     var payload = first.Method == "HEAD" || response.StatusCode == HttpStatusCode.NoContent ||
                         response.StatusCode == HttpStatusCode.NotModified ? [] : await BoundedRead(responseStream, BodyLimit, token);
                     var outputHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -203,7 +203,7 @@ public sealed class WebSnifferProxy : IDisposable
             {
                 var chain = encodings.Split(',').Select(v => v.Trim().ToLowerInvariant()).Where(v => v != "identity").ToArray();
                 if (chain.Length > 4) return "[Body preview unavailable: too many content encodings. Forwarded bytes unchanged.]";
-                foreach (var encoding in chain.Reverse()) {
+                foreach (var encoding in Enumerable.Reverse(chain)) {
                     source = encoding switch { "br" => new System.IO.Compression.BrotliStream(source, System.IO.Compression.CompressionMode.Decompress, true),
                         "gzip" => new System.IO.Compression.GZipStream(source, System.IO.Compression.CompressionMode.Decompress, true),
                         "deflate" => new System.IO.Compression.ZLibStream(source, System.IO.Compression.CompressionMode.Decompress, true),
@@ -275,7 +275,7 @@ public sealed class WebSnifferProxy : IDisposable
         }
         return body.ToArray();
     }
-    private static Task Write(Stream stream, string text, CancellationToken token) => stream.WriteAsync(Encoding.ASCII.GetBytes(text), token).AsTask();
+    private static Task Write(Stream stream, string text, CancellationToken token) => stream.WriteAsync(Encoding.ASCII.GetBytes(text), token);
     public async Task StopAsync() { stop.Cancel(); listener?.Stop(); foreach (var c in clients.Values) c.Dispose(); if (acceptTask is not null) await acceptTask; await Task.WhenAll(tasks.Values.ToArray()); }
     public void Dispose() { listener?.Stop(); stop.Cancel(); foreach (var c in clients.Values) c.Dispose(); http.Dispose(); (upstreamProxy as IDisposable)?.Dispose(); foreach (var c in leaves.Values) c.Dispose(); }
 }

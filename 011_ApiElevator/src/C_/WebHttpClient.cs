@@ -160,6 +160,12 @@ public sealed class WebHttpClientDockableWindow : DockContent
         p.Controls.Add(new Label { Text = label, AutoSize = true, Padding = new(0, 5, 0, 0) }, 0, index);
         p.Controls.Add(control, 1, index);
     }
+    static Control CreatePairPanel(DataGridView grid, string note)
+    {
+        var panel = new Panel { Dock = DockStyle.Fill };
+        panel.Controls.Add(grid); panel.Controls.Add(new Label { Text = note, Dock = DockStyle.Top, Height = 24, ForeColor = Color.DimGray, Padding = new(4, 5, 0, 0) });
+        return panel;
+    }
     void NewRequest()
     {
         ApplyDraft(WebServiceClient.CreateNewRequest(""));
@@ -363,6 +369,12 @@ public sealed class WebHttpClientDockableWindow : DockContent
             }
         }
     }
+    /// <summary>Sends the current request for the simulator's AI tools; throws when no response arrived.</summary>
+    public async Task ExecuteSimulatorRequestAsync()
+    {
+        await SendRequestAsync();
+        if (response == null) throw summary.Text.Contains("cancelled") ? new OperationCanceledException() : new InvalidOperationException(summary.Text);
+    }
     void DisplayBody()
     {
         if (response == null) return;
@@ -402,7 +414,7 @@ public sealed class WebHttpClientDockableWindow : DockContent
             active?.Cancel();
             tips.Dispose();
             responseSave.Image?.Dispose();
-            foreach (ToolStripItem item in toolbar.Items) item.Image?.Dispose();
+            foreach (ToolStripItem item in toolbar.Items) using (item.Image) item.Image = null; // Mono lays the strip out again while it is disposed
             body.Dispose(); resultBody.Dispose(); fields.Dispose(); filePanel.Dispose();
         }
         base.Dispose(disposing);

@@ -32,6 +32,9 @@ public sealed class WebClientEditor : UserControl
 
     public SyntaxEdit Editor { get; }
 
+    public WebClientEditor(ComboBox bodyMode, ToolStripItem format, ToolStripItem minify, ToolStripItem copy, string settingsPath) : this(false)
+    { toolbar.Items[0].Visible = toolbar.Items[5].Visible = false; toolbar.Items.AddRange([new ToolStripSeparator(), format, minify, copy]); }
+    public WebClientEditor(string name, IEnumerable<Component> requestTools, string settingsPath) : this(true) => Name = name;
     public WebClientEditor(bool readOnly)
     {
         this.readOnly = readOnly;
@@ -180,7 +183,7 @@ public sealed class WebClientEditor : UserControl
         {
             parseTimer.Dispose();
             foreach (ToolStripItem item in toolbar.Items)
-                item.Image?.Dispose();
+                using (item.Image) item.Image = null; // Mono lays the strip out again while it is disposed
             components.Dispose();
         }
         base.Dispose(disposing);
