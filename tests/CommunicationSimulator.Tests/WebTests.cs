@@ -5,6 +5,10 @@ using WebHttpClient;
 
 namespace CommunicationSimulator.Tests;
 
+[CollectionDefinition("Web", DisableParallelization = true)] public class WebCollection { }
+
+/// <summary>Runs alone: its servers and windows would otherwise take the thread pool from other classes' timing tests.</summary>
+[Collection("Web")]
 public class WebTests
 {
     static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
