@@ -327,7 +327,8 @@ namespace System.Net.Http
 {
     public enum HttpVersionPolicy { RequestVersionOrLower, RequestVersionOrHigher, RequestVersionExact }
 
-    /// <summary>Stand-in: the handler of newer .NET, on the framework's HttpClientHandler (HTTP/1.1).</summary>
+    /// <summary>Stand-in: the handler of newer .NET, on the framework's HttpClientHandler (HTTP/1.1).
+    /// ConnectTimeout is kept only: the framework's own connect time-out applies.</summary>
     public class SocketsHttpHandler : HttpClientHandler
     {
         public TimeSpan ConnectTimeout { get; set; } = Threading.Timeout.InfiniteTimeSpan;
