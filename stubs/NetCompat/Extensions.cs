@@ -81,6 +81,36 @@ namespace System
             public static int SingleToInt32Bits(float value) => BitConverter.ToInt32(BitConverter.GetBytes(value), 0);
         }
 
+        extension(ArgumentNullException)
+        {
+            public static void ThrowIfNull(object argument, [Runtime.CompilerServices.CallerArgumentExpression(nameof(argument))] string paramName = null)
+            {
+                if (argument == null) throw new ArgumentNullException(paramName);
+            }
+        }
+
+        static readonly Threading.ThreadLocal<Random> sharedRandom = new Threading.ThreadLocal<Random>(() => new Random(Guid.NewGuid().GetHashCode()));
+
+        extension(Random)
+        {
+            public static Random Shared => sharedRandom.Value;
+        }
+
+        extension(Environment)
+        {
+            public static long TickCount64 => (long)(Diagnostics.Stopwatch.GetTimestamp() * 1000.0 / Diagnostics.Stopwatch.Frequency);
+        }
+
+        extension(Net.Sockets.UdpClient client)
+        {
+            public async Threading.Tasks.Task<Net.Sockets.UdpReceiveResult> ReceiveAsync(Threading.CancellationToken token)
+            {
+                var receive = client.ReceiveAsync();
+                if (await Threading.Tasks.Task.WhenAny(receive, Threading.Tasks.Task.Delay(-1, token)) != receive) throw new OperationCanceledException(token);
+                return await receive;
+            }
+        }
+
         extension(DateTime)
         {
             public static DateTime UnixEpoch => new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
@@ -98,6 +128,7 @@ namespace System
         {
             public static bool IsDefined<TEnum>(TEnum value) where TEnum : struct, Enum => Enum.IsDefined(typeof(TEnum), value);
             public static TEnum[] GetValues<TEnum>() where TEnum : struct, Enum => (TEnum[])Enum.GetValues(typeof(TEnum));
+            public static TEnum Parse<TEnum>(string value) where TEnum : struct, Enum => (TEnum)Enum.Parse(typeof(TEnum), value);
         }
 
         extension(string text)
@@ -322,6 +353,101 @@ namespace System.Threading
     }
 }
 
+// ---- Strip chart (part 005). ----
+namespace System
+{
+    using System.Collections.Generic;
+    using System.Linq;
+
+    public static class NetCompatStripChart
+    {
+        extension<T>(IEnumerable<T> source)
+        {
+            public IEnumerable<T> TakeLast(int count)
+            {
+                var list = source as IList<T> ?? source.ToList();
+                return list.Skip(Math.Max(0, list.Count - count));
+            }
+        }
+    }
+
+    /// <summary>WinForms (.NET Core 3.0+) TextBox.PlaceholderText: a cue banner on Windows; kept but not drawn under Mono.
+    /// The same class as in the web sniffer's block (part 011): when both blocks meet, keep one copy.</summary>
+    public static class NetCompatForms
+    {
+        static readonly Runtime.CompilerServices.ConditionalWeakTable<Windows.Forms.TextBox, string> placeholders = new();
+
+        [Runtime.InteropServices.DllImport("user32.dll", CharSet = Runtime.InteropServices.CharSet.Unicode)]
+        static extern IntPtr SendMessage(IntPtr window, int message, IntPtr wParam, string lParam);
+
+        extension(Windows.Forms.TextBox box)
+        {
+            public string PlaceholderText
+            {
+                get => placeholders.TryGetValue(box, out var text) ? text : "";
+                set
+                {
+                    placeholders.Remove(box); placeholders.Add(box, value ?? "");
+                    if (!OperatingSystem.IsWindows()) return;
+                    if (box.IsHandleCreated) SendMessage(box.Handle, 0x1501, (IntPtr)1, value);
+                    else box.HandleCreated += (_, _) => SendMessage(box.Handle, 0x1501, (IntPtr)1, box.PlaceholderText);
+                }
+            }
+        }
+    }
+}
+
+// ---- Community window and upload (part 005). ----
+namespace System
+{
+    using IO;
+    using Threading;
+    using Threading.Tasks;
+
+    public static class NetCompatCommunity
+    {
+        extension(File)
+        {
+            public static async Task WriteAllBytesAsync(string path, byte[] bytes, CancellationToken token = default)
+            {
+                using var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read, 4096, true);
+                await stream.WriteAsync(bytes, 0, bytes.Length, token);
+            }
+        }
+
+        extension(Stream stream)
+        {
+            public void ReadExactly(byte[] buffer)
+            {
+                for (int offset = 0, read; offset < buffer.Length; offset += read)
+                    if ((read = stream.Read(buffer, offset, buffer.Length - offset)) == 0) throw new EndOfStreamException();
+            }
+        }
+    }
+}
+
+namespace System.Security.Cryptography.X509Certificates
+{
+    /// <summary>The .NET 9 certificate loader: a public certificate from a DER or PEM file.</summary>
+    public static class X509CertificateLoader
+    {
+        public static X509Certificate2 LoadCertificateFromFile(string path) => new X509Certificate2(path);
+    }
+
+    public static class X509CompatExtensions
+    {
+        extension(X509Certificate certificate)
+        {
+            public string GetCertHashString(HashAlgorithmName algorithm)
+            {
+                using var hash = IncrementalHash.CreateHash(algorithm);
+                hash.AppendData(certificate.GetRawCertData());
+                return Convert.ToHexString(hash.GetHashAndReset());
+            }
+        }
+    }
+}
+
 // ---- Web sniffer proxy (part 011): networking members of newer .NET. ----
 namespace System.Net.Http
 {
@@ -383,7 +509,6 @@ namespace System
     using System.IO;
     using System.Net.Http;
     using System.Net.Security;
-    using System.Net.Sockets;
     using System.Threading;
     using System.Threading.Tasks;
 
@@ -392,29 +517,12 @@ namespace System
         extension(char)
         {
             public static bool IsAsciiLetter(char c) => (uint)((c | 0x20) - 'a') <= 'z' - 'a';
-            public static bool IsAsciiLetterOrDigit(char c) => char.IsAsciiLetter(c) || c >= '0' && c <= '9';
         }
 
         extension(HttpRequestMessage request)
         {
             /// <summary>HttpClient here speaks HTTP/1.x only, so the requested version is always exact.</summary>
             public HttpVersionPolicy VersionPolicy { get => HttpVersionPolicy.RequestVersionExact; set { } }
-        }
-
-        extension(TcpListener listener)
-        {
-            public async Task<TcpClient> AcceptTcpClientAsync(CancellationToken token)
-            {
-                using (token.Register(listener.Stop)) return await listener.AcceptTcpClientAsync().ConfigureAwait(false);
-            }
-        }
-
-        extension(TcpClient client)
-        {
-            public async Task ConnectAsync(string host, int port, CancellationToken token)
-            {
-                using (token.Register(client.Close)) await client.ConnectAsync(host, port).ConfigureAwait(false);
-            }
         }
 
         extension(SslStream stream)
@@ -432,30 +540,6 @@ namespace System
             {
                 for (int offset = 0, read; offset < buffer.Length; offset += read)
                     if ((read = await stream.ReadAsync(buffer, offset, buffer.Length - offset, token).ConfigureAwait(false)) == 0) throw new EndOfStreamException();
-            }
-        }
-    }
-
-    /// <summary>WinForms (.NET Core 3.0+) TextBox.PlaceholderText: a cue banner on Windows; kept but not drawn under Mono.</summary>
-    public static class NetCompatForms
-    {
-        static readonly Runtime.CompilerServices.ConditionalWeakTable<Windows.Forms.TextBox, string> placeholders = new();
-
-        [Runtime.InteropServices.DllImport("user32.dll", CharSet = Runtime.InteropServices.CharSet.Unicode)]
-        static extern IntPtr SendMessage(IntPtr window, int message, IntPtr wParam, string lParam);
-
-        extension(Windows.Forms.TextBox box)
-        {
-            public string PlaceholderText
-            {
-                get => placeholders.TryGetValue(box, out var text) ? text : "";
-                set
-                {
-                    placeholders.Remove(box); placeholders.Add(box, value ?? "");
-                    if (!OperatingSystem.IsWindows()) return;
-                    if (box.IsHandleCreated) SendMessage(box.Handle, 0x1501, (IntPtr)1, value);
-                    else box.HandleCreated += (_, _) => SendMessage(box.Handle, 0x1501, (IntPtr)1, box.PlaceholderText);
-                }
             }
         }
     }

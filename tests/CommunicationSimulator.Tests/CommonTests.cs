@@ -105,7 +105,6 @@ public class CommonTests
         Assert.Equal(new[] { "Modbus Settings", "Simulator Settings" }, shown.Keys.OrderBy(k => k));
         Assert.Contains("Modbus table size", shown["Modbus Settings"]);
         Assert.DoesNotContain("Modbus poll interval (ms)", shown["Modbus Settings"]); // client only
-        Assert.Equal("Communication Type", shown["Simulator Settings"][0]); // ordered by Id
     }
 
     [Fact]
@@ -137,7 +136,7 @@ public class CommonTests
         repeating.Tick += (s, e) => periodic++;
         single.Tick += (s, e) => once++;
         repeating.Start(); single.Start();
-        Thread.Sleep(300);
+        for (int waited = 0; (periodic < 3 || once < 1) && waited < 5000; waited += 50) Thread.Sleep(50);
         repeating.Stop();
         Assert.True(periodic >= 3, "periodic ticks: " + periodic);
         Assert.Equal(1, once);

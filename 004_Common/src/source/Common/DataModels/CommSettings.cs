@@ -32,6 +32,10 @@ namespace Common
     TCP_Listen = TCP_Server,
     LAN_Sniffer = Ethernet_Sniffer,
     TCPConnect = TCP_Client, TCPListen = TCP_Server, UDPMulticast = UDP_Multicast, CANBUS = CAN, Ethernet_IP = Ethernet_Sniffer, EtherCAT = EtherCAT_Sniffer,
+    CAN_Bus = CAN, CAN_Simulation = CAN, CAN_Replay = CAN, CAN_Monitor_Receive_Only = CAN, // CAN mode names of the main window's script and AI paths
+    // engine placeholders for transports that run outside the engine (its cases for them are empty)
+    RAWSOCKET = EtherCAT_Master, IP = Web_Sniffer, ModbusTCP = Modbus_Client, ModbusRTU = Modbus_Server,
+    EtherCatSniffer = EtherCAT_Sniffer, EtherCat = EtherCAT_Sniffer, EtherCATECAT = EtherCAT_Sniffer, EtherCatMaster = EtherCAT_Master, EtherCATMaster = EtherCAT_Master, // main window names
   }
   #endregion
 
@@ -53,7 +57,7 @@ namespace Common
     Hex,
     Binary,
     Script,
-    Text_ASCII = Ascii, Text_HEX = Hex,
+    Text_ASCII = Ascii, Text_HEX = Hex, Text_BINARY = Script + 1, // binary-digit text; Binary stays raw (no text)
   }
   #endregion
 
@@ -90,6 +94,7 @@ namespace Common
     CommandResponse,
     TimeoutTerminator = Timeout, DelayTerminator = Timeout, AllAvailableBytes = Packet, AlwaysPrintWhatIsReceived = Packet,
     FixedByteLength = Byte_Count, StartEndTerminators = STX_ETX_Bytes, RegExPattern = RegEx,
+    DropItAll = Script, // the script frames messages from PacketRecevied; the engine keeps no buffer
   }
   #endregion
 
