@@ -39,7 +39,7 @@ namespace Common
     ETHERNET_Sniffer = Ethernet_Sniffer, TCP_Sniffer = Ethernet_Sniffer,
     PCAP_Sniffer = Ethernet_Sniffer, Pcap = Ethernet_Sniffer, PCAP_Capture = EtherCAT_Sniffer, Pcapv2 = EtherCAT_Sniffer, EtherCat = EtherCAT_Sniffer,
     EtherCATECAT = EtherCAT_Sniffer, EtherCatSniffer = EtherCAT_Sniffer, EtherCATMaster = EtherCAT_Master, EtherCatMaster = EtherCAT_Master,
-    SERIAL = Serial, Serial_CommandLine = Serial, SERIAL_SNIFFER = Serial_Sniffer, SERIAL_Sniffer = Serial_Sniffer, Any_Serial = Serial_Sniffer,
+    SERIAL = Serial, Serial_CommandLine = Serial, SERIAL_SNIFFER = Serial_Sniffer, SERIAL_Sniffer = Serial_Sniffer,
     Serial_NCBE = Serial_Sniffer, SERIAL_MITM = Serial_MITM, Serial_LocalRemote = Serial_MITM, TCP = TCP_Client, TCP_ASCII_Client = TCP_Client,
     UDP_ASCII = UDP, UDP_CommandLine = UDP, UDP_ASCII_Multicast = UDP_Multicast, UDP_LocalRemote = UDP_MITM, Web = Web_Sniffer, WebSniffer = Web_Sniffer,
     WebSocketClient = Web_Sniffer, ModbusClient = Modbus_Client, Modbus_TCP_Master = Modbus_Client, ModbusServer = Modbus_Server,
@@ -56,7 +56,7 @@ namespace Common
     TCP,
     UDP,
     TCP_UDP,
-    Both = TCP_UDP, IP = TCP, Modbus = TCP, Modbus_TCP = TCP,
+    Both = TCP_UDP, Modbus = TCP, Modbus_TCP = TCP,
   }
   #endregion
 
@@ -180,7 +180,7 @@ namespace Common
       None,
       All,
       Selected_IP,
-      Off = None, Capture_All_Packets = All, TCP_UDP_Only = Selected_IP, Nothing = None,
+      Off = None, Capture_All_Packets = All, TCP_UDP_Only = Selected_IP,
     }
     #endregion
 
