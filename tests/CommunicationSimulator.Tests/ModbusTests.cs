@@ -16,10 +16,6 @@ public class ModbusTests
 {
     static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
 
-    // the windows' awaits resume on their WinForms thread, so the test pumps its messages while it waits
-    static void Pump(Task task) { while (!task.IsCompleted) { Application.DoEvents(); Thread.Sleep(1); } }
-    static T Pump<T>(Task<T> task) { Pump((Task)task); return task.Result; }
-
     static bool Until(Func<bool> condition) { for (int i = 0; i < 500 && !condition(); i++) Thread.Sleep(10); return condition(); }
 
     sealed class Pty : IDisposable
@@ -36,23 +32,24 @@ public class ModbusTests
     }
 
     [Fact]
-    public void ClientAndServerWindowsReadAndWriteCoilsAndRegisters()
+    public async Task ClientAndServerWindowsReadAndWriteCoilsAndRegisters()
     {
         int port = FreePort();
-        var served = new ModbusSettings { Port = port, TableSize = 100, InitialValues = [new ModbusInitialValue { Area = ModbusArea.HoldingRegisters, Address = 5, Value = 1234 }] };
-        var clientSettings = new ModbusSettings { Port = port };
+        var served = new ModbusSettings { Port = port, TableSize = 100, TimeoutMilliseconds = 5000, InitialValues = [new ModbusInitialValue { Area = ModbusArea.HoldingRegisters, Address = 5, Value = 1234 }] };
+        var clientSettings = new ModbusSettings { Port = port, TimeoutMilliseconds = 5000 };
         using var server = new ModbusWindow(true, () => served);
         using var client = new ModbusWindow(false, () => clientSettings);
-        Pump(server.ConnectAsync());
-        Pump(client.ConnectAsync());
+        SynchronizationContext.SetSynchronizationContext(null); // no message loop here: the windows' awaits resume on the pool
+        await server.ConnectAsync();
+        await client.ConnectAsync();
         Assert.True(server.Connected && client.Connected && clientSettings.Locked);
 
-        Assert.Equal("Reply: 1234", Pump(client.Send(3, 5, 1)));
-        Assert.Equal("Write acknowledged", Pump(client.Send(15, 0, 0, [1, 0, 1])));
-        Assert.Equal("Reply: 1, 0, 1", Pump(client.Send(1, 0, 3)));
-        Assert.Equal("Write acknowledged", Pump(client.Send(16, 10, 0, [7, 8])));
-        Assert.Equal("Reply: 7, 8", Pump(client.Send(3, 10, 2)));
-        Assert.Equal("Exception 0x02", Pump(client.Send(3, 99, 2)));
+        Assert.Equal("Reply: 1234", await client.Send(3, 5, 1));
+        Assert.Equal("Write acknowledged", await client.Send(15, 0, 0, [1, 0, 1]));
+        Assert.Equal("Reply: 1, 0, 1", await client.Send(1, 0, 3));
+        Assert.Equal("Write acknowledged", await client.Send(16, 10, 0, [7, 8]));
+        Assert.Equal("Reply: 7, 8", await client.Send(3, 10, 2));
+        Assert.Equal("Exception 0x02", await client.Send(3, 99, 2));
         client.Disconnect();
         Assert.False(client.Connected || clientSettings.Locked);
     }
@@ -63,7 +60,7 @@ public class ModbusTests
     public void SerialFramingOverPseudoTerminalPair(ModbusFraming framing)
     {
         using var pty = new Pty();
-        ModbusSettings Line(string name) => new() { Connection = ModbusConnection.RS485, Framing = framing, SerialPort = name, BaudRate = 115200, TableSize = 50 };
+        ModbusSettings Line(string name) => new() { Connection = ModbusConnection.RS485, Framing = framing, SerialPort = name, BaudRate = 115200, TableSize = 50, TimeoutMilliseconds = 5000 };
         using var server = new Session(Line(pty.B), true);
         using var client = new Session(Line(pty.A), false);
         server.Start();
@@ -84,15 +81,16 @@ public class ModbusTests
         capture.PassiveChunkCaptured += decoder.FeedTcp;
         try
         {
-            capture.PCAP_StartCapturing(capture.PCAP_GetAdapters().Select(a => a.Device).OfType<LibPcapLiveDevice>().Single(d => d.Name == "lo"), CommunicationType.Ethernet_Sniffer);
-            using var server = new Session(new ModbusSettings { Port = port, TableSize = 20 }, true);
+            // its own device object: the adapter list's objects are shared with the engine's capture tests
+            capture.PCAP_StartCapturing(LibPcapLiveDeviceList.New().Single(d => d.Name == "lo"), CommunicationType.Ethernet_Sniffer);
+            using var server = new Session(new ModbusSettings { Port = port, TableSize = 20, TimeoutMilliseconds = 5000 }, true);
             server.Start();
             server.Store.Set(ModbusArea.HoldingRegisters, 2, 77);
-            using var client = new Session(new ModbusSettings { Port = port }, false);
+            using var client = new Session(new ModbusSettings { Port = port, TimeoutMilliseconds = 5000 }, false);
             client.Start();
             client.Exchange(Protocol.Request(6, 1, 1, [5]));
             client.Exchange(Protocol.Request(3, 1, 2));
-            Assert.True(Until(() => decoder.Transactions.Count(t => t.Result == "response") == 2));
+            Assert.True(Until(() => decoder.Transactions.Count(t => t.Result == "response") == 2), string.Join("\n", decoder.DrainMessages()));
         }
         finally { capture.CloseCommunications(); }
         var values = decoder.Values.OrderBy(v => v.Address).ToArray();
