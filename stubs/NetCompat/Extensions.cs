@@ -128,6 +128,7 @@ namespace System
         {
             public static bool IsDefined<TEnum>(TEnum value) where TEnum : struct, Enum => Enum.IsDefined(typeof(TEnum), value);
             public static TEnum[] GetValues<TEnum>() where TEnum : struct, Enum => (TEnum[])Enum.GetValues(typeof(TEnum));
+            public static TEnum Parse<TEnum>(string value) where TEnum : struct, Enum => (TEnum)Enum.Parse(typeof(TEnum), value);
         }
 
         extension(string text)
@@ -420,6 +421,28 @@ namespace System
             {
                 for (int offset = 0, read; offset < buffer.Length; offset += read)
                     if ((read = stream.Read(buffer, offset, buffer.Length - offset)) == 0) throw new EndOfStreamException();
+            }
+        }
+    }
+}
+
+namespace System.Security.Cryptography.X509Certificates
+{
+    /// <summary>The .NET 9 certificate loader: a public certificate from a DER or PEM file.</summary>
+    public static class X509CertificateLoader
+    {
+        public static X509Certificate2 LoadCertificateFromFile(string path) => new X509Certificate2(path);
+    }
+
+    public static class X509CompatExtensions
+    {
+        extension(X509Certificate certificate)
+        {
+            public string GetCertHashString(HashAlgorithmName algorithm)
+            {
+                using var hash = IncrementalHash.CreateHash(algorithm);
+                hash.AppendData(certificate.GetRawCertData());
+                return Convert.ToHexString(hash.GetHashAndReset());
             }
         }
     }
