@@ -46,7 +46,7 @@ public sealed class ModbusWindow : DockContent
         function.Items.AddRange(server ? Enum.GetNames(typeof(ModbusArea)) : functions);
         function.SelectedIndex = 2;
         var send = new ToolStripButton(server ? "Show" : "Send") { ToolTipText = server ? "Show the selected area of the served table." : "Send the request and show the reply or the exception code." };
-        send.Click += async (_, _) => { if (server) ShowTable(); else await Send(); };
+        send.Click += async (_, _) => { if (server) Guard(ShowTable); else await Send(); };
         tools.Items.AddRange(new ToolStripItem[] { function, new ToolStripLabel("Address"), address, new ToolStripLabel("Count"), quantity, send });
         if (!server) tools.Items.AddRange(new ToolStripItem[] { new ToolStripLabel("Values"), values, new ToolStripLabel("Write address"), writeAddress, poll });
         tools.Items.Add(reply);
@@ -60,7 +60,7 @@ public sealed class ModbusWindow : DockContent
         timer.Tick += async (_, _) =>
         {
             for (int i = 0; i < 100 && messages.TryDequeue(out var text); i++) StatusMessage?.Invoke(text);
-            if (server && changed && !table.IsCurrentCellInEditMode) { changed = false; ShowTable(); }
+            if (server && changed && !table.IsCurrentCellInEditMode) { changed = false; Guard(ShowTable); }
             if (!server && poll.Checked && Connected && !busy && DateTime.UtcNow >= nextPoll && function.SelectedIndex < 4)
             { nextPoll = DateTime.UtcNow.AddMilliseconds(locked!.PollMilliseconds); await Send(); }
         };
@@ -136,7 +136,7 @@ public sealed class ModbusWindow : DockContent
             ushort[] written = values.Text.Split([',', ' ', ';'], StringSplitOptions.RemoveEmptyEntries).Select(ushort.Parse).ToArray();
             await Send(code, int.Parse(address.Text), int.Parse(quantity.Text), written, int.Parse(writeAddress.Text));
         }
-        catch (FormatException ex) { reply.Text = ex.Message; }
+        catch (Exception ex) when (ex is FormatException or OverflowException) { reply.Text = ex.Message; }
     }
 
     /// <summary>Sends one request and shows the reply (read values in the table) or the exception code; returns the shown text.</summary>
