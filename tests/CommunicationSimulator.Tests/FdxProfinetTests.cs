@@ -10,7 +10,7 @@ public class FdxProfinetTests
 {
     static int FreePort() { using var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)); return ((IPEndPoint)u.Client.LocalEndPoint).Port; }
 
-    static bool Until(Func<bool> condition) { for (int i = 0; i < 300 && !condition(); i++) Thread.Sleep(10); return condition(); }
+    static bool Until(Func<bool> condition) { for (int i = 0; i < 1000 && !condition(); i++) Thread.Sleep(10); return condition(); }
 
     static FdxSettings Fdx(int port, bool remoteControl) => new FdxSettings
     {

@@ -12,6 +12,7 @@ using SharpPcap.LibPcap;
 
 namespace CommunicationSimulator.Tests;
 
+[Collection("Loopback capture")]
 public class ModbusTests
 {
     static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
