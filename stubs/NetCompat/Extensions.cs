@@ -447,3 +447,100 @@ namespace System.Security.Cryptography.X509Certificates
         }
     }
 }
+
+// ---- Web sniffer proxy (part 011): networking members of newer .NET. ----
+namespace System.Net.Http
+{
+    public enum HttpVersionPolicy { RequestVersionOrLower, RequestVersionOrHigher, RequestVersionExact }
+
+    /// <summary>Stand-in: the handler of newer .NET, on the framework's HttpClientHandler (HTTP/1.1).
+    /// ConnectTimeout is kept only: the framework's own connect time-out applies.</summary>
+    public class SocketsHttpHandler : HttpClientHandler
+    {
+        public TimeSpan ConnectTimeout { get; set; } = Threading.Timeout.InfiniteTimeSpan;
+    }
+}
+
+namespace System.Net.Security
+{
+    using System.Collections.Generic;
+    using System.Security.Authentication;
+    using System.Security.Cryptography.X509Certificates;
+
+    public readonly struct SslApplicationProtocol
+    {
+        public static readonly SslApplicationProtocol Http11 = new("http/1.1");
+        public SslApplicationProtocol(string protocol) => Protocol = protocol;
+        public string Protocol { get; }
+    }
+
+    public class SslServerAuthenticationOptions
+    {
+        public X509Certificate ServerCertificate { get; set; }
+        public SslProtocols EnabledSslProtocols { get; set; }
+        public List<SslApplicationProtocol> ApplicationProtocols { get; set; }
+    }
+
+    public class SslClientAuthenticationOptions
+    {
+        public string TargetHost { get; set; }
+        public SslProtocols EnabledSslProtocols { get; set; }
+    }
+}
+
+namespace System.IO.Compression
+{
+    /// <summary>Stand-in: Brotli decoding by BrotliSharpLib.</summary>
+    public class BrotliStream(Stream stream, CompressionMode mode, bool leaveOpen) : BrotliSharpLib.BrotliStream(stream, mode, leaveOpen);
+
+    /// <summary>Stand-in: zlib (RFC 1950) decoding: skips the two-byte header and inflates the deflate data.</summary>
+    public class ZLibStream(Stream stream, CompressionMode mode, bool leaveOpen) : DeflateStream(SkipHeader(stream, mode), mode, leaveOpen)
+    {
+        static Stream SkipHeader(Stream stream, CompressionMode mode)
+        {
+            if (mode == CompressionMode.Decompress && (stream.ReadByte() < 0 || stream.ReadByte() < 0)) throw new InvalidDataException("Missing zlib header.");
+            return stream;
+        }
+    }
+}
+
+namespace System
+{
+    using System.IO;
+    using System.Net.Http;
+    using System.Net.Security;
+    using System.Threading;
+    using System.Threading.Tasks;
+
+    public static class NetCompatNetworking
+    {
+        extension(char)
+        {
+            public static bool IsAsciiLetter(char c) => (uint)((c | 0x20) - 'a') <= 'z' - 'a';
+        }
+
+        extension(HttpRequestMessage request)
+        {
+            /// <summary>HttpClient here speaks HTTP/1.x only, so the requested version is always exact.</summary>
+            public HttpVersionPolicy VersionPolicy { get => HttpVersionPolicy.RequestVersionExact; set { } }
+        }
+
+        extension(SslStream stream)
+        {
+            public Task AuthenticateAsServerAsync(SslServerAuthenticationOptions options, CancellationToken token) =>
+                stream.AuthenticateAsServerAsync(options.ServerCertificate, false, options.EnabledSslProtocols, false);
+            public Task AuthenticateAsClientAsync(SslClientAuthenticationOptions options, CancellationToken token) =>
+                stream.AuthenticateAsClientAsync(options.TargetHost, null, options.EnabledSslProtocols, false);
+        }
+
+        extension(Stream stream)
+        {
+            public Task CopyToAsync(Stream destination, CancellationToken token) => stream.CopyToAsync(destination, 81920, token);
+            public async Task ReadExactlyAsync(byte[] buffer, CancellationToken token)
+            {
+                for (int offset = 0, read; offset < buffer.Length; offset += read)
+                    if ((read = await stream.ReadAsync(buffer, offset, buffer.Length - offset, token).ConfigureAwait(false)) == 0) throw new EndOfStreamException();
+            }
+        }
+    }
+}
