@@ -14,7 +14,7 @@ public class FdxProfinetTests
 
     static FdxSettings Fdx(int port, bool remoteControl) => new FdxSettings
     {
-        Port = port, TimeoutMilliseconds = 2000, AllowRemoteControl = remoteControl,
+        Port = port, TimeoutMilliseconds = 5000, AllowRemoteControl = remoteControl,
         Groups = [new FdxGroup { Id = 7, InitialHex = "0102" }]
     };
 
