@@ -1,4 +1,3 @@
-using Communications;
 using System;
 using System.Collections.Concurrent;
 using System.IO.Compression;
@@ -9,7 +8,6 @@ using WeifenLuo.WinFormsUI.Docking;
 using TimeoutException = System.TimeoutException;
 using CanCommunication;
 using static CanCommunication.CanRxMessages;
-using static Common.IPAddrCtrl;
 using static Common.Utilities;
 using Common;
 using System.Drawing.Design;
@@ -18,9 +16,6 @@ using System.Text;
 using System.Text.Json;
 using System.Globalization;
 using System.Text.RegularExpressions;
-using static CanCommunication.CanPacket;
-using static CommunicationSimulator.MainMenuCtrl;
-using static CanCommunication.CanRxMessages.CanMessageHandler;
 using DynamicTypeDescriptor;
 using CommunicationsHandlerSystem;
 

@@ -14,7 +14,6 @@ using System.Xml.Serialization;
 using System.Security.Cryptography;
 using Common;
 using Common_DataTypes;
-using HelperWindowsSystem;
 using CommunicationsHandlerSystem;
 using System.Xml.Linq;
 using FilterHandlerSystem;
@@ -205,7 +204,7 @@ namespace CommunicationSimulator
                     string ecfPath = Path.GetFullPath(TextArg(args, "path"));
                     return StartModuleJob(module, async () =>
                     {
-                        await mVariableGraphWindow.LoadRecordingAsync(ecfPath);
+                        await mVariableGraphWindow.LoadEtherCatRecordingAsync(ecfPath);
                         return Object(new { path = ecfPath, loaded = true });
                     }, mVariableGraphWindow.CancelRecordingLoad);
                 case "can_receive":
@@ -230,7 +229,7 @@ namespace CommunicationSimulator
                     }
                     return StartModuleJob(module, () =>
                     {
-                        bool changed = CanStatisticsDockableWindow.GenerateDescriptors();
+                        bool changed = CanCommunication.CanStatisticsDockableWindow.GenerateDescriptors();
                         return Task.FromResult<JObject?>(Object(new { changed }));
                     });
                 case "can_transmit":

@@ -26,7 +26,6 @@ using Common_DataTypes;
 using CommunicationsHandlerSystem;
 using DynamicTypeDescriptor;
 using FilterHandlerSystem;
-using HelperWindowsSystem;
 using MessageHandlerSystem;
 using Microsoft.VisualBasic.CompilerServices;
 using Newtonsoft.Json;
@@ -48,7 +47,7 @@ public partial class ChromeForm : Form
 		}
 		try
 		{
-			BeginInvoke(delegate
+			BeginInvoke((System.Windows.Forms.MethodInvoker)delegate
 			{
 				try
 				{
@@ -87,7 +86,7 @@ public partial class ChromeForm : Form
 		}
 		try
 		{
-			BeginInvoke(delegate
+			BeginInvoke((System.Windows.Forms.MethodInvoker)delegate
 			{
 				try
 				{
@@ -468,7 +467,7 @@ public partial class ChromeForm : Form
 		}
 		try
 		{
-			BeginInvoke(delegate
+			BeginInvoke((System.Windows.Forms.MethodInvoker)delegate
 			{
 				try
 				{
@@ -681,7 +680,7 @@ public partial class ChromeForm : Form
 	private void GeneralStatus_Tick(object sender, EventArgs e)
 	{
 		((ToolStripItem)toolStripStatusLabel_IpAddresses).Text = "Local IPs:   " + NetworkTools.GetLocalIpAddressesAsString("  -  ");
-		if (SystemInformation.PowerStatus.PowerLineStatus == PowerLineStatus.Offline)
+		if (OnBatteryPower())
 		{
 			((ToolStripItem)toolStripStatusLabel_PowerStatus).Text = "Warning: On Battery Power";
 			((ToolStripItem)toolStripStatusLabel_PowerStatus).BackColor = Color.Yellow;
@@ -750,7 +749,7 @@ public partial class ChromeForm : Form
 		}
 		if (flag)
 		{
-			SetupAndOpenCommunications(openComms: true);
+			SetupAndOpenCommunications(true);
 		}
 		return result;
 	}
@@ -819,7 +818,7 @@ public partial class ChromeForm : Form
 	{
 		Invoke(new System.Windows.Forms.MethodInvoker(delegate
 		{
-			SetupAndOpenCommunications(openComms: true);
+			SetupAndOpenCommunications(true);
 		}));
 	}
 

@@ -6,11 +6,8 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Common;
 using Common_DataTypes;
-using EtherCATHandlerSystem;
 using FilterHandlerSystem;
-using HelperWindowsSystem;
 using MessageHandlerSystem;
-using Common_UI.Docking;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Opc.Ua;
@@ -22,7 +19,6 @@ using WeifenLuo.WinFormsUI.Docking;
 using System.Linq;
 using static System.Net.Mime.MediaTypeNames;
 using CommunicationsHandlerSystem;
-using CommunicationSimulator.Source3.CommunicationSimulator;
 
 namespace CommunicationSimulator
 {
@@ -46,7 +42,7 @@ namespace CommunicationSimulator
             if (OpcUaActive || FdxActive || ModbusActive || mCommunicationsHandler1.PortsAlreadyOpen || mCommunicationsHandler2.PortsAlreadyOpen || !toolStripButtonOpenConnect.Enabled || webSniffer.ProxyRunning || mWebHttpClientDockableWindow.RequestRunning || moduleJobs.Values.Any(j => j.State == "running")) throw new InvalidOperationException("Stop communications, capture and jobs before workspace operations.");
             var path = action == "save" ? mCurrentFullPathForSimulator : args["path"] is null ? null : Path.GetFullPath(TextArg(args, "path"));
             if ((action == "new" || action == "open" || action == "open_layout") && mSettingsDirty && !((bool?)args["discardUnsaved"] ?? false)) throw new InvalidOperationException("Save changes first or explicitly pass discardUnsaved:true.");
-            if ((action == "new" || action == "open" || action == "open_layout") && (mSequenceBuilderDockableWindow.HasUnappliedChanges || mEditFiltersDockableWindow.HasUnappliedChanges || mMessageHandler.AutoRespondEditor.HasUnappliedChanges)) throw new InvalidOperationException("Apply or discard editor drafts first.");
+            if ((action == "new" || action == "open" || action == "open_layout") && (mSequenceBuilderDockableWindow.HasUnappliedChanges || mEditFiltersDockableWindow.HasUnappliedChanges || mMessageHandler.are.HasUnappliedChanges)) throw new InvalidOperationException("Apply or discard editor drafts first.");
 
             if (action == "new")
             {
