@@ -105,7 +105,7 @@ namespace CommunicationSimulator
         }
 
         ModbusWindow ShowModbus(bool server, bool show = true) => ShowRoleWindow(ref server ? ref modbusServerWindow : ref modbusClientWindow, show, () => SelectModbusMode(server),
-            () => new ModbusWindow(server, () => server ? mSimulatorSettings.Modbus_Server : mSimulatorSettings.Modbus_Client, SetDirtyFlag)
+            () => new ModbusWindow(server, () => server ? mSimulatorSettings.Modbus_Server : mSimulatorSettings.Modbus_Client)
             {
                 SelectMode = () => SelectModbusMode(server),
                 StatusMessage = text => mCommunicationsDockableWindow.AppendTextToLog(text + Environment.NewLine),

@@ -1,9 +1,9 @@
 namespace Common_DataTypes;
 
 [System.ComponentModel.TypeConverter(typeof(Common.CanonicalEnumConverter))]
-public enum SerialDecodeProtocol { Raw, Modbus_RTU, Modbus_ASCII, None = Raw, Text = Raw }
+public enum SerialDecodeProtocol { Raw, Modbus_RTU, Modbus_ASCII }
 [System.ComponentModel.TypeConverter(typeof(Common.CanonicalEnumConverter))]
 public enum CRPoints { None, All, Local, Remote, Device1, Deivce2, AfterSent = Local, AfterReceived = Remote, EveryMessage = All, AfterDevice1 = Device1, AfterDevice2 = Deivce2, DoubleCR = Local, TripleCR = Remote, OctaCR = Deivce2 }
 public enum AiAgentProvider { ChatGPT, Claude, Grok, Gemini }
 [System.ComponentModel.TypeConverter(typeof(Common.CanonicalEnumConverter))]
-public enum EthernetDecodeProtocol { Raw, EtherCAT, Modbus_TCP, Modbus = Modbus_TCP, MODBUS = Modbus_TCP, Text = Raw }
+public enum EthernetDecodeProtocol { Raw, EtherCAT, Modbus_TCP }

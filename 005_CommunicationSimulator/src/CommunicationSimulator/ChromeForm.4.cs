@@ -254,7 +254,7 @@ public partial class ChromeForm : Form
                 case CommunicationType.SERIAL_Sniffer:
                     IfInCatagoryMakeBrowsable(css, "Serial Sniffer", pd);
 
-                    if (css.Serial_Decode_Protocol != SerialDecodeProtocol.Text)
+                    if (css.Serial_Decode_Protocol != SerialDecodeProtocol.Raw)
                     {
                         IfInCatagoryMakeBrowsable(css, "Modbus Sniffer", pd);
                     }
@@ -270,12 +270,12 @@ public partial class ChromeForm : Form
                     IfInCatagoryMakeBrowsable(css, "Simulator Settings", pd);
                     IfInCatagoryMakeBrowsable(css, "Ethernet Capture", pd);
 
-                    if (css.Ethernet_Decode_Protocol == EthernetDecodeProtocol.Text)
+                    if (css.Ethernet_Decode_Protocol == EthernetDecodeProtocol.Raw)
                     {
                         IfInCatagoryMakeBrowsable(css, "Ethernet IP Filter", pd);
                     }
 
-                    if (css.Ethernet_Decode_Protocol == EthernetDecodeProtocol.MODBUS)
+                    if (css.Ethernet_Decode_Protocol == EthernetDecodeProtocol.Modbus_TCP)
                     {
                         IfInCatagoryMakeBrowsable(css, "Modbus Sniffer", pd);
                     }
