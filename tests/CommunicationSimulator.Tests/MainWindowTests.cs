@@ -21,17 +21,22 @@ public class MainWindowTests
 
         public Window()
         {
+            foreach (var state in new[] { "CommunicationsSimulatorDesktop.settings", "CommunicationsSimulatorLocalInstance.settings" })
+                File.Delete(Path.GetDirectoryName(Application.ExecutablePath) + "\\" + state); // left by an earlier run beside the test host
             var shown = new ManualResetEventSlim();
-            thread = new Thread(() => { Form = new ChromeForm(); Form.Shown += (s, e) => shown.Set(); Application.Run(Form); });
+            Exception error = null;
+            thread = new Thread(() => { try { Form = new ChromeForm(); Form.Shown += (s, e) => shown.Set(); Application.Run(Form); } catch (Exception e) { error = e; shown.Set(); } });
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
             thread.Start();
             Assert.True(shown.Wait(120000), "the main window did not open");
+            Assert.Null(error);
         }
 
         public void Dispose()
         {
-            Ui(() => { Call("ClearDirtyFlag"); Form.Close(); });
+            // the FDX and PROFINET windows mark the settings changed on every disconnect: close past the save prompt
+            Ui(() => { typeof(ChromeForm).GetField("closeDecisionAccepted", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Form, true); Form.Close(); });
             thread.Join(30000);
         }
 
