@@ -149,19 +149,33 @@ public class MainWindowTests
         });
     }
 
-    [Fact]
-    public void ChoosingCanInTheSettingsOpensTheCanWindows()
+    [Theory]
+    [InlineData(CommunicationType.CAN, "CAN_Device_ID", new[] { "mCanReceiveDockableWindow", "mCanTransmitDockableWindow", "mCanWatchDockableWindow", "mCanStatisticsDockableWindow" })]
+    [InlineData(CommunicationType.Web_Sniffer, "WebSniffer_Port", new[] { "webSniffer" })]
+    public void ChoosingAModeInTheSettingsOpensItsWindows(CommunicationType mode, string setting, string[] windows)
     {
         w.Ui(() =>
         {
             var grid = (PropertyGrid)w.Field("mSimulatorSettingsPropertyGrid");
             w.Call("SelectGridItem", "Communication Type");
             var old = w.Settings.Communication_Type;
-            w.Settings.Communication_Type = CommunicationType.CAN;
+            w.Settings.Communication_Type = mode;
             w.Call("propertyGrid1_PropertyValueChanged", grid, new PropertyValueChangedEventArgs(grid.SelectedGridItem, old));
-            Assert.True(w.Settings.m_dctd.GetProperty("CAN_Device_ID").IsBrowsable);
-            foreach (var name in new[] { "mCanReceiveDockableWindow", "mCanTransmitDockableWindow", "mCanWatchDockableWindow", "mCanStatisticsDockableWindow" })
+            Assert.True(w.Settings.m_dctd.GetProperty(setting).IsBrowsable);
+            foreach (var name in windows)
                 Assert.False(((DockContent)w.Field(name)).IsHidden, name);
+        });
+    }
+
+    [Fact]
+    public void AiAgentMenuOpensTheAgentWindow()
+    {
+        w.Ui(() =>
+        {
+            var agent = (DockContent)w.Field("mAiAgentWindow");
+            agent.Hide();
+            w.Item("AI Agent").PerformClick();
+            Assert.False(agent.IsHidden);
         });
     }
 }
