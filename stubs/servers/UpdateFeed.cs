@@ -149,7 +149,8 @@ public static class UpdateFeed
                 if (name is "updater-inventory.json" or "SupportFiles/build-info.json") continue;
                 byte[] data = File.ReadAllBytes(path);
                 Add(name, data);
-                files[name] = Hex(SHA256.Create().ComputeHash(data));
+                if (name != "CommunicationSimulator.exe.config") // shipped, never listed (the updater keeps the user's)
+                    files[name] = Hex(SHA256.Create().ComputeHash(data));
             }
             Add("updater-inventory.json", JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object>
                 { ["schemaVersion"] = 1, ["product"] = "CommunicationSimulator", ["version"] = version, ["files"] = files }));
@@ -168,9 +169,10 @@ public static class UpdateFeed
     internal static X509Certificate2 Certificate()
     {
         AsymmetricCipherKeyPair key = NewKey();
-        var name = new X509Name("CN=127.0.0.1");
+        long serial = DateTime.UtcNow.Ticks;
+        var name = new X509Name("CN=127.0.0.1, O=Stand-in " + serial); // a name per run: Mono's store files certificates by name
         var generator = new X509V3CertificateGenerator();
-        generator.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
+        generator.SetSerialNumber(BigInteger.ValueOf(serial));
         generator.SetIssuerDN(name);
         generator.SetSubjectDN(name);
         generator.SetNotBefore(DateTime.UtcNow.AddHours(-1));
