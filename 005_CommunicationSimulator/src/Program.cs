@@ -13,7 +13,18 @@ namespace CommunicationSimulator
             var form = new ChromeForm();
             form.Shown += (_, _) => PortableUpdater.ConfirmStartup();
             CloseOnSigterm(form);
+            if (Type.GetType("Mono.Runtime") != null) OpenSplitButtonMenus(form);
             Application.Run(form);
+        }
+
+        /// <summary>Mono looks for a split button's arrow at the toolbar's top (DropDownButtonBounds has Y 0), so on the
+        /// second row of a wrapped toolbar (Windows, Help) the arrow did nothing: open the menu there.</summary>
+        static void OpenSplitButtonMenus(Control parent)
+        {
+            foreach (Control child in parent.Controls) OpenSplitButtonMenus(child);
+            if (parent is ToolStrip strip)
+                foreach (var split in strip.Items.OfType<ToolStripSplitButton>())
+                    split.MouseUp += (_, e) => { if (!split.ButtonBounds.Contains(e.Location) && !split.DropDownButtonBounds.Contains(e.Location)) split.ShowDropDown(); };
         }
 
         /// <summary>On Mono the updater's Process.CloseMainWindow sends SIGTERM: close the window normally then.</summary>
