@@ -132,7 +132,7 @@ namespace CommunicationSimulator
         {
             if (show && !select()) return null;
             if (window == null || window.IsDisposed) window = create();
-            if (show) { window.Show(dockPanel1); window.Activate(); }
+            if (show) ShowDockWindow(window);
             return window;
         }
 
@@ -169,7 +169,7 @@ namespace CommunicationSimulator
         void ConstructCommunity()
         {
             var item = new ToolStripMenuItem("Community Simulators") { ToolTipText = "Browse, download and share simulator files." };
-            item.Click += (_, _) => { EnsureCommunity(); communityWindow.Show(dockPanel1); communityWindow.Activate(); };
+            item.Click += (_, _) => { EnsureCommunity(); ShowDockWindow(communityWindow); };
             toolStripSplitButton1.DropDownItems.Add(item);
         }
 

@@ -17,7 +17,7 @@ namespace CommunicationSimulator.Properties
         internal static Bitmap web => Blank();
 
         #region Placeholder
-        private static Bitmap Blank()
+        internal static Bitmap Blank()
         {
             using var stream = typeof(Resources).Assembly.GetManifestResourceStream("CommunicationSimulator.Blank.png");
             using var image = Image.FromStream(stream);

@@ -8,13 +8,6 @@ namespace CANBusHandlerSystem.Properties
 		internal static Bitmap downFlat_16 => Blank();
 		internal static Bitmap copyFlat_16 => Blank();
 
-		#region Placeholder
-		private static Bitmap Blank()
-		{
-			using var stream = typeof(Resources).Assembly.GetManifestResourceStream("CommunicationSimulator.Blank.png");
-			using var image = Image.FromStream(stream);
-			return new Bitmap(image);
-		}
-		#endregion
+		private static Bitmap Blank() => CommunicationSimulator.Properties.Resources.Blank();
 	}
 }
