@@ -62,9 +62,9 @@ public class EngineTests
         return ((IPEndPoint)s.LocalEndPoint).Port;
     }
 
-    static (Endpoint server, Endpoint client) TcpPair(ReceiveTermMode serverMode)
+    static (Endpoint server, Endpoint client) TcpPair(ReceiveTermMode serverMode, int port = 0)
     {
-        int port = FreePort();
+        if (port == 0) port = FreePort();
         var server = new Endpoint(serverMode);
         var client = new Endpoint();
         server.Handler.TCP_Listen_SetupCommunications(port);
@@ -101,12 +101,18 @@ public class EngineTests
     [Fact]
     public void TcpPeerGoneAndRefusedConnectionAreReported()
     {
-        var (server, client) = TcpPair(ReceiveTermMode.Packet);
+        int port = FreePort();
+        var (server, client) = TcpPair(ReceiveTermMode.Packet, port);
         using (client)
         {
             server.Dispose();
             Assert.NotNull(client.Event(ConnectionEventTypes.Closed));
             Assert.True(SpinWait.SpinUntil(() => !client.Handler.PortsAlreadyOpen, Wait));
+        }
+        using (var again = new Endpoint()) // Disconnect, then Connect on the same port listens at once
+        {
+            again.Handler.TCP_Listen_SetupCommunications(port);
+            Assert.True(again.Handler.OpenCommunications());
         }
 
         using var refused = new Endpoint();

@@ -974,7 +974,9 @@ namespace CommunicationsHandlerSystem
 
             mTCP_Local_EndPoint = new IPEndPoint(IPAddress.Any, TcpPortNumber);
             mTCP_Listener_Socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            mTCP_Listener_Socket.ExclusiveAddressUse = true;
+            // Mono on Linux: exclusive use clears SO_REUSEADDR, so a restart fails while the last connection is in
+            // TIME_WAIT; left shared, the bind behaves as the exclusive one on Windows (a second listener is refused).
+            mTCP_Listener_Socket.ExclusiveAddressUse = Environment.OSVersion.Platform != PlatformID.Unix;
         }
         public static ManualResetEvent allDone = new ManualResetEvent(false);
         public void TCP_Listen_AcceptCallback(IAsyncResult ar)

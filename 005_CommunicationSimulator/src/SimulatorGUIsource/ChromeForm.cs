@@ -674,7 +674,10 @@ public partial class ChromeForm : Form
 		mRestartListeningDelay.Elapsed += mRestartListeningDelay_Elapsed;
 		mBlinkBufferButton.Interval = 750.0;
 		mBlinkBufferButton.Elapsed += mBlinkBufferButton_Elapsed;
-		LoadDesktopLayout();
+		if (mCurrentFullPathForDesktop == "")
+		{
+			LoadDesktopLayout(); // a layout given with /d: is not loaded over
+		}
 	}
 
 	private void GeneralStatus_Tick(object sender, EventArgs e)
@@ -757,7 +760,7 @@ public partial class ChromeForm : Form
 	private void CleanUpTempFiles()
 	{
 		List<int> runningProcessIds = (from p in Process.GetProcesses()
-			where p.ProcessName.Contains("CommunicationSimulator")
+			where NameOfRunningProcess(p).Contains("CommunicationSimulator")
 			select p.Id).ToList();
 		if (!Directory.Exists(mAppTempFolderPath))
 		{
@@ -777,6 +780,18 @@ public partial class ChromeForm : Form
 			catch
 			{
 			}
+		}
+	}
+
+	private static string NameOfRunningProcess(Process p)
+	{
+		try
+		{
+			return p.ProcessName;
+		}
+		catch (InvalidOperationException)
+		{
+			return string.Empty; // Mono reads the name when asked: a process that exited during the scan has none
 		}
 	}
 
