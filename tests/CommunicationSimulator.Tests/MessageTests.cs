@@ -92,7 +92,7 @@ public class MessageTests
     [Fact]
     public void DefaultTemplateAndExampleScriptCompileAndRun()
     {
-        string root = AppContext.BaseDirectory;
+        string root = Path.GetDirectoryName(typeof(MessageTests).Assembly.Location);
         while (!Directory.Exists(Path.Combine(root, "006_Simulator"))) root = Path.GetDirectoryName(root);
         foreach (string code in new[] { Template, File.ReadAllText(Path.Combine(root, "006_Simulator", "src", "example_scripts", "Simulator", "Simulator.cs")) })
         {
