@@ -42,6 +42,7 @@ public sealed class WebHttpClientDockableWindow : DockContent
         contentType = Choice("application/json", "application/xml", "text/plain");
         var (format, minify, copy) = WebServiceClient.CreateBodyTools(() => body.Editor.Text, value => body.SetText(value, contentType.Text), value => summary.Text = value);
         body = new(bodyMode, format, minify, copy, Path.Combine(WebServiceClient.SettingsDirectory(), "WebClient.Body.xml"));
+        body.Dock = DockStyle.Fill;
         resultBody = new($"WebClient.Response.{Guid.NewGuid():N}", [bodyMode, format, minify, copy], null) { Dock = DockStyle.Fill };
         send = new() { Text = "Send", Size = new(82, 30) }; cancel = new() { Text = "Cancel", Size = new(82, 30), Enabled = false };
         var grids = Enumerable.Range(0, 4).Select(i => CreateGrid(i == 2)).ToArray();
@@ -100,6 +101,7 @@ public sealed class WebHttpClientDockableWindow : DockContent
         url.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; CurrentRequest = SendRequestAsync(); } };
         body.Editor.KeyDown += (_, e) => { if (e.Control && e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; CurrentRequest = SendRequestAsync(); } };
         var url_label = new Label { Text = "URL", AutoSize = true, Padding = new(0, 8, 8, 0) };
+        method.Dock = url_label.Dock = DockStyle.Left; method.Width = 100; send.Dock = cancel.Dock = DockStyle.Right;
         top.Controls.Add(url); top.Controls.Add(url_label); top.Controls.Add(send); top.Controls.Add(cancel); top.Controls.Add(method);
         panes.Panel1.Controls.Add(requestTabs); panes.Panel2.Controls.Add(BuildResponse());
         Controls.Add(panes); Controls.Add(top); Controls.Add(toolbar);
