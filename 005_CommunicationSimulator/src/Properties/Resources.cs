@@ -11,10 +11,26 @@ namespace CommunicationSimulator.Properties
         internal static Bitmap open => Blank();
         internal static Bitmap info => Blank();
         internal static Icon StripChartIcon => BlankIcon();
-        internal static Bitmap AsciiTable => Blank();
+        internal static Bitmap AsciiTable => Table();
         internal static Bitmap StripChart => Blank();
         internal static Bitmap gotofolder => Blank();
         internal static Bitmap web => Blank();
+
+        #region ASCII table
+        // The ASCII table window's content: codes 0-127 in four columns of decimal, hex and character or control name.
+        private static Bitmap Table()
+        {
+            var names = "NUL SOH STX ETX EOT ENQ ACK BEL BS HT LF VT FF CR SO SI DLE DC1 DC2 DC3 DC4 NAK SYN ETB CAN EM SUB ESC FS GS RS US SP".Split(' ');
+            var table = new Bitmap(865, 642);
+            using var g = Graphics.FromImage(table);
+            using var font = new Font(FontFamily.GenericMonospace, 10);
+            g.Clear(Color.White);
+            for (int c = 0; c < 4; c++) g.DrawString("Dec Hex Char", font, Brushes.DimGray, 12 + c * 216, 4);
+            for (int i = 0; i < 128; i++)
+                g.DrawString($"{i,3}  {i:X2}  {(i < names.Length ? names[i] : i == 127 ? "DEL" : ((char)i).ToString())}", font, Brushes.Black, 12 + i / 32 * 216, 24 + i % 32 * 19);
+            return table;
+        }
+        #endregion
 
         #region Placeholder
         internal static Bitmap Blank()
