@@ -72,6 +72,12 @@ public class WebTests
                 Assert.StartsWith("200 OK", window.RequestStatus);
 
                 window.ApplyDraft(Draft(url, "POST"));
+                window.Size = new(900, 600); // method list, Send and Cancel beside the URL box; body editors fill their tabs
+                var top = window.Controls.OfType<Panel>().Single(p => p.Dock == DockStyle.Top);
+                var box = top.Controls.OfType<TextBox>().Single();
+                Assert.All(top.Controls.Cast<Control>(), c => Assert.True(c == box || !c.Bounds.IntersectsWith(box.Bounds), c.Text));
+                IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+                Assert.All(All(window).OfType<WebClientEditor>(), e => Assert.Equal(e.Parent.DisplayRectangle.Size, e.Size));
                 window.SendRequestAsync().GetAwaiter().GetResult();
                 var post = window.LastResponse;
                 Assert.Equal(201, post.Status);
