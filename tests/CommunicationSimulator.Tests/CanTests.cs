@@ -31,6 +31,9 @@ public class CanTests
         Assert.Contains(found.Errors, e => e.StartsWith("IXXAT: ")); // absent drivers are reported, not thrown
         var bus = new CanBus();
         var handler = new CommunicationsHandler { CANBus = bus };
+        using var statisticsWindow = new CanStatisticsDockableWindow { CanBus = new CanBus() }; // as the main window: first bus, then each new one
+        statisticsWindow.Show();
+        statisticsWindow.CanBus = bus;
         handler.CAN_SetupCommunications(kvaser.HardwareID, "500000", "", "500000", "");
         Assert.True(handler.OpenCommunications());
         try
@@ -43,6 +46,7 @@ public class CanTests
             Assert.Equal("Tx", bus.CanMessages.Single(m => m.ChannelNumber == "1" && m.MessageId == "291").TxRx);
             Assert.Equal("Rx", bus.CanMessages.Single(m => m.ChannelNumber == "1" && m.MessageId == "4660x").TxRx);
             Assert.Equal((2, 2), (bus.CanBusStatistics.GetStatisticAsInt("Messages Rx Total"), bus.CanBusStatistics.GetStatisticAsInt("Messages Tx Total")));
+            Assert.Contains(statisticsWindow.DataGridView.Rows.Cast<DataGridViewRow>(), r => "Messages Rx Total".Equals(r.Cells[0].Value) && 2L.Equals(r.Cells[1].Value));
         }
         finally { handler.CloseCommunications(); }
         Assert.False(handler.CanDevice.IsOpen);

@@ -26,8 +26,11 @@ namespace CanCommunication
 
 		public DataGridView DataGridView => dataGridView_CanStatistics;
 
+		private CanBus mCanBus;
+
+		/// <summary>The bus whose statistics the grid shows.</summary>
 		[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-		public CanBus CanBus { get; set; }
+		public CanBus CanBus { get => mCanBus; set { mCanBus = value; dataGridView_CanStatistics.DataSource = value?.CanBusStatistics; } }
 
 		/// <summary>Discovers the CAN adapters and their channels again; true when the set differs from the last discovery.</summary>
 		public static bool GenerateDescriptors()
