@@ -67,6 +67,26 @@ public class EtherCatWindowTests
     }
 
     [Fact]
+    public void DecodedSignalsTabShowsLiveSignalsFromAnEmptyStart()
+    {
+        using var host = new Form { Size = new Size(800, 500) };
+        var dock = new DockPanel { Dock = DockStyle.Fill };
+        host.Controls.Add(dock);
+        host.Show();
+        LiveProcessSignal[] live = [];
+        using var window = new EtherCatSnifferWindow(() => { }, () => { }, _ => { }, () => false, () => true, () => live, () => "ESI", _ => { }, () => { }, () => { });
+        window.Show(dock, DockState.Document);
+        var tabs = Find<TabControl>(window);
+        tabs.SelectedIndex = 1;
+        void Pump() { for (var until = DateTime.UtcNow.AddMilliseconds(600); DateTime.UtcNow < until; Thread.Sleep(20)) Application.DoEvents(); }
+        Pump();
+        live = [new(new ProcessSignal("Input 1", 1, Station, "EL1008", 2, 3, 4, 0x1A00, 0x6000, 1, "Input", "BOOL", 1, 0, "", "", "ESI"), new DiagnosticSample(0, T0, 1, 1, "1"))];
+        Pump();
+        var grid = Find<DataGridView>(tabs.TabPages[1]);
+        Assert.Equal(["Input 1", "0x6000:01", "1"], grid.Rows.Cast<DataGridViewRow>().Single().Cells.Cast<DataGridViewCell>().Take(3).Select(c => c.Value));
+    }
+
+    [Fact]
     public void InspectorPagesRecordedFramesAndCoeMessages()
     {
         var path = Path.Combine(Path.GetTempPath(), "ecat-inspect-" + Guid.NewGuid().ToString("N") + ".pcap");

@@ -62,7 +62,7 @@ internal sealed class EtherCatSnifferWindow:WeifenLuo.WinFormsUI.Docking.DockCon
 
     private void RefreshSignalRows()
     {
-        var first=signals.FirstDisplayedScrollingRowIndex;var selectedKey=first>=0?signals.Rows[first].Tag as string:null;var horizontal=signals.HorizontalScrollingOffset;
+        var first=signals.FirstDisplayedScrollingRowIndex;if(first>=signals.Rows.Count)first=-1;/* Mono: 0 on an empty grid */var selectedKey=first>=0?signals.Rows[first].Tag as string:null;var horizontal=signals.HorizontalScrollingOffset;
         var active=new HashSet<string>(retainedSignals.Select(s=>s.Signal.MappingId),StringComparer.Ordinal);
         foreach(var stale in signalRows.Keys.Where(k=>!active.Contains(k)).ToArray()){signals.Rows.Remove(signalRows[stale]);signalRows.Remove(stale);}
         foreach(var signal in retainedSignals)
