@@ -87,6 +87,15 @@ public class EtherCatWindowTests
     }
 
     [Fact]
+    public void SnifferAdapterSettingPicksTheAdapterItOffers()
+    {
+        var offered = new Common_DataTypes.EtherCatSnifferAdapterConverter().GetStandardValues(null).Cast<string>();
+        using var picker = new PickNetworkAdapterWindow { CommunicationsHelper = new CommunicationsHandler() };
+        // by device name (no description) and by description
+        Assert.Equal(["any", "lo"], offered.Where(n => n == "lo" || n.StartsWith("Pseudo-device")).Select(n => picker.Init(n)?.Device.Name).OrderBy(n => n));
+    }
+
+    [Fact]
     public void InspectorPagesRecordedFramesAndCoeMessages()
     {
         var path = Path.Combine(Path.GetTempPath(), "ecat-inspect-" + Guid.NewGuid().ToString("N") + ".pcap");

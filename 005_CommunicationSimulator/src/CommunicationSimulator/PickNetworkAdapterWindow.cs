@@ -37,7 +37,8 @@ namespace CommunicationSimulator
             Controls.Add(buttons);
         }
 
-        /// <summary>Lists the adapters; returns the one that has <paramref name="ip"/>, or null to let the user pick.</summary>
+        /// <summary>Lists the adapters; returns the one that has <paramref name="ip"/> or is named so (the EtherCAT sniffer's
+        /// Network Adapter setting gives the description, else the device name), or null to let the user pick.</summary>
         public PCAP_Adapter Init(string ip)
         {
             mAdapters = CommunicationsHelper.PCAP_GetAdapters();
@@ -45,6 +46,8 @@ namespace CommunicationSimulator
             foreach (PCAP_Adapter adapter in mAdapters)
                 mList.Items.Add((adapter.Description ?? adapter.Device?.Name) + "  [" + adapter.IPsAsString + "]");
             if (mList.Items.Count > 0) mList.SelectedIndex = 0;
+            PCAP_Adapter named = mAdapters.FirstOrDefault(a => !string.IsNullOrEmpty(ip) && (ip == a.Description || ip == a.Device?.Name));
+            if (named != null) return named;
             if (!IPAddress.TryParse(ip ?? "", out IPAddress address)) return null;
             return mAdapters.FirstOrDefault(a => a.IPs != null && a.IPs.Any(x => address.Equals(x)));
         }
