@@ -130,7 +130,9 @@ public class EtherCatWindowTests
         window.StatusMessage = messages.Add;
         window.WorkspaceBusyChanged += active => busy = active;
         window.ConnectLine();
-        Assert.StartsWith("Obtain the free EtherCAT master license agreement", messages.Single());
+        Assert.StartsWith("Adapter check", messages[0]); // the NIC preflight runs before the master takes the adapter
+        Assert.StartsWith("Obtain the free EtherCAT master license agreement", messages[1]);
+        Assert.Equal(2, messages.Count);
         Assert.False(window.OwnsLine);
         Assert.Null(busy);
     }

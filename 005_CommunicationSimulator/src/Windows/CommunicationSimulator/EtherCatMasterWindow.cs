@@ -60,9 +60,20 @@ internal sealed class EtherCatMasterWindow : DockContent
 
     #region Line
     /// <summary>Connects the configured adapter, lists the slaves and maps the process image.</summary>
-    internal void ConnectLine() => Run(() =>
+    internal void ConnectLine()
     {
         var id = (adapters.SelectedItem as EtherCatMasterAdapter)?.Identifier ?? ConfiguredAdapter?.Invoke() ?? adapter;
+        // Before the master takes the adapter: the preflight's binding warning, or why it could not read the bindings.
+        string check;
+        try { check = EtherCatNicPreflight.ReadWarning(id ?? "") is string warning ? "Adapter check: " + warning : null; }
+        catch (Exception error) { check = "Adapter check failed: " + error.Message; }
+        if (check != null) Report(check);
+        ConnectLine(id);
+        if (check != null && !OwnsLine) status.Text = check + Environment.NewLine + status.Text;
+    }
+
+    void ConnectLine(string id) => Run(() =>
+    {
         var found = master.Connect(id, MasterAgreementObtained);
         WorkspaceBusyChanged?.Invoke(true);
         slaves.Rows.Clear();
