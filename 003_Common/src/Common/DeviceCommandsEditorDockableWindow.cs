@@ -11,7 +11,7 @@ namespace Common_UI
     /// </summary>
     public class DeviceCommandsEditorDockableWindow : DockContent
     {
-        private readonly DataGridView mGrid = new DataGridView { Dock = DockStyle.Fill, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
+        private readonly DataGridView mGrid = new BoundDataGridView { Dock = DockStyle.Fill, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
         private readonly FlowLayoutPanel mButtons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 34, FlowDirection = FlowDirection.RightToLeft };
         private DeviceCommands mDeviceCommands;
 
@@ -26,6 +26,8 @@ namespace Common_UI
             var ok = new Button { Text = "OK", DialogResult = DialogResult.OK };
             mButtons.Controls.AddRange(new Control[] { cancel, ok });
             AcceptButton = ok; CancelButton = cancel;
+            // DeviceCommand raises no change events: an edited cell resets its item so the sidebar's buttons follow it
+            mGrid.CellValueChanged += (_, e) => { if (e.RowIndex >= 0 && e.RowIndex < mDeviceCommands.Count) mDeviceCommands.ResetItem(e.RowIndex); };
             Controls.Add(mGrid);
             Controls.Add(mButtons);
             DeviceCommands = new DeviceCommands();

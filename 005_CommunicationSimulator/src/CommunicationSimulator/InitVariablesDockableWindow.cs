@@ -11,7 +11,7 @@ namespace CommunicationSimulator
     public class InitVariablesDockableWindow : DockContent
     {
         #region Fields
-        private readonly DataGridView mGrid = new DataGridView { Dock = DockStyle.Fill, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
+        private readonly DataGridView mGrid = new Common_UI.BoundDataGridView { Dock = DockStyle.Fill, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
         private BindingList<AutoResponseStaticVariable> mBound;
         #endregion
 

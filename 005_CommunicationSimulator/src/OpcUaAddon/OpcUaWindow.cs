@@ -15,7 +15,7 @@ namespace CommunicationSimulator
         readonly bool server;
         readonly Func<OpcUaSettings> configuration;
         readonly Action dirty;
-        readonly DataGridView grid = new DataGridView { Dock = DockStyle.Fill, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, RowHeadersVisible = false };
+        readonly DataGridView grid = new Common_UI.BoundDataGridView { Dock = DockStyle.Fill, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, RowHeadersVisible = false };
         readonly TreeView tree = new TreeView { Dock = DockStyle.Left, Width = 320, HideSelection = false };
         readonly ToolStrip tools = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden, Dock = DockStyle.Top };
         readonly ConcurrentQueue<Action> pending = new ConcurrentQueue<Action>();

@@ -598,7 +598,7 @@ namespace CanCommunication
             this.toolStripButton_MoveUp = new System.Windows.Forms.ToolStripButton();
             this.toolStripButton_MoveDown = new System.Windows.Forms.ToolStripButton();
             this.toolStripButton_Duplicate = new System.Windows.Forms.ToolStripButton();
-            this.dataGridView_CanBusTransmit = new System.Windows.Forms.DataGridView();
+            this.dataGridView_CanBusTransmit = new Common_UI.BoundDataGridView();
             this.toolStrip1.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)(this.dataGridView_CanBusTransmit)).BeginInit();
             this.SuspendLayout();

@@ -11,7 +11,7 @@ internal static class EditorGrid
 {
     internal static DataGridView Create(Type rowType, Action changed, params string[] properties)
     {
-        var grid = new DataGridView
+        var grid = new Common_UI.BoundDataGridView
         {
             Name = "dataGridView",
             Dock = DockStyle.Fill,
