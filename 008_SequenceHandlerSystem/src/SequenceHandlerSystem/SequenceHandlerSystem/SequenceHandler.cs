@@ -195,6 +195,9 @@ namespace SequenceHandlerSystem
 
         private bool waitingOnMatch = false;
 
+        // set by Stop (and before the first Play): received messages no longer step the sequence
+        private bool sequenceStopped = true;
+
         #endregion var
 
         public SequenceHandler()
@@ -240,6 +243,7 @@ namespace SequenceHandlerSystem
 
             currentLineIndex = 0;
             waitingOnMatch = false;
+            sequenceStopped = false;
             seqTimer.Period = 1;
             seqTimer.Start();
         }
@@ -247,6 +251,7 @@ namespace SequenceHandlerSystem
         private void SequenceBuilderDockableWindow_StopSequence(int index)
         {
             PrintToMessageWindow("STOP OF SEQUENCE - User Request");
+            sequenceStopped = true;
             seqTimer.Stop();
             ((DataGridView) SequenceBuilderDockableWindow.Controls["dataGridView"]).ClearSelection();
             ((DataGridView) SequenceBuilderDockableWindow.Controls["dataGridView"]).CurrentCell = null;
@@ -881,6 +886,7 @@ namespace SequenceHandlerSystem
         public void ReceivedMessage(Common_DataTypes.MessagePacket messagePacket, BracketDataType bdt,
             MessageSource DeviceID)
         {
+            if (sequenceStopped) return;
             if (Sequence.SequenceLines != null)
                 if (currentLineIndex <= Sequence.SequenceLines.Count - 1) // no problem
                     if (Sequence.SequenceLines[currentLineIndex] != null)
