@@ -122,6 +122,26 @@ public class MessageTests
         Assert.False(filter.Filter(Packet(message), BracketDataType.Decimal, Source.Remote, false).MarkAsFiltered);
     }
 
+    [Fact]
+    public void FilterTypedIntoTheGridsNewRowIsAppliedAndAnUntypedNewRowIsNot()
+    {
+        using var window = new EditFiltersDockableWindow();
+        FilterRuleLines applied = null;
+        window.ChangesApplied += (_, _, rules) => applied = rules;
+        window.Show();
+        var grid = window.Controls.OfType<DataGridView>().Single();
+        var apply = window.Controls.OfType<ToolStrip>().Single().Items.Cast<ToolStripItem>().Single(i => i.Text == "Apply");
+        grid.CurrentCell = grid[1, grid.NewRowIndex]; // entered, nothing typed
+        apply.PerformClick();
+        Assert.Empty(applied);
+        grid.BeginEdit(true);
+        grid.EditingControl.Text = "ERR";
+        grid.CurrentCell = grid[2, 0]; // Tab
+        grid.CurrentCell = grid[1, grid.NewRowIndex]; // Enter into the next new row
+        apply.PerformClick();
+        Assert.Equal("ERR", Assert.Single(applied).MatchPattern);
+    }
+
     [Theory]
     [InlineData("VAL=42", "READ|HIGH 42", "END OF SEQUENCE")]
     [InlineData("VAL=3", "READ", "TIMEOUT-STOP")]
@@ -157,5 +177,24 @@ public class MessageTests
             Utilities.WriteToOutputWindowEvent -= output;
             sequencer.StopSequence();
         }
+    }
+
+    [Fact]
+    public void StoppedSequenceIgnoresTheReplyItWasWaitingFor()
+    {
+        var sent = new List<string>();
+        var sequencer = new SequenceHandler { MessageHandler = Handler(), CommunicationSimulatorSettings = new CommunicationSimulatorSettings { Bracket_DataType = BracketDataType.Decimal } };
+        sequencer.Sequences = new Sequences { new Sequence { Name = "Test", SequenceLines = new SequenceLines
+        {
+            new() { Mode = SequenceLineMode.Wait_ResponseContains, Command = "GO", Timeout = "5000" },
+            new() { Mode = SequenceLineMode.Send, Command = "DONE" },
+        } } };
+        sequencer.SendMessageEvent += (bytes, _) => { lock (sent) sent.Add(Latin1.GetString(bytes)); };
+        sequencer.StartSequence(0);
+        Thread.Sleep(200);
+        sequencer.StopSequence();
+        sequencer.ReceivedMessage(Packet("GO"), BracketDataType.Decimal, Source.Remote);
+        Thread.Sleep(300);
+        lock (sent) Assert.Empty(sent);
     }
 }

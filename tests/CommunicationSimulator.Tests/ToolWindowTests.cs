@@ -58,4 +58,23 @@ public class ToolWindowTests
         Assert.True(window.Paused);
         Assert.Equal("shown\n", window.OutputWindow.Text);
     }
+
+    [Fact]
+    public void CommandTypedIntoTheEditorShowsAndSendsFromTheSidebar()
+    {
+        var commands = new Common.DeviceCommands();
+        using var editor = new Common_UI.DeviceCommandsEditorDockableWindow { DeviceCommands = commands };
+        using var sidebar = new DeviceCommandsToolDockableWindow { Commands = commands };
+        editor.Show();
+        var grid = editor.Controls.OfType<DataGridView>().Single();
+        grid.CurrentCell = grid["SendText", grid.NewRowIndex];
+        grid.BeginEdit(true);
+        grid.EditingControl.Text = "PING<13>";
+        grid.CurrentCell = grid["Name", 0];
+        grid.BeginEdit(true);
+        grid.EditingControl.Text = "Ping";
+        grid.CurrentCell = grid["SendText", grid.NewRowIndex];
+        var button = sidebar.Controls[0].Controls.OfType<Button>().Single();
+        Assert.Equal(("Ping", "PING<13>"), (button.Text, button.Tag));
+    }
 }
