@@ -51,7 +51,10 @@ public class ModbusTests
         Assert.Equal("Write acknowledged", await client.Send(16, 10, 0, [7, 8]));
         Assert.Equal("Reply: 7, 8", await client.Send(3, 10, 2));
         Assert.Equal("Exception 0x02", await client.Send(3, 99, 2));
-        client.Disconnect();
+        await Task.Delay(1000); // idle past the server's 250 ms receive time-out: the client stays served
+        Assert.Equal("Reply: 7, 8", await client.Send(3, 10, 2));
+        server.Disconnect(); // the lost server's error shows, not only "Disconnected"
+        Assert.NotEqual("Disconnected", await client.Send(3, 10, 2));
         Assert.False(client.Connected || clientSettings.Locked);
     }
 

@@ -107,7 +107,7 @@ public sealed class Session : IDisposable
       {
         channel.ReadTimeout = 250;
         int first;
-        try { first = channel.ReadByte(); } catch (TimeoutException) { continue; } catch (IOException ex) when (ex.InnerException is SocketException { SocketErrorCode: SocketError.TimedOut }) { continue; }
+        try { first = channel.ReadByte(); } catch (TimeoutException) { continue; } catch (IOException ex) when (ex.InnerException is SocketException { SocketErrorCode: SocketError.TimedOut or SocketError.WouldBlock }) { continue; }
         if (first < 0) break;
         var input = new PrefixStream(channel, (byte)first);
         var frame = ReadFrame(input, false);
