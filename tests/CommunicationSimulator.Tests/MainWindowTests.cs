@@ -150,6 +150,33 @@ public class MainWindowTests
     }
 
     [Theory]
+    [InlineData("Modbus Server", "Modbus_Port", "ModbusActive")]
+    [InlineData("FDX Server", "Fdx_Port", "FdxActive")]
+    [InlineData("PROFINET Device", "Profinet_TestPort", "ProfinetActive")]
+    public void ToolbarConnectAndDisconnectShowAndStopAWindowsSession(string menu, string setting, string active)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        ToolStripItem connect = null, disconnect = null;
+        w.Ui(() =>
+        {
+            w.Item(menu).PerformClick();
+            typeof(CommunicationSimulatorSettings).GetProperty(setting).SetValue(w.Settings, port);
+            (connect, disconnect) = ((ToolStripItem)w.Field("toolStripButtonOpenConnect"), (ToolStripItem)w.Field("toolStripButtonCloseDisconnect"));
+            connect.PerformClick();
+        });
+        WaitFor(() => w.Ui(() => disconnect.Enabled && !connect.Enabled), "Disconnect enabled");
+        w.Ui(() => disconnect.PerformClick());
+        Assert.True(w.Ui(() => connect.Enabled && !disconnect.Enabled && !(bool)typeof(ChromeForm).GetProperty(active, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(w.Form)));
+    }
+
+    [Fact]
+    public void PassiveModbusTcpCaptureIsSetUpOnAFreshHandler() =>
+        w.Ui(() => w.Call("ConfigurePassiveTcpCapture", new CommunicationsHandlerSystem.CommunicationsHandler()));
+
+    [Theory]
     [InlineData(CommunicationType.CAN, "CAN_Device_ID", new[] { "mCanReceiveDockableWindow", "mCanTransmitDockableWindow", "mCanWatchDockableWindow", "mCanStatisticsDockableWindow" })]
     [InlineData(CommunicationType.Web_Sniffer, "WebSniffer_Port", new[] { "webSniffer" })]
     public void ChoosingAModeInTheSettingsOpensItsWindows(CommunicationType mode, string setting, string[] windows)

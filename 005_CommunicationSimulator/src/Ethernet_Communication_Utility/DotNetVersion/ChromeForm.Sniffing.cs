@@ -65,8 +65,8 @@ namespace CommunicationSimulator
             handler.DeviceID = CommunicationsHandler.MessageSource.Channel_1;
             handler.SourceIpFilters.Clear();
             handler.DestinationIpFilters.Clear();
-            handler.SourcePortsFilters.Clear();
-            handler.DestinationPortsFilters.Clear();
+            handler.SourcePortsFilters = new System.Collections.Generic.List<int>();
+            handler.DestinationPortsFilters = new System.Collections.Generic.List<int>();
             handler.PassiveTcpDecoderOnly = true;
             handler.SnifferProtocol = Lan_Protocol.TCP;
             handler.PacketLogging_Options = PacketLogging_Options.None;

@@ -371,24 +371,34 @@ namespace CommunicationSimulator
             }
         }
 
+        /// <summary>Connect and Disconnect on the toolbar show a session a mode's window runs (Modbus, FDX, PROFINET).</summary>
+        private async Task ShowSessionOnToolbar(Task connect, Func<bool> connected)
+        {
+            if (connect != null) await connect;
+            bool active = connected();
+            toolStripButtonOpenConnect.Enabled = toolStripButton_NewFile.Enabled = toolStripButton_Open.Enabled = !active;
+            toolStripButtonCloseDisconnect.Enabled = active; SetConnectDisconnectReadonlys(active);
+        }
+
         private void SetupAndOpenCommunicationsCore(bool compileScripts)
         {
             if (IsProfinetMode)
             {
                 var profinet = ShowProfinet(mSimulatorSettings.Communication_Type == Common.CommunicationType.Profinet_Device, true);
                 profinet?.Connect();
+                _ = ShowSessionOnToolbar(null, () => profinet?.Connected == true);
                 return;
             }
             if (IsFdxMode)
             {
                 var fdx = ShowFdx(mSimulatorSettings.Communication_Type == Common.CommunicationType.Fdx_Server, true);
-                fdx?.ConnectAsync();
+                _ = ShowSessionOnToolbar(fdx?.ConnectAsync(), () => fdx?.Connected == true);
                 return;
             }
             if (IsModbusMode)
             {
                 var modbus = ShowModbus(mSimulatorSettings.Communication_Type == Common.CommunicationType.Modbus_TCP_Slave, true);
-                modbus?.ConnectAsync();
+                _ = ShowSessionOnToolbar(modbus?.ConnectAsync(), () => modbus?.Connected == true);
                 return;
             }
             if (IsOpcUaMode)
