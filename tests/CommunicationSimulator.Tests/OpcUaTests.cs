@@ -109,5 +109,11 @@ public sealed class OpcUaTests(OpcUaStores stores) : IClassFixture<OpcUaStores>
         var downgrade = await Assert.ThrowsAsync<InvalidOperationException>(() => client.ConnectAsync(new OpcUaSettings { Endpoint = endpoint, Security = OpcUaSecurity.None }, rootOverride: Path.Combine(root, "client")));
         Assert.Contains("No security downgrade was made", downgrade.Message);
         Assert.False(client.Connected);
+        using var certificates = new OpcUaCertificatesWindow(new OpcUaSettings { Endpoint = endpoint }, false);
+        var hidden = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        typeof(OpcUaCertificatesWindow).GetField("root", hidden).SetValue(certificates, Path.Combine(root, "client"));
+        typeof(OpcUaCertificatesWindow).GetMethod("Reload", hidden).Invoke(certificates, null);
+        certificates.Controls.OfType<ListBox>().Single().SelectedIndex = 0; // the rejected server certificate, described on Mono too
+        Assert.Matches("SHA-256: [0-9A-F]{64}$", certificates.Controls.OfType<TextBox>().Single().Text);
     }
 }

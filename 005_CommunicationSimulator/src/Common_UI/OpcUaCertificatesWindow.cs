@@ -54,7 +54,7 @@ namespace CommunicationSimulator
             try { using var certificate = UaConfiguration.LoadCertificate(e.Path); details.Text = Description(certificate); }
             catch (Exception error) { details.Text = error.Message; }
         }
-        static string Description(X509Certificate2 certificate) => "Subject: " + certificate.Subject + "\r\nIssuer: " + certificate.Issuer + "\r\nValid UTC: " + certificate.NotBefore.ToUniversalTime().ToString("O") + " to " + certificate.NotAfter.ToUniversalTime().ToString("O") + "\r\nSHA-256: " + certificate.GetCertHashString(System.Security.Cryptography.HashAlgorithmName.SHA256);
+        static string Description(X509Certificate2 certificate) => "Subject: " + certificate.Subject + "\r\nIssuer: " + certificate.Issuer + "\r\nValid UTC: " + certificate.NotBefore.ToUniversalTime().ToString("O") + " to " + certificate.NotAfter.ToUniversalTime().ToString("O") + "\r\nSHA-256: " + X509CompatExtensions.GetCertHashString(certificate, System.Security.Cryptography.HashAlgorithmName.SHA256);
         void Trust(string path)
         {
             try
@@ -62,7 +62,7 @@ namespace CommunicationSimulator
                 using var certificate = UaConfiguration.LoadCertificate(path); if (certificate.HasPrivateKey) throw new ArgumentException("Use a public certificate without a private key.");
                 if (DateTime.UtcNow < certificate.NotBefore.ToUniversalTime() || DateTime.UtcNow > certificate.NotAfter.ToUniversalTime()) throw new ArgumentException("Certificate is outside its validity period.");
                 if (MessageBox.Show(this, "Verify the peer identity and SHA-256 fingerprint independently before trusting it.\n\n" + Description(certificate) + "\n\nTrust this peer for this profile?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
-                var target = Path.Combine(root, "trusted", "certs"); Directory.CreateDirectory(target); File.WriteAllBytes(Path.Combine(target, certificate.GetCertHashString(System.Security.Cryptography.HashAlgorithmName.SHA256) + ".der"), certificate.RawData); Reload();
+                var target = Path.Combine(root, "trusted", "certs"); Directory.CreateDirectory(target); File.WriteAllBytes(Path.Combine(target, X509CompatExtensions.GetCertHashString(certificate, System.Security.Cryptography.HashAlgorithmName.SHA256) + ".der"), certificate.RawData); Reload();
             }
             catch (Exception error) { ShowError(error); }
         }
