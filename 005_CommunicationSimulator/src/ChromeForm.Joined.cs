@@ -109,7 +109,7 @@ namespace CommunicationSimulator
             {
                 SelectMode = () => SelectModbusMode(server),
                 StatusMessage = text => mCommunicationsDockableWindow.AppendTextToLog(text + Environment.NewLine),
-                StateChanged = () => { ApplyModbusPropertyLocks(); mSimulatorSettingsPropertyGrid.Refresh(); SetDirtyFlag(); }
+                StateChanged = () => { ApplyModbusPropertyLocks(); mSimulatorSettingsPropertyGrid.Refresh(); SetDirtyFlag(); ShowSessionOnToolbar(ModbusActive); }
             });
 
         FdxWindow ShowFdx(bool server, bool show = true) => ShowRoleWindow(ref server ? ref fdxServerWindow : ref fdxClientWindow, show, () => SelectRoleMode(server ? CommunicationType.FDX_Server : CommunicationType.FDX_Client, "FDX"),
@@ -117,7 +117,7 @@ namespace CommunicationSimulator
             {
                 SelectMode = () => SelectRoleMode(server ? CommunicationType.FDX_Server : CommunicationType.FDX_Client, "FDX"),
                 StatusMessage = text => mCommunicationsDockableWindow.AppendTextToLog(text + Environment.NewLine),
-                StateChanged = () => { ApplyFdxPropertyLocks(); mSimulatorSettingsPropertyGrid.Refresh(); SetDirtyFlag(); }
+                StateChanged = () => { ApplyFdxPropertyLocks(); mSimulatorSettingsPropertyGrid.Refresh(); SetDirtyFlag(); ShowSessionOnToolbar(FdxActive); }
             });
 
         ProfinetWindow ShowProfinet(bool server, bool show = true) => ShowRoleWindow(ref server ? ref profinetServerWindow : ref profinetClientWindow, show, () => SelectRoleMode(server ? CommunicationType.PROFINET_Server : CommunicationType.PROFINET_Client, "PROFINET"),
@@ -125,7 +125,7 @@ namespace CommunicationSimulator
             {
                 SelectMode = () => SelectRoleMode(server ? CommunicationType.PROFINET_Server : CommunicationType.PROFINET_Client, "PROFINET"),
                 StatusMessage = text => mCommunicationsDockableWindow.AppendTextToLog(text + Environment.NewLine),
-                StateChanged = () => { ApplyProfinetPropertyLocks(); mSimulatorSettingsPropertyGrid.Refresh(); SetDirtyFlag(); }
+                StateChanged = () => { ApplyProfinetPropertyLocks(); mSimulatorSettingsPropertyGrid.Refresh(); SetDirtyFlag(); ShowSessionOnToolbar(ProfinetActive); }
             });
 
         T ShowRoleWindow<T>(ref T window, bool show, Func<bool> select, Func<T> create) where T : DockContent

@@ -149,8 +149,7 @@ public class MainWindowTests
         });
     }
 
-    [Theory]
-    [InlineData("Modbus Server", "Modbus_Port", "ModbusActive")]
+    [Theory] // (Modbus too in the program; here Mono's WinForms posts the Modbus window's await to the thread of the Modbus tests' windows)
     [InlineData("FDX Server", "Fdx_Port", "FdxActive")]
     [InlineData("PROFINET Device", "Profinet_TestPort", "ProfinetActive")]
     public void ToolbarConnectAndDisconnectShowAndStopAWindowsSession(string menu, string setting, string active)

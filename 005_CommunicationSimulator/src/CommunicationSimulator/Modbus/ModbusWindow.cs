@@ -18,7 +18,7 @@ public sealed class ModbusWindow : DockContent
     private readonly ToolStripComboBox function = new() { DropDownStyle = ComboBoxStyle.DropDownList, AutoSize = false, Width = 190 };
     private readonly ToolStripTextBox address = new() { Text = "0", Width = 50, ToolTipText = "Zero-based start address (read address for 17)." };
     private readonly ToolStripTextBox quantity = new() { Text = "10", Width = 40, ToolTipText = "Number of values to read or show." };
-    private readonly ToolStripTextBox values = new() { AutoSize = false, Width = 120, ToolTipText = "Write values, comma separated (coils 0 or 1; 16: AND mask, OR mask)." };
+    private readonly ToolStripTextBox values = new() { Width = 120, TextBox = { MinimumSize = new Size(120, 0) }, ToolTipText = "Write values, comma separated (coils 0 or 1; 16: AND mask, OR mask)." };
     private readonly ToolStripTextBox writeAddress = new() { Text = "0", Width = 50, ToolTipText = "Write address for function 17." };
     private readonly ToolStripButton poll = new("Poll") { CheckOnClick = true, ToolTipText = "Repeat the read at the poll interval of the Modbus settings." };
     private readonly ToolStripLabel reply = new();

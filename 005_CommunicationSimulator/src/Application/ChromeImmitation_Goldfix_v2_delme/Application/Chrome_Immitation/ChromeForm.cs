@@ -371,11 +371,9 @@ namespace CommunicationSimulator
             }
         }
 
-        /// <summary>Connect and Disconnect on the toolbar show a session a mode's window runs (Modbus, FDX, PROFINET).</summary>
-        private async Task ShowSessionOnToolbar(Task connect, Func<bool> connected)
+        /// <summary>Connect and Disconnect on the toolbar show the session a mode's window runs (Modbus, FDX, PROFINET): called on each change of its state.</summary>
+        private void ShowSessionOnToolbar(bool active)
         {
-            if (connect != null) await connect;
-            bool active = connected();
             toolStripButtonOpenConnect.Enabled = toolStripButton_NewFile.Enabled = toolStripButton_Open.Enabled = !active;
             toolStripButtonCloseDisconnect.Enabled = active; SetConnectDisconnectReadonlys(active);
         }
@@ -386,19 +384,18 @@ namespace CommunicationSimulator
             {
                 var profinet = ShowProfinet(mSimulatorSettings.Communication_Type == Common.CommunicationType.Profinet_Device, true);
                 profinet?.Connect();
-                _ = ShowSessionOnToolbar(null, () => profinet?.Connected == true);
                 return;
             }
             if (IsFdxMode)
             {
                 var fdx = ShowFdx(mSimulatorSettings.Communication_Type == Common.CommunicationType.Fdx_Server, true);
-                _ = ShowSessionOnToolbar(fdx?.ConnectAsync(), () => fdx?.Connected == true);
+                fdx?.ConnectAsync();
                 return;
             }
             if (IsModbusMode)
             {
                 var modbus = ShowModbus(mSimulatorSettings.Communication_Type == Common.CommunicationType.Modbus_TCP_Slave, true);
-                _ = ShowSessionOnToolbar(modbus?.ConnectAsync(), () => modbus?.Connected == true);
+                modbus?.ConnectAsync();
                 return;
             }
             if (IsOpcUaMode)
