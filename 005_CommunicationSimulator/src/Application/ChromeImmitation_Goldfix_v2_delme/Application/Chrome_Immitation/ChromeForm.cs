@@ -371,6 +371,13 @@ namespace CommunicationSimulator
             }
         }
 
+        /// <summary>Connect and Disconnect on the toolbar show the session a mode's window runs (Modbus, FDX, PROFINET): called on each change of its state.</summary>
+        private void ShowSessionOnToolbar(bool active)
+        {
+            toolStripButtonOpenConnect.Enabled = toolStripButton_NewFile.Enabled = toolStripButton_Open.Enabled = !active;
+            toolStripButtonCloseDisconnect.Enabled = active; SetConnectDisconnectReadonlys(active);
+        }
+
         private void SetupAndOpenCommunicationsCore(bool compileScripts)
         {
             if (IsProfinetMode)
