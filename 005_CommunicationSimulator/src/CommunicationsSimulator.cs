@@ -68,10 +68,7 @@ namespace CommunicationSimulator
             etherCatMasterWindow.StatusMessage = text => mCommunicationsDockableWindow.AppendTextToLog("EtherCAT: " + text + Environment.NewLine);
             etherCatMasterWindow.ConfiguredAdapter = () => mSimulatorSettings.EtherCAT_Master_Adapter;
             etherCatMasterWindow.ConfiguredCycleMilliseconds = () => mSimulatorSettings.EtherCAT_Master_CycleMilliseconds;
-            etherCatMasterWindow.WorkspaceBusyChanged += active => {
-                toolStripButtonOpenConnect.Enabled = toolStripButton_NewFile.Enabled = toolStripButton_Open.Enabled = !active;
-                toolStripButtonCloseDisconnect.Enabled = active; SetConnectDisconnectReadonlys(active);
-            };
+            etherCatMasterWindow.WorkspaceBusyChanged += ShowSessionOnToolbar;
             etherCatMasterWindow.FormClosed += (_, _) => {
                 etherCatMasterWindow = null;
                 mVariableGraphWindow.Recorder.ProcessBoundary(DateTime.UtcNow);

@@ -371,7 +371,7 @@ namespace CommunicationSimulator
             }
         }
 
-        /// <summary>Connect and Disconnect on the toolbar show the session a mode's window runs (Modbus, FDX, PROFINET): called on each change of its state.</summary>
+        /// <summary>Connect and Disconnect on the toolbar show the session a mode's window runs (Modbus, FDX, PROFINET, EtherCAT master): called on each change of its state.</summary>
         private void ShowSessionOnToolbar(bool active)
         {
             toolStripButtonOpenConnect.Enabled = toolStripButton_NewFile.Enabled = toolStripButton_Open.Enabled = !active;
