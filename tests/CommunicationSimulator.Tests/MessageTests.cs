@@ -140,6 +140,17 @@ public class MessageTests
         grid.CurrentCell = grid[1, grid.NewRowIndex]; // Enter into the next new row
         apply.PerformClick();
         Assert.Equal("ERR", Assert.Single(applied).MatchPattern);
+        foreach (string pattern in new[] { "WARN", "OK" }) // the last one typed while an edit of row 1 is still open
+        {
+            grid.CurrentCell = grid[1, 0];
+            grid.BeginEdit(true);
+            grid.CurrentCell = grid[1, grid.NewRowIndex];
+            grid.BeginEdit(true);
+            grid.EditingControl.Text = pattern;
+            grid.CurrentCell = grid[2, grid.NewRowIndex - 1];
+        }
+        apply.PerformClick();
+        Assert.Equal(new[] { "ERR", "WARN", "OK" }, applied.Select(r => r.MatchPattern));
     }
 
     [Theory]

@@ -15,9 +15,23 @@ namespace Common_UI
 
         private bool MonoBound => Mono && DataSource != null && BindingContext != null;
 
+        protected override void OnMouseDown(MouseEventArgs e)
+        {
+            if (MonoBound && !ContainsFocus) Focus(); // Mono focuses a clicked control only while its window holds the focus, which a closed modal dialog does not give back
+            base.OnMouseDown(e);
+        }
+
         protected override void OnUserAddedRow(DataGridViewRowEventArgs e)
         {
             if (!MonoBound) base.OnUserAddedRow(e);
+        }
+
+        protected override bool SetCurrentCellAddressCore(int columnIndex, int rowIndex, bool setAnchorCellAddress, bool validateCurrentCell, bool throughMouseClick)
+        {
+            // Mono moves the binding to the new row's index, which the list clamps to its last item: from another row that
+            // makes the last item's cell current. Moving to the last item first leaves the new row current.
+            if (MonoBound && rowIndex == NewRowIndex && rowIndex > 0) BindingContext[DataSource, DataMember].Position = rowIndex - 1;
+            return base.SetCurrentCellAddressCore(columnIndex, rowIndex, setAnchorCellAddress, validateCurrentCell, throughMouseClick);
         }
 
         protected override void OnCellBeginEdit(DataGridViewCellCancelEventArgs e)
