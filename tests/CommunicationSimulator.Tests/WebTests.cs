@@ -78,6 +78,10 @@ public class WebTests
                 Assert.All(top.Controls.Cast<Control>(), c => Assert.True(c == box || !c.Bounds.IntersectsWith(box.Bounds), c.Text));
                 IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
                 Assert.All(All(window).OfType<WebClientEditor>(), e => Assert.Equal(e.Parent.DisplayRectangle.Size, e.Size));
+                var save = All(window).OfType<Button>().Single(b => b.Text == "Save response…"); // inside its bar, not wrapped below it
+                Assert.True(save.Parent.ClientRectangle.Contains(save.Bounds) && save.Parent.Parent.ClientRectangle.Contains(save.Parent.Bounds));
+                var toolbar = window.Controls.OfType<ToolStrip>().Single(); // owned items, which Mono draws
+                Assert.All(toolbar.Items.Cast<ToolStripItem>(), i => Assert.Same(toolbar, i.Owner));
                 window.SendRequestAsync().GetAwaiter().GetResult();
                 var post = window.LastResponse;
                 Assert.Equal(201, post.Status);

@@ -66,7 +66,8 @@ public sealed class WebHttpClientDockableWindow : DockContent
         var openItem = new ToolStripButton("Open request") { ToolTipText = "Open a saved request definition. Re-enter authentication secrets before sending." };
         history = new ToolStripComboBox { Width = 360, DropDownStyle = ComboBoxStyle.DropDownList };
         history.ComboBox.DataSource = recent;
-        toolbar = new ToolStrip(newItem, saveItem, openItem, new ToolStripLabel("Recent history"), history) { GripStyle = ToolStripGripStyle.Hidden };
+        toolbar = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden };
+        toolbar.Items.AddRange(new ToolStripItem[] { newItem, saveItem, openItem, new ToolStripLabel("Recent history"), history });
         format.ToolTipText = "Format the edited request body as JSON or XML.";
         minify.ToolTipText = "Compact the edited request body as JSON or XML. This does not select a Content-Type.";
         copy.ToolTipText = "Copy the edited request body, not the server response.";
@@ -243,7 +244,7 @@ public sealed class WebHttpClientDockableWindow : DockContent
     {
         var panel = new Panel { Dock = DockStyle.Fill };
         var bar = new Panel { Dock = DockStyle.Top, Height = 35, BackColor = Color.FromArgb(237, 242, 246), Padding = new(8, 0, 4, 0) };
-        var actions = new FlowLayoutPanel { Dock = DockStyle.Right, Width = 195, FlowDirection = FlowDirection.LeftToRight, Padding = new(0, 3, 0, 0) };
+        var actions = new FlowLayoutPanel { Dock = DockStyle.Right, AutoSize = true, WrapContents = false, FlowDirection = FlowDirection.LeftToRight, Padding = new(0, 3, 0, 0) };
         tips.SetToolTip(responseSave, "Save the original response bytes, including binary responses, to a file.");
         responseSave.Click += (_, _) => Safe(() => { if (response == null) return; using var dialog = new SaveFileDialog { FileName = response.ContentType.Contains("json") ? "response.json" : response.ContentType.Contains("xml") ? "response.xml" : "response.bin" }; if (dialog.ShowDialog(this) == DialogResult.OK) File.WriteAllBytes(dialog.FileName, response.Bytes); });
         actions.Controls.Add(pretty); actions.Controls.Add(responseSave);
