@@ -39,7 +39,9 @@ public class ModbusTests
         var served = new ModbusSettings { Port = port, TableSize = 100, TimeoutMilliseconds = 5000, InitialValues = [new ModbusInitialValue { Area = ModbusArea.HoldingRegisters, Address = 5, Value = 1234 }] };
         var clientSettings = new ModbusSettings { Port = port, TimeoutMilliseconds = 5000 };
         using var server = new ModbusWindow(true, () => served);
-        using var client = new ModbusWindow(false, () => clientSettings);
+        using var client = new ModbusWindow(false, () => clientSettings) { Width = 1200 };
+        client.Show(); // Mono sizes a tool-strip text box to its text: each keeps its width, so 40001 shows whole
+        Assert.All(client.Controls.OfType<ToolStrip>().Single().Items.OfType<ToolStripTextBox>(), box => Assert.True(box.TextBox.Width >= 50, box.ToolTipText));
         SynchronizationContext.SetSynchronizationContext(null); // no message loop here: the windows' awaits resume on the pool
         await server.ConnectAsync();
         await client.ConnectAsync();

@@ -16,10 +16,10 @@ public sealed class ModbusWindow : DockContent
     private readonly DataGridView table = new() { Dock = DockStyle.Fill, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
     private readonly System.Windows.Forms.Timer timer = new() { Interval = 100 };
     private readonly ToolStripComboBox function = new() { DropDownStyle = ComboBoxStyle.DropDownList, AutoSize = false, Width = 190 };
-    private readonly ToolStripTextBox address = new() { Text = "0", Width = 50, ToolTipText = "Zero-based start address (read address for 17)." };
-    private readonly ToolStripTextBox quantity = new() { Text = "10", Width = 40, ToolTipText = "Number of values to read or show." };
+    private readonly ToolStripTextBox address = new() { Text = "0", Width = 50, TextBox = { MinimumSize = new Size(50, 0) }, ToolTipText = "Zero-based start address (read address for 17)." };
+    private readonly ToolStripTextBox quantity = new() { Text = "10", Width = 50, TextBox = { MinimumSize = new Size(50, 0) }, ToolTipText = "Number of values to read or show." };
     private readonly ToolStripTextBox values = new() { Width = 120, TextBox = { MinimumSize = new Size(120, 0) }, ToolTipText = "Write values, comma separated (coils 0 or 1; 16: AND mask, OR mask)." };
-    private readonly ToolStripTextBox writeAddress = new() { Text = "0", Width = 50, ToolTipText = "Write address for function 17." };
+    private readonly ToolStripTextBox writeAddress = new() { Text = "0", Width = 50, TextBox = { MinimumSize = new Size(50, 0) }, ToolTipText = "Write address for function 17." };
     private readonly ToolStripButton poll = new("Poll") { CheckOnClick = true, ToolTipText = "Repeat the read at the poll interval of the Modbus settings." };
     private readonly ToolStripLabel reply = new();
     private Session? session;
