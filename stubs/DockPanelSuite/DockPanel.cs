@@ -81,6 +81,13 @@ namespace WeifenLuo.WinFormsUI.Docking
             ApplySizes();
             base.OnSizeChanged(e);
         }
+
+        /// <summary>Disposes every content it holds: shown ones go with the control tree, hidden ones are in none.</summary>
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            if (disposing) foreach (var content in mContents.OfType<Form>().ToList()) content.Dispose();
+        }
         #endregion
 
         #region Save and load
