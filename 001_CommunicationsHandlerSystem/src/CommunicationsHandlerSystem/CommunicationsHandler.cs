@@ -949,6 +949,15 @@ namespace CommunicationsHandlerSystem
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                if (ReferenceEquals(client, mTCP_Connect_Socket))
+                {
+                    MPortsAlreadOpen = false;
+                    ConnectionEvents?.Invoke(this, new ConnectionArgs
+                    {
+                        connectionEventTypes = ConnectionEventTypes.Disconnected,
+                        Message = "Remote device has disconnected: " + e.Message
+                    });
+                }
             }
         }
         private void TCP_Connect_SendData(IAsyncResult iar)
@@ -956,7 +965,14 @@ namespace CommunicationsHandlerSystem
             var client = (Socket)iar.AsyncState;
 
             // Complete sending the data to the remote device.
-            int bytesSent = client.EndSend(iar);
+            try
+            {
+                int bytesSent = client.EndSend(iar);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e.Message);
+            }
         }
 
         // TCP Listen Setup
@@ -1091,7 +1107,18 @@ namespace CommunicationsHandlerSystem
             // Benign during replacement/close; the orchestrating operation
             // publishes the single state-changing outcome.
             catch (ObjectDisposedException) { }
-            catch (SocketException) { }
+            catch (SocketException e)
+            {
+                if (!ReferenceEquals(client, mTCP_Listener_Handler_Socket))
+                    return;
+                Console.WriteLine(e.Message);
+                MPortsAlreadOpen = false;
+                ConnectionEvents?.Invoke(this, new ConnectionArgs
+                {
+                    connectionEventTypes = ConnectionEventTypes.Disconnected,
+                    Message = "Remote device has disconnected: " + e.Message
+                });
+            }
 
         }
 
@@ -1690,10 +1717,11 @@ namespace CommunicationsHandlerSystem
                     MatchCollection mc;
 
                     if (ReceiveTermMode == ReceiveTermMode.StartEndTerminators)
-                        mc = Regex.Matches(sData, "(" + STX + ".*?" + ETX + ")", RegexOptions.Singleline);
+                        mc = Regex.Matches(sData, "(" + Regex.Escape(STX) + ".*?" + Regex.Escape(ETX) + ")", RegexOptions.Singleline);
                     else
                         mc = Regex.Matches(sData, mRegExPatternForMessageDetection, RegexOptions.Singleline);
 
+                    int removed = 0;
                     foreach (Match m in mc)
                     {
                         if (m.Value.Length > 0)
@@ -1710,7 +1738,8 @@ namespace CommunicationsHandlerSystem
                                 STX = mStartTerminatorsReading,
             ETX = mEndTerminatorsForReading
                             };
-                            mByteBufferList.RemoveRange(0, m.Groups[0].Length);
+                            mByteBufferList.RemoveRange(0, m.Index + m.Length - removed);
+                            removed = m.Index + m.Length;
 
                             if (MessageReceived != null)
                             {
