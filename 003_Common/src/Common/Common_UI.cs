@@ -89,7 +89,7 @@ namespace Common_UI
                     return value;
 
                 MemoEditor objMemoEditor = new MemoEditor();
-                objMemoEditor.NoteText = (string)((string)value).Clone();
+                objMemoEditor.NoteText = (string)((string)value ?? "").Clone();
                 edSvc.ShowDialog(objMemoEditor);
 
                 if (objMemoEditor.DialogResult == DialogResult.OK)
