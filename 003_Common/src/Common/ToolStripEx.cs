@@ -26,7 +26,7 @@ namespace Common
         {
             base.WndProc(ref m);
 
-            if ((m.Msg == NativeConstants.WM_MOUSEACTIVATE) && (m.Result == (nint)NativeConstants.MA_ACTIVATEANDEAT))
+            if (clickThrough && (m.Msg == NativeConstants.WM_MOUSEACTIVATE) && (m.Result == (nint)NativeConstants.MA_ACTIVATEANDEAT))
             {
                 m.Result = (nint)NativeConstants.MA_ACTIVATE;
             }
