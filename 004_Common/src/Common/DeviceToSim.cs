@@ -206,7 +206,7 @@ namespace Common
 
             if (String.IsNullOrEmpty(VariablesAsString) == false)
             {
-                string pattern = "%([a-zA-Z_]*)%;? ?";
+                string pattern = "%([a-zA-Z0-9_]*)%;? ?";
                 MatchCollection matches = Regex.Matches(VariablesAsString, pattern);
 
                 // REGULAR EXPRESSION TESTER
