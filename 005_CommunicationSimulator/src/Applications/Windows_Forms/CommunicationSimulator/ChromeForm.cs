@@ -51,6 +51,8 @@ namespace CommunicationSimulator
             if (mCanReceiveDockableWindow.DataGridView.CurrentCell is null
                 || mCanReceiveDockableWindow.DataGridView.CurrentCell.OwningColumn.Name != "DATA")
             {
+                textbox.ReadOnly = false;
+                textbox.MouseUp -= TextBox1_MouseUp;
                 return;
             }
 
