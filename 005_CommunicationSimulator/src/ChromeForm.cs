@@ -598,7 +598,7 @@ namespace CommunicationSimulator
             }
             foreach( SimulatorWindow window in windows.Keys )
             {
-                if( !visibleWindows.Contains( window ) ) { ScriptWindowVisibilityRequested( window, false ); }
+                if( !visibleWindows.Contains( window ) && windows[window] != null ) { ScriptWindowVisibilityRequested( window, false ); }
             }
             foreach( SimulatorWindow window in visibleWindows.Distinct() ) { ScriptWindowVisibilityRequested( window, true ); }
         }
