@@ -240,6 +240,7 @@ namespace CommunicationSimulator
                     catch (System.FormatException e)
                     {
                         MessageBox.Show(e.Message);
+                        return;
                     }
                     communicationsHelper.Device2IP = System.Net.IPAddress.Parse(mSimulatorSettings.Device2_IP);
 
