@@ -50,7 +50,8 @@ namespace CommunicationSimulator
                 !double.IsFinite(min)) || (a.Maximum is { } max && !double.IsFinite(max)) ||
                 (a.Minimum is { } low && a.Maximum is { } high && low >= high)))
                 throw new ArgumentException("Invalid chart axes/time span.");
-            scales.Clear(); hiddenAxes.Clear(); manualYAxes.Clear(); lockedAutoAxes.Clear(); axisOrder.Clear();
+            scales.Clear(); hiddenAxes.Clear(); manualYAxes.Clear(); lockedAutoAxes.Clear(); axisOrder.Clear(); valueAxes.Clear();
+            model.Axes.Clear(); model.Axes.Add(timeAxis);
             foreach (var a in axes)
             {
                 scales[a.Name] = [a.Minimum ?? double.NaN, a.Maximum ?? double.NaN];
@@ -535,6 +536,7 @@ namespace CommunicationSimulator
                 !double.TryParse(text, System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out number) || double.IsNaN(number) || double.IsInfinity(number)))
             { row.ErrorText = "Enter a finite number or leave blank for automatic scaling."; e.Cancel = true; return; }
+            if (number.Equals(values[e.ColumnIndex - 4])) { row.ErrorText = ""; return; }
             values[e.ColumnIndex - 4] = number;
             if (!double.IsNaN(values[0]) && !double.IsNaN(values[1]) && values[0] >= values[1])
             { row.ErrorText = "Min must be less than Max."; e.Cancel = true; return; }
