@@ -515,6 +515,10 @@ namespace CommunicationSimulator
         {
             if (mCurrentlyRepeating == false)
             {
+                if (!double.TryParse(mCommunicationsDockableWindow.RepeatDelayTextbox.Text, out _))
+                {
+                    return;
+                }
                 this.mCommunicationsDockableWindow.RepeatButton.Text = "Stop";
                 mCurrentlyRepeating = true;
                 this.mCommunicationsDockableWindow.SendButton.Enabled = false;
@@ -578,6 +582,10 @@ namespace CommunicationSimulator
                 else if (res == System.Windows.Forms.DialogResult.Yes)
                 {
                     this.toolStripButton_Save_Click("", null);
+                    if (mSettingsDirty)
+                    {
+                        return;
+                    }
                 }
             }
 
