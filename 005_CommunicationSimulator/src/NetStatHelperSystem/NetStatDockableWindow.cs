@@ -39,8 +39,9 @@ namespace NetStatHelperSystem
             TcpConnectionInformation[] connections = properties.GetActiveTcpConnections();
             foreach (TcpConnectionInformation c in connections.OrderBy(c => c.LocalEndPoint.Port))
                 mGrid.Rows.Add("TCP", c.LocalEndPoint.ToString(), c.RemoteEndPoint.ToString(), c.State.ToString());
-            // Mono lists listeners among the connections (and connection ends among the listeners): add the rest only.
-            foreach (var l in properties.GetActiveTcpListeners().Where(l => !connections.Any(c => c.LocalEndPoint.Equals(l))).OrderBy(l => l.Port))
+            // Mono lists listeners among the connections (and connection ends among the listeners): there add the rest only.
+            bool listenersListed = connections.Any(c => c.State == TcpState.Listen);
+            foreach (var l in properties.GetActiveTcpListeners().Where(l => !listenersListed || !connections.Any(c => c.LocalEndPoint.Equals(l))).OrderBy(l => l.Port))
                 mGrid.Rows.Add("TCP", l.ToString(), "", "Listen");
             foreach (var l in properties.GetActiveUdpListeners().OrderBy(l => l.Port))
                 mGrid.Rows.Add("UDP", l.ToString(), "", "");
