@@ -57,7 +57,7 @@ namespace CommunicationSimulator.Sniffing
                     var f = e.Value;
                     foreach (var p in f.Pending.ToArray()) if (utc - p.Value.Utc > TimeSpan.FromSeconds(5)) { Mark(f, p.Value, "timeout", utc); Transaction(f, p.Value.Unit, p.Value.Tid, p.Value.Pdu[0], "timeout", "No captured reply", utc); f.Pending.Remove(p.Key); }
                     foreach (var d in new[] { f.Client, f.Server }) if (d.Waiting.Count > 0 && utc - d.Gap > TimeSpan.FromSeconds(2)) { Invalidate(f, "TCP gap", utc); d.Waiting.Clear(); d.Buffer.Clear(); d.Next = null; }
-                    if (serial != SerialDecodeProtocol.Raw)
+                    if (serial != SerialDecodeProtocol.Raw && e.Key == "Serial")
                         foreach (var d in new[] { f.Client, f.Server }) if (d.Buffer.Count > 0 && utc - d.Last > TimeSpan.FromSeconds(1)) { d.Buffer.Clear(); Invalidate(f, "serial partial frame expired", utc); }
                     if (utc - f.Last > TimeSpan.FromMinutes(2)) { Invalidate(f, "idle flow expired", utc); flows.Remove(e.Key); }
                 }
@@ -254,20 +254,20 @@ namespace CommunicationSimulator.Sniffing
             int key = tid < 0 ? unit : unit << 16 | tid;
             if (request)
             {
-                if (serial != SerialDecodeProtocol.Raw && unit == 0 && fc is >= 1 and <= 4) { Transaction(f, unit, tid, fc, "invalid broadcast read", "Serial broadcasts must be writes", utc); return; }
+                if (serial != SerialDecodeProtocol.Raw && tid < 0 && unit == 0 && fc is >= 1 and <= 4) { Transaction(f, unit, tid, fc, "invalid broadcast read", "Serial broadcasts must be writes", utc); return; }
                 if (!RequestValid(p)) { Transaction(f, unit, tid, fc, "unsupported/invalid request", "Supported functions: 01–06, 0F, 10", utc); return; }
                 var ambiguous = f.Pending.TryGetValue(key, out var previous);
                 if (ambiguous) { Mark(f, previous!, "request replaced / ambiguous", utc); Transaction(f, unit, tid, fc, "request replaced", "Previous request unresolved; replies cannot be assigned safely", utc); }
                 if (f.Pending.Count >= 256) { var old = f.Pending.OrderBy(x => x.Value.Utc).First(); Mark(f, old.Value, "pending limit", utc); Transaction(f, old.Value.Unit, old.Value.Tid, old.Value.Pdu[0], "pending limit", "Oldest unresolved request evicted", utc); f.Pending.Remove(old.Key); }
                 var r = new Request { Pdu = p, Unit = unit, Tid = tid, Utc = utc, Ambiguous = ambiguous };
-                if (serial == SerialDecodeProtocol.Raw || unit != 0) f.Pending[key] = r;
+                if (serial == SerialDecodeProtocol.Raw || tid >= 0 || unit != 0) f.Pending[key] = r;
                 if (fc is 5 or 6) Set(f, r, W(p, 1), fc == 5 ? (W(p, 3) != 0 ? 1 : 0) : W(p, 3), true, "requested", utc);
                 if (fc is 15 or 16) for (int i = 0; i < W(p,3); i++) Set(f, r, W(p,1)+i, fc==15 ? ((p[6+i/8]>>(i%8))&1) : W(p,6+i*2), true, "requested", utc);
-                Transaction(f, unit, tid, fc, serial != SerialDecodeProtocol.Raw && unit == 0 ? "broadcast request" : "request", "address " + W(p,1) + (fc is 5 or 6 ? "" : " count " + W(p,3)) + " PDU=" + Convert.ToHexString(p), utc);
+                Transaction(f, unit, tid, fc, serial != SerialDecodeProtocol.Raw && tid < 0 && unit == 0 ? "broadcast request" : "request", "address " + W(p,1) + (fc is 5 or 6 ? "" : " count " + W(p,3)) + " PDU=" + Convert.ToHexString(p), utc);
             }
             else
             {
-                if (serial != SerialDecodeProtocol.Raw && unit == 0) { Transaction(f, unit, tid, fc, "invalid broadcast reply", "No reply is expected", utc); return; }
+                if (serial != SerialDecodeProtocol.Raw && tid < 0 && unit == 0) { Transaction(f, unit, tid, fc, "invalid broadcast reply", "No reply is expected", utc); return; }
                 if (!f.Pending.TryGetValue(key, out var r)) { Transaction(f, unit, tid, fc, "orphan reply", "No captured request; addresses unknown", utc); return; }
                 if (r.Ambiguous) { f.Pending.Remove(key); Mark(f, r, "ambiguous reply", utc); Transaction(f, unit, tid, fc, "ambiguous reply", "Overlapping requests; server values not assigned", utc); return; }
                 if ((fc & 0x7f) != r.Pdu[0]) { Transaction(f, unit, tid, fc, "unmatched function", "Pending request retained", utc); return; }
