@@ -257,7 +257,7 @@ namespace CommunicationSimulator
             {
                 if (webSniffer.ProxyRunning)
                 {
-                    return StartModuleJob("web_sniffer", () => CompleteSnifferClose(), null);
+                    return StartModuleJob("web_sniffer", () => webSniffer.StopProxyAsync(), null);
                 }
                 CloseAllCommunications();
                 return AiConnectionStatus();
