@@ -75,7 +75,7 @@ public class AutoResponseEditor : DockContent
 
     private void EditLongText(object sender, DataGridViewCellEventArgs e)
     {
-        if (e.RowIndex < 0 || e.RowIndex >= mDraft.Count) return;
+        if (e.RowIndex < 0 || e.RowIndex >= mDraft.Count || e.ColumnIndex < 0) return;
         string property = mGrid.Columns[e.ColumnIndex].DataPropertyName;
         if (property != "ReceivedMessagePattern" && property != "ResponseMessage") return;
         mGrid.EndEdit();
