@@ -240,13 +240,13 @@ public class MessageHandler
                 {
                     response = ReplaceAllTokensInString(arl.ReceivedMessagePattern!, bdt);
                 }
-                else if (arl.ReceivedMessagePattern!.Replace(" ", "").Replace("-", "").Length % 2 == 0 && Regex.IsMatch(arl.ReceivedMessagePattern!, @"[A-Fa-f0-9 -]"))
+                else if (arl.ReceivedMessagePattern!.Replace(" ", "").Replace("-", "").Length % 2 == 0 && Regex.IsMatch(arl.ReceivedMessagePattern!, @"^[A-Fa-f0-9 -]+$"))
                 {
                     response = mEncoder.GetString(Utilities.HexStringToByteArray(arl.ReceivedMessagePattern!));
                 }
                 else
                 {
-                    return new byte[0];
+                    continue;
                 }
 
                 if (String.Equals(response, ReceivedMessage))
@@ -264,13 +264,13 @@ public class MessageHandler
                 {
                     response = ReplaceAllTokensInString(arl.ReceivedMessagePattern!, bdt);
                 }
-                else if (arl.ReceivedMessagePattern!.Replace(" ", "").Replace("-", "").Length % 2 == 0 && Regex.IsMatch(arl.ReceivedMessagePattern!, @"[A-Fa-f0-9 -]"))
+                else if (arl.ReceivedMessagePattern!.Replace(" ", "").Replace("-", "").Length % 2 == 0 && Regex.IsMatch(arl.ReceivedMessagePattern!, @"^[A-Fa-f0-9 -]+$"))
                 {
                     response = mEncoder.GetString(Utilities.HexStringToByteArray(arl.ReceivedMessagePattern!));
                 }
                 else
                 {
-                    return new byte[0];
+                    continue;
                 }
 
                 if (ReceivedMessage.Length >= response.Length && string.Equals(response, ReceivedMessage.Substring(0, response.Length)))
@@ -288,13 +288,13 @@ public class MessageHandler
                 {
                     contains = ReplaceAllTokensInString(arl.ReceivedMessagePattern!, bdt);
                 }
-                else if (arl.ReceivedMessagePattern!.Replace(" ", "").Replace("-", "").Length % 2 == 0 && Regex.IsMatch(arl.ReceivedMessagePattern!, @"[A-Fa-f0-9 -]"))
+                else if (arl.ReceivedMessagePattern!.Replace(" ", "").Replace("-", "").Length % 2 == 0 && Regex.IsMatch(arl.ReceivedMessagePattern!, @"^[A-Fa-f0-9 -]+$"))
                 {
                     contains = mEncoder.GetString(Utilities.HexStringToByteArray(arl.ReceivedMessagePattern!));
                 }
                 else
                 {
-                    return new byte[0];
+                    continue;
                 }
 
                 if (ReceivedMessage.Contains(contains))
@@ -314,13 +314,13 @@ public class MessageHandler
                     {
                         response = ReplaceAllTokensInString(arl.ReceivedMessagePattern!, bdt);
                     }
-                    else if (arl.ReceivedMessagePattern!.Replace(" ", "").Replace("-", "").Length % 2 == 0 && Regex.IsMatch(arl.ReceivedMessagePattern!, @"[A-Fa-f0-9 -]"))
+                    else if (arl.ReceivedMessagePattern!.Replace(" ", "").Replace("-", "").Length % 2 == 0 && Regex.IsMatch(arl.ReceivedMessagePattern!, @"^[A-Fa-f0-9 -]+$"))
                     {
                         response = mEncoder.GetString(Utilities.HexStringToByteArray(arl.ReceivedMessagePattern!));
                     }
                     else
                     {
-                        return new byte[0];
+                        continue;
                     }
 
                     Match match = Regex.Match(ReceivedMessage, response);
