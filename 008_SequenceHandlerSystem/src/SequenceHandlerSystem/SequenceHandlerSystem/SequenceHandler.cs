@@ -483,6 +483,9 @@ namespace SequenceHandlerSystem
                 string gotoTrue = l.IfPassGoto.Trim();
                 switch (l.Mode)
                 {
+                    default:
+                        StopOnNonIntegerCompare(l);
+                        break;
                     case SequenceLineMode.GOTOIfGreaterThan when int.TryParse(lhs_eval, out int left_int) && int.TryParse(rhs_eval, out int right_int):
                         if (left_int > right_int)
                         {
@@ -584,6 +587,9 @@ namespace SequenceHandlerSystem
                 string gotoTrue = l.IfPassGoto.Trim();
                 switch (l.Mode)
                 {
+                    default:
+                        StopOnNonIntegerCompare(l);
+                        break;
                     case SequenceLineMode.GOTOIfLessThan when int.TryParse(lhs_eval, out int left_int) && int.TryParse(rhs_eval, out int right_int):
                         if (left_int < right_int)
                         {
@@ -688,7 +694,7 @@ namespace SequenceHandlerSystem
                     {
                         seqTimer.Stop();
                         seqTimer.Period = 1;
-                        if (currentLineIndex < Sequence.SequenceLines.Count)
+                        if (gotoLine - 1 < Sequence.SequenceLines.Count)
                         {
                             PrintToMessageWindow("TIMEOUT-JUMP for mode " + l.Mode + " @ Line: " + (currentLineIndex + 1) +
                                                  " Jump To line: " + gotoLine);
@@ -703,7 +709,7 @@ namespace SequenceHandlerSystem
                             ThreadHelpers.EnableToolStripItem(SequenceBuilderDockableWindow,
                                 SequenceBuilderDockableWindow.PlayButton, true);
                             ((DataGridView) SequenceBuilderDockableWindow.Controls["dataGridView"])
-                                .Rows[currentLineIndex - 1].DefaultCellStyle
+                                .Rows[currentLineIndex].DefaultCellStyle
                                 .BackColor = Color.LightGreen;
                             PrintToMessageWindow("END OF SEQUENCE @ Line: " + (currentLineIndex + 1));
                         }
@@ -871,6 +877,19 @@ namespace SequenceHandlerSystem
         }
 
         #region Acquire Pkt and setting stuff
+
+        private void StopOnNonIntegerCompare(SequenceLine l)
+        {
+            PrintToMessageWindow("COMPARE-STOP non-integer value for mode " + l.Mode + " @ Line: " + (currentLineIndex + 1));
+            ThreadHelpers.EnableToolStripItem(SequenceBuilderDockableWindow,
+                SequenceBuilderDockableWindow.StopButton, false);
+
+            ThreadHelpers.EnableToolStripItem(SequenceBuilderDockableWindow,
+                SequenceBuilderDockableWindow.PlayButton, true);
+            ((DataGridView) SequenceBuilderDockableWindow.Controls["dataGridView"]).Rows[currentLineIndex]
+                .DefaultCellStyle.BackColor = Color.LightPink;
+            waitingOnMatch = false;
+        }
 
         private void PrintToMessageWindow(string message)
         {
