@@ -63,7 +63,12 @@ internal static class UpdateWorkflow
                 {
                     restarted.CloseMainWindow();
                     using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-                    await restarted.WaitForExitAsync(wait.Token).ConfigureAwait(false);
+                    try { await restarted.WaitForExitAsync(wait.Token).ConfigureAwait(false); }
+                    catch (OperationCanceledException)
+                    {
+                        restarted.Kill();
+                        await restarted.WaitForExitAsync().ConfigureAwait(false);
+                    }
                 }
                 throw new IOException("The updated simulator did not confirm startup.");
             }
