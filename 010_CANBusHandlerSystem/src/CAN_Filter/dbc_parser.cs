@@ -191,6 +191,7 @@ internal static class DbcParser
         string kind = tokens[0];
         if (kind != "CM_" && kind != "SIG_VALTYPE_" && kind != "SG_MUL_VAL_" && kind != "VAL_") return;
         if (kind == "CM_" && tokens.Length > 1 && tokens[1] != "BO_" && tokens[1] != "SG_") return;
+        if (kind == "VAL_" && tokens.Length > 1 && !Match(tokens[1], @"^\d+$").Success) return;
         int index = kind == "CM_" ? 2 : 1;
         if (tokens.Length <= index + 1) throw new FormatException("Malformed " + kind + " metadata.");
         if (!messages.TryGetValue(MessageKey(tokens[index]), out var message)) throw new FormatException("Metadata references an undefined message.");
