@@ -1033,7 +1033,7 @@ namespace CanCommunication
 
 				messageBytes = (byte[])canMessage.RawBytes.Clone();
 				BitArray bitArray = new BitArray(messageBytes);
-				if (length == 4 && localDataType == CanBusDataType.Default)
+				if (localDataType == CanBusDataType.RawHex)
 				{
 					byte bitResult = 0;
 					for (int i = 0; i < length; i++)
