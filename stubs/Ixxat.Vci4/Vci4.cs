@@ -27,9 +27,9 @@ namespace Ixxat.Vci4
 
 namespace Ixxat.Vci4.Bal
 {
-	public interface IBalObject
+	public interface IBalObject : IDisposable
 	{
-		object OpenSocket(byte portNumber, Type socketType);
+		IDisposable OpenSocket(byte portNumber, Type socketType);
 	}
 }
 

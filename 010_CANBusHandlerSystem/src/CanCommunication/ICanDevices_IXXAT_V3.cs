@@ -20,7 +20,10 @@ namespace CanCommunication
                     _dienst.DeviceFriendlyName = _dienst.HardwareID;
                     _dienst.DeviceDescription = "IXXAT " + obj.Description;
 
-                    obj.OpenBusAccessLayer().OpenSocket(0, typeof(ICanSocket));
+                    using (var bal = obj.OpenBusAccessLayer())
+                    using (var socket = bal.OpenSocket(0, typeof(ICanSocket)))
+                    {
+                    }
 
                     returnlist.Add(_dienst);
 
