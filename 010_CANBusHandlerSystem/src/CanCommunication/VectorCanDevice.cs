@@ -174,10 +174,11 @@ namespace CanCommunication
 
         internal static byte[] EncodeFrame(CanFrame frame)
         {
-            const uint FLAG_EXT = 0x80000000;
+            const uint FLAG_EXT = 0x80000000; const ushort FLAG_RTR = 0x10;
             byte[] message = new byte[48]; message[0] = 10;
             Array.Copy(BitConverter.GetBytes(frame.Id | (uint)(frame.Extended ? FLAG_EXT : 0)), 0, message, 16, 4);
-            Array.Copy(BitConverter.GetBytes((ushort)frame.Data.Length), 0, message, 22, 2);
+            if (frame.Remote) Array.Copy(BitConverter.GetBytes(FLAG_RTR), 0, message, 20, 2);
+            Array.Copy(BitConverter.GetBytes((ushort)(frame.Remote ? frame.Dlc : frame.Data.Length)), 0, message, 22, 2);
             Array.Copy(frame.Data, 0, message, 32, frame.Data.Length); return message;
         }
 
@@ -375,7 +376,7 @@ namespace CanCommunication
         protected override void TransmitNative(CanFrame frame)
         {
             byte[] message = new byte[16]; Array.Copy(BitConverter.GetBytes(frame.Id), message, 4);
-            message[4] = (byte)(frame.Extended ? 2 : 0); message[5] = (byte)frame.Data.Length; Array.Copy(frame.Data, 0, message, 6, frame.Data.Length);
+            message[4] = (byte)((frame.Extended ? 2 : 0) | (frame.Remote ? 1 : 0)); message[5] = (byte)(frame.Remote ? frame.Dlc : frame.Data.Length); Array.Copy(frame.Data, 0, message, 6, frame.Data.Length);
             Check(api.Write(handle, message), "queue transmit");
         }
     }
