@@ -377,15 +377,23 @@ namespace CanCommunication
             // Show or hide rows by the bound message's Notes. A row being hidden must not stay current,
             // so its edit is cancelled first.
             string text = notesFilter.Text.Trim();
-            foreach (DataGridViewRow row in dataGridView_CanBus.Rows)
+            bool Shown(DataGridViewRow row) => text.Length == 0 || ((row.DataBoundItem as CanRxMessage)?.Notes ?? "").Contains(text, StringComparison.OrdinalIgnoreCase);
+            var manager = dataGridView_CanBus.DataSource == null ? null
+                : dataGridView_CanBus.BindingContext?[dataGridView_CanBus.DataSource, dataGridView_CanBus.DataMember] as CurrencyManager;
+            // Rows to show first: the row at the binding position cannot be hidden, so the position moves to a shown row.
+            foreach (DataGridViewRow row in dataGridView_CanBus.Rows.Cast<DataGridViewRow>().OrderBy(r => !Shown(r)).ToArray())
             {
-                var frame = row.DataBoundItem as CanRxMessage;
-                bool visible = text.Length == 0 || (frame?.Notes ?? "").Contains(text, StringComparison.OrdinalIgnoreCase);
+                bool visible = Shown(row);
                 if (row.Visible == visible) continue;
                 if (!visible && dataGridView_CanBus.CurrentCell?.RowIndex == row.Index)
                 {
                     dataGridView_CanBus.CancelEdit();
                     dataGridView_CanBus.CurrentCell = null;
+                }
+                if (!visible && manager?.Position == row.Index)
+                {
+                    if (dataGridView_CanBus.Rows.Cast<DataGridViewRow>().FirstOrDefault(Shown) is not { } shown) continue;
+                    manager.Position = shown.Index;
                 }
                 row.Visible = visible;
             }
