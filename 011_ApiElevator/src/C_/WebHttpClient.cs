@@ -40,6 +40,7 @@ public sealed class WebHttpClientDockableWindow : DockContent
         method = Choice("GET", "POST", "PUT", "PATCH", "DELETE", "HEAD", "OPTIONS");
         bodyMode = Choice("None", "JSON", "XML", "Text", "Form", "Multipart", "File");
         contentType = Choice("application/json", "application/xml", "text/plain");
+        contentType.DropDownStyle = ComboBoxStyle.DropDown;
         var (format, minify, copy) = WebServiceClient.CreateBodyTools(() => body.Editor.Text, value => body.SetText(value, contentType.Text), value => summary.Text = value);
         body = new(bodyMode, format, minify, copy, Path.Combine(WebServiceClient.SettingsDirectory(), "WebClient.Body.xml"));
         body.Dock = DockStyle.Fill;
@@ -80,7 +81,8 @@ public sealed class WebHttpClientDockableWindow : DockContent
         AddTab(requestTabs, "Variables", CreatePairPanel(variables, "Optional variables. When several rows share a name, each row produces a separate request."));
         AddTab(requestTabs, "Options", BuildOptions());
         responseTabs = new() { Dock = DockStyle.Fill };
-        panes = new() { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, SplitterDistance = 460 };
+        panes = new() { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
+        Load += (_, _) => panes.SplitterDistance = Math.Max(panes.Panel1MinSize, Math.Min(460, panes.Height - panes.Panel2MinSize - panes.SplitterWidth));
         Text = "Web Client"; TabText = "Web Client"; ToolTipText = "Compose and inspect HTTP/HTTPS web requests";
         var top = new Panel { Dock = DockStyle.Top, Height = 44, Padding = new(6) };
         Fill(headers, [new() { Name = "Accept", Value = "*/*" }, new() { Name = "User-Agent", Value = WebServiceClient.UserAgent }]);
