@@ -23,7 +23,7 @@ namespace EtherCatCommunication {
 
         public int? SlavePosition { get; init; }
 
-        internal string StableMappingId { get; } = Session + ":" + StationAddress + ":" + EsiSha256 + ":" + PdoIndex + ":" +
+        internal string StableMappingId => Session + ":" + StationAddress + ":" + EsiSha256 + ":" + PdoIndex + ":" +
             ObjectIndex + ":" + SubIndex + ":" + LogicalBit + ":" + BitLength + ":" + Direction + ":" + DataType + ":" + Name + ":" + MappingVersion;
 
         public string MappingId => Session + ":" + StationAddress + ":" + EsiSha256 + ":" + PdoIndex + ":" +
