@@ -263,7 +263,7 @@ public sealed class RecordingAnalysis
             if (segment?.AmbiguousFrames > 0) warnings.Add("This segment contains " + segment.AmbiguousFrames + " frames with uncertain session assignment");
             RecordingWarning = warnings.Count == 0 ? null : string.Join(". ", warnings);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidOperationException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidOperationException or InvalidDataException)
         {
             RecordingWarning = "Recording index could not be read: " + ex.Message;
         }
