@@ -142,7 +142,7 @@ namespace CanCommunication
 
     protected override void TransmitNative(CanFrame frame)
     {
-      KvaserNative.Check(KvaserNative.canWrite(handles[frame.Channel], (int)frame.Id, frame.Data, (uint)frame.Data.Length, frame.Extended ? KvaserNative.canMSG_EXT : KvaserNative.canMSG_STD), "queue transmit");
+      KvaserNative.Check(KvaserNative.canWrite(handles[frame.Channel], (int)frame.Id, frame.Data, (uint)(frame.Remote ? frame.Dlc : frame.Data.Length), (frame.Extended ? KvaserNative.canMSG_EXT : KvaserNative.canMSG_STD) | (frame.Remote ? KvaserNative.canMSG_RTR : 0)), "queue transmit");
     }
   }
 }
