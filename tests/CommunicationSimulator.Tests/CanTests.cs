@@ -65,6 +65,7 @@ public class CanTests
              SG_ Pressure m1 : 40|16@1+ (0.1,0) [0|6553.5] "kPa" Dash
              SG_ Level m2 : 40|8@1+ (1,0) [0|255] "%" Dash
             VAL_ 256 Mode 0 "Off" 1 "Run" 2 "Idle" ;
+            VAL_ IgnitionSwitch 0 "Off" 1 "On" ;
             """));
         Assert.Equal("", bus.Channel1CanBusDescriptorFile.LastError);
         bus.AddOrUpdateCanMessage(Frame("1", "256", 0x10, 0x27, 0x12, 0x30, 0x01, 0xE8, 0x03, 0x00));

@@ -79,6 +79,7 @@ public class EngineTests
 
     [Theory]
     [InlineData(ReceiveTermMode.STX_ETX_Bytes, "\u0002ab\u0003\u0002c", "d\u0003", "\u0002ab\u0003|\u0002cd\u0003")]
+    [InlineData(ReceiveTermMode.STX_ETX_Bytes, "xyz\u0002a\u0003", "\u0002b\u0003", "\u0002a\u0003|\u0002b\u0003")] // bytes before the start are dropped
     [InlineData(ReceiveTermMode.Byte_Count, "abcd", "efg", "abc|def")]
     [InlineData(ReceiveTermMode.Timeout, "ab", "cd", "abcd")]
     public void TcpClientToServerFramesMessages(ReceiveTermMode mode, string first, string second, string expected)

@@ -103,6 +103,8 @@ public class EtherCatTests
         Assert.Equal(6, analysis.TotalFrames);
         Assert.True(analysis.SessionCount >= 2);
         Assert.Equal(0, analysis.MalformedFrames);
+        File.WriteAllText(path + ".index.json", "{\"FormatVersion\":2}"); // an index of another version is a warning, the frames still load
+        Assert.StartsWith("Recording index could not be read", RecordingAnalysis.Load(path).RecordingWarning);
         Directory.Delete(dir, true);
     }
 

@@ -66,6 +66,19 @@ public class MessageTests
     }
 
     [Fact]
+    public void HexModeSkipsARuleWhosePatternIsNotHexAndAnswersFromTheNext()
+    {
+        var handler = Handler();
+        handler.AutoResponseLines = new AutoResponseLines
+        {
+            new() { Mode = PatternMatchMode.Exact, ReceivedMessagePattern = "PING", ResponseMessage = "00" },
+            new() { Mode = PatternMatchMode.Exact, ReceivedMessagePattern = "01 02", ResponseMessage = "4F 4B" },
+        };
+        var packet = new MessagePacket { Data = [1, 2], DataPacket = new DataPacket() };
+        Assert.Equal("OK", Latin1.GetString(handler.CheckForAutoResponse(packet.Data, packet, BracketDataType.Decimal, SendBoxConverter.Hex)));
+    }
+
+    [Fact]
     public void ScriptHooksChangeWhatIsReceivedAndSent()
     {
         string code = Template
