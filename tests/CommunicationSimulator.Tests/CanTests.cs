@@ -90,6 +90,19 @@ public class CanTests
     }
 
     [Fact]
+    public void NotesFilterHidesTheRowsWhoseNotesDoNotMatchTheFirstRowToo()
+    {
+        var bus = new CanBus();
+        foreach (string id in new[] { "100", "101", "102" }) bus.AddOrUpdateCanMessage(Frame("1", id, 1));
+        bus.CanMessages[2].Notes = "brake";
+        using var window = new CanReceiveDockableWindow { CanBus = bus };
+        window.DataGridView.DataSource = bus.CanMessages;
+        window.Show();
+        window.Controls.OfType<ToolStrip>().SelectMany(t => t.Items.OfType<ToolStripTextBox>()).Single(b => b.Name == "notesFilter").Text = "BRAKE";
+        Assert.Equal(new[] { false, false, true }, window.DataGridView.Rows.Cast<DataGridViewRow>().Select(r => r.Visible));
+    }
+
+    [Fact]
     public void CcpDaqFrameIsDecodedByTheA2lFile()
     {
         var bus = new CanBus();
