@@ -65,6 +65,7 @@ public class CanTests
              SG_ Pressure m1 : 40|16@1+ (0.1,0) [0|6553.5] "kPa" Dash
              SG_ Level m2 : 40|8@1+ (1,0) [0|255] "%" Dash
             VAL_ 256 Mode 0 "Off" 1 "Run" 2 "Idle" ;
+            VAL_ IgnitionSwitch 0 "Off" 1 "On" ;
             """));
         Assert.Equal("", bus.Channel1CanBusDescriptorFile.LastError);
         bus.AddOrUpdateCanMessage(Frame("1", "256", 0x10, 0x27, 0x12, 0x30, 0x01, 0xE8, 0x03, 0x00));
@@ -86,6 +87,19 @@ public class CanTests
         Assert.Equal(bus.Channel1CanBusDescriptorFile.LastError, bus.CanMessages.Single().Notes); // the receive window's Notes show it
         Assert.Empty(bus.CanMessages.Single().Signals);
         Assert.Contains("Standard IDs are 0-2047", Assert.Throws<ArgumentException>(() => CanFrame.Parse("1", "2048", [])).Message); // sending an ID out of range
+    }
+
+    [Fact]
+    public void NotesFilterHidesTheRowsWhoseNotesDoNotMatchTheFirstRowToo()
+    {
+        var bus = new CanBus();
+        foreach (string id in new[] { "100", "101", "102" }) bus.AddOrUpdateCanMessage(Frame("1", id, 1));
+        bus.CanMessages[2].Notes = "brake";
+        using var window = new CanReceiveDockableWindow { CanBus = bus };
+        window.DataGridView.DataSource = bus.CanMessages;
+        window.Show();
+        window.Controls.OfType<ToolStrip>().SelectMany(t => t.Items.OfType<ToolStripTextBox>()).Single(b => b.Name == "notesFilter").Text = "BRAKE";
+        Assert.Equal(new[] { false, false, true }, window.DataGridView.Rows.Cast<DataGridViewRow>().Select(r => r.Visible));
     }
 
     [Fact]
