@@ -106,8 +106,8 @@ public class MessageTests
     public void DefaultTemplateAndExampleScriptCompileAndRun()
     {
         string root = Path.GetDirectoryName(typeof(MessageTests).Assembly.Location);
-        while (!Directory.Exists(Path.Combine(root, "006_Simulator"))) root = Path.GetDirectoryName(root);
-        foreach (string code in new[] { Template, File.ReadAllText(Path.Combine(root, "006_Simulator", "src", "example_scripts", "Simulator", "Simulator.cs")) })
+        while (!Directory.Exists(Path.Combine(root, "CommunicationSimulator", "example_scripts"))) root = Path.GetDirectoryName(root);
+        foreach (string code in new[] { Template, File.ReadAllText(Path.Combine(root, "CommunicationSimulator", "example_scripts", "Simulator", "Simulator.cs")) })
         {
             CompilerResults results = ScriptingHelpers.CompileScript(code, true, Path.GetTempPath());
             Assert.False(results.Errors.HasErrors, string.Join("\n", results.Errors.Cast<CompilerError>()));
