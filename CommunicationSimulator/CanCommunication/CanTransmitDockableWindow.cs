@@ -131,7 +131,7 @@ namespace CanCommunication
             dataTypeComboBoxColumn.SortMode = DataGridViewColumnSortMode.NotSortable;
             dataTypeComboBoxColumn.Width = 100;            
             dataTypeComboBoxColumn.DataPropertyName = "DataType";  // This is the database property's name.
-            dataTypeComboBoxColumn.DataSource = Enum.GetValues(typeof(CanBusDataType)).Cast<CanBusDataType>().Distinct().Select(p => new f<string, string> (((DescriptionAttribute)p.GetType().GetField(p.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false).FirstOrDefault()).Description, p.ToString())).ToList();
+            dataTypeComboBoxColumn.DataSource = Enum.GetValues(typeof(CanBusDataType)).Cast<CanBusDataType>().Distinct().Select(p => new NameValuePair<string, string> (((DescriptionAttribute)p.GetType().GetField(p.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false).FirstOrDefault()).Description, p.ToString())).ToList();
             dataTypeComboBoxColumn.DisplayMember = "Name";
             dataTypeComboBoxColumn.ValueMember = "Value";
             dataGridView_CanBusTransmit.Columns.Add(dataTypeComboBoxColumn);
@@ -146,7 +146,7 @@ namespace CanCommunication
             FunctionColumn.SortMode = DataGridViewColumnSortMode.NotSortable;
             FunctionColumn.Width = 90;
             FunctionColumn.DataPropertyName = "Function";  // This is the database property's name.
-            FunctionColumn.DataSource = Enum.GetValues(typeof(CanBusTransmitFunction)).Cast<CanBusTransmitFunction>().Select(p => new f<string, string> (((DescriptionAttribute)p.GetType().GetField(p.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false).FirstOrDefault()).Description, p.ToString())).ToList();
+            FunctionColumn.DataSource = Enum.GetValues(typeof(CanBusTransmitFunction)).Cast<CanBusTransmitFunction>().Select(p => new NameValuePair<string, string> (((DescriptionAttribute)p.GetType().GetField(p.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false).FirstOrDefault()).Description, p.ToString())).ToList();
             FunctionColumn.DisplayMember = "Name";
             FunctionColumn.ValueMember = "Value";
             dataGridView_CanBusTransmit.Columns.Add(FunctionColumn);
@@ -184,7 +184,7 @@ namespace CanCommunication
             byteOrderComboBoxColumn.SortMode = DataGridViewColumnSortMode.NotSortable;
             byteOrderComboBoxColumn.ToolTipText = "Endianness: MSB (Motorola) / LSB (Intel)";
             byteOrderComboBoxColumn.Width = 80;
-            byteOrderComboBoxColumn.DataSource = Enum.GetValues(typeof(CanBusByteOrder)).Cast<CanBusByteOrder>().Distinct().Select(p => new f<string, string> (((DescriptionAttribute)p.GetType().GetField(p.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false).FirstOrDefault()).Description, p.ToString())).ToList();
+            byteOrderComboBoxColumn.DataSource = Enum.GetValues(typeof(CanBusByteOrder)).Cast<CanBusByteOrder>().Distinct().Select(p => new NameValuePair<string, string> (((DescriptionAttribute)p.GetType().GetField(p.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false).FirstOrDefault()).Description, p.ToString())).ToList();
             byteOrderComboBoxColumn.DisplayMember = "Name";
             byteOrderComboBoxColumn.ValueMember = "Value";
             byteOrderComboBoxColumn.DataPropertyName = "ByteOrder";  // This is the database property's name.
@@ -240,7 +240,7 @@ namespace CanCommunication
             repeatComboBoxColumn.ToolTipText = "Send message every x milliseconds";
             repeatComboBoxColumn.SortMode = DataGridViewColumnSortMode.NotSortable;
             repeatComboBoxColumn.Width = 75;
-            repeatComboBoxColumn.DataSource = Enum.GetValues(typeof(CanBusRepeatMS)).Cast<CanBusRepeatMS>().Select(p => new f<string, string> (((DescriptionAttribute)p.GetType().GetField(p.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false).FirstOrDefault()).Description, p.ToString())).ToList();
+            repeatComboBoxColumn.DataSource = Enum.GetValues(typeof(CanBusRepeatMS)).Cast<CanBusRepeatMS>().Select(p => new NameValuePair<string, string> (((DescriptionAttribute)p.GetType().GetField(p.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false).FirstOrDefault()).Description, p.ToString())).ToList();
             repeatComboBoxColumn.DisplayMember = "Name";
             repeatComboBoxColumn.ValueMember = "Value";
             repeatComboBoxColumn.DataPropertyName = "RepeatMS";  // This is the database property's name.

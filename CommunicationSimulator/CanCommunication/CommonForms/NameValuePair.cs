@@ -1,9 +1,9 @@
 namespace CanCommunication.CommonForms
 {
 	/// <summary>A name and value pair for combo box data sources (DisplayMember "Name", ValueMember "Value").</summary>
-	public class f<TName, TValue>
+	public class NameValuePair<TName, TValue>
 	{
-		public f(TName name, TValue value) { Name = name; Value = value; }
+		public NameValuePair(TName name, TValue value) { Name = name; Value = value; }
 		public TName Name { get; set; }
 		public TValue Value { get; set; }
 	}
