@@ -57,11 +57,11 @@ public partial class ChromeForm : Form
 					}
 					mCanBus.UpdateSimulatorVariables();
 					mCanBus.CanMessagesWatchList.RelinkOrphanedWatchItems();
-					if (((Control)mCanReceiveDockableWindow).Visible && !mCanReceiveDockableWindow.IsReceiveDisplayPaused)
+					if (mCanReceiveDockableWindow.Visible && !mCanReceiveDockableWindow.IsReceiveDisplayPaused)
 					{
 						mCanReceiveDockableWindow.RefreshReceiveDisplay();
 					}
-					if (((Control)mCanWatchDockableWindow).Visible)
+					if (mCanWatchDockableWindow.Visible)
 					{
 						mCanWatchDockableWindow.RefreshWatchDisplay();
 					}
@@ -114,7 +114,7 @@ public partial class ChromeForm : Form
 	private void MRepeatTimer_Tick(object sender, EventArgs e)
 	{
 		HashSet<string> hashSet = new HashSet<string>();
-		foreach (DataGridViewRow row in (IEnumerable)mCanTransmitDockableWindow.DataGridView.Rows)
+		foreach (DataGridViewRow row in mCanTransmitDockableWindow.DataGridView.Rows)
 		{
 			if (!row.IsNewRow && row.DataBoundItem is CanTxMessage canTxMessage && row.Cells[mCanTransmitDockableWindow.DataGridView.Columns["REPEAT"].Index].Value != null && (bool)row.Cells[mCanTransmitDockableWindow.DataGridView.Columns["REPEAT"].Index].Value && row.Cells[mCanTransmitDockableWindow.DataGridView.Columns["REPEATMS"].Index].Value != null)
 			{
@@ -152,10 +152,10 @@ public partial class ChromeForm : Form
 
 	private void TransmitRowData(CanTxMessage canTxMessage)
 	{
-		byte[] array;
+		byte[] data;
 		try
 		{
-			array = BuildCanMessage(canTxMessage);
+			data = BuildCanMessage(canTxMessage);
 		}
 		catch (Exception ex)
 		{
@@ -168,7 +168,7 @@ public partial class ChromeForm : Form
 			{
 				throw new ArgumentException("Select and connect a CAN adapter first.");
 			}
-			mCommunicationsHandler1.CanDevice.TransmitMessage(canTxMessage.ChannelNumber, canTxMessage.MessageId, array);
+			mCommunicationsHandler1.CanDevice.TransmitMessage(canTxMessage.ChannelNumber, canTxMessage.MessageId, data);
 		}
 		catch (Exception ex2)
 		{
@@ -189,48 +189,48 @@ public partial class ChromeForm : Form
 			throw new ArgumentException("Finish entering a CAN transmit row first.");
 		}
 		CanFrame canFrame = CanFrame.Parse(selected.ChannelNumber, selected.MessageId, new byte[0]);
-		List<CanTxMessage> list = new List<CanTxMessage>();
-		foreach (DataGridViewRow row in (IEnumerable)mCanTransmitDockableWindow.DataGridView.Rows)
+		List<CanTxMessage> rowsOfMessage = new List<CanTxMessage>();
+		foreach (DataGridViewRow row in mCanTransmitDockableWindow.DataGridView.Rows)
 		{
 			if (!row.IsNewRow && row.DataBoundItem is CanTxMessage item)
 			{
-				CanFrame canFrame2;
+				CanFrame rowFrame;
 				try
 				{
-					canFrame2 = CanFrame.Parse(item.ChannelNumber, item.MessageId, new byte[0]);
+					rowFrame = CanFrame.Parse(item.ChannelNumber, item.MessageId, new byte[0]);
 				}
 				catch (ArgumentException)
 				{
 					continue;
 				}
-				if (canFrame2.Channel == canFrame.Channel && canFrame2.Id == canFrame.Id && canFrame2.Extended == canFrame.Extended)
+				if (rowFrame.Channel == canFrame.Channel && rowFrame.Id == canFrame.Id && rowFrame.Extended == canFrame.Extended)
 				{
-					list.Add(item);
+					rowsOfMessage.Add(item);
 				}
 			}
 		}
-		if (list.Count == 0)
+		if (rowsOfMessage.Count == 0)
 		{
-			list.Add(selected);
+			rowsOfMessage.Add(selected);
 		}
-		byte[] array = new byte[8];
-		int num = 0;
-		foreach (CanTxMessage item2 in list)
+		byte[] message = new byte[8];
+		int length = 0;
+		foreach (CanTxMessage row in rowsOfMessage)
 		{
-			byte[] rowData = BuildCanRowWithMask(item2, out BitArray writeMask);
-			num = Math.Max(num, rowData.Length);
+			byte[] rowData = BuildCanRowWithMask(row, out BitArray writeMask);
+			length = Math.Max(length, rowData.Length);
 			for (int i = 0; i < writeMask.Count; i++)
 			{
 				if (writeMask[i])
 				{
-					int num2 = i / 8;
-					byte b = (byte)(1 << i % 8);
-					array[num2] = (byte)((array[num2] & ~b) | (byte)(rowData[num2] & b));
+					int byteIndex = i / 8;
+					byte bit = (byte)(1 << i % 8);
+					message[byteIndex] = (byte)((message[byteIndex] & ~bit) | (byte)(rowData[byteIndex] & bit));
 				}
 			}
 		}
-		Array.Resize(ref array, num);
-		return array;
+		Array.Resize(ref message, length);
+		return message;
 	}
 
 	private static decimal GetCanIntegerValue(string text, CanTxMessage row)
@@ -249,19 +249,19 @@ public partial class ChromeForm : Form
 		string functionType = canTxMessage.Function;
 		CanBusDataType canBusDataType = (CanBusDataType)Enum.Parse(typeof(CanBusDataType), canTxMessage.DataType);
 		string hexString;
-		int num = canTxMessage.Dlc;
-		if (num < 0 || num > 8)
+		int dlc = canTxMessage.Dlc;
+		if (dlc < 0 || dlc > 8)
 		{
 			throw new ArgumentException("Classic CAN DLC must be between 0 and 8.");
 		}
-		int num2 = canTxMessage.StartBit;
-		if (num2 < 0 || num2 > num * 8)
+		int startBit = canTxMessage.StartBit;
+		if (startBit < 0 || startBit > dlc * 8)
 		{
 			throw new ArgumentException("CAN start bit is outside the selected payload.");
 		}
-		CanFrame.Parse(canTxMessage.ChannelNumber, canTxMessage.MessageId, new byte[num]);
+		CanFrame.Parse(canTxMessage.ChannelNumber, canTxMessage.MessageId, new byte[dlc]);
 		byte[] nonModeledDataArray = new byte[0];
-		int num3 = -1;
+		int binaryLength = -1;
 		if (functionType == "None")
 		{
 			hexString = canTxMessage.Data;
@@ -289,29 +289,29 @@ public partial class ChromeForm : Form
 					case CanBusDataType.Binary:
 					{
 						hexString = hexString.Replace("-", "").Replace(" ", "");
-						num3 = hexString.Length;
-						BitArray bitArray = new BitArray(num * 8);
+						binaryLength = hexString.Length;
+						BitArray bitArray = new BitArray(dlc * 8);
 						for (int j = 0; j < hexString.Length; j++)
 						{
-							bitArray.Set(j + num2, hexString[j] == '1');
+							bitArray.Set(j + startBit, hexString[j] == '1');
 						}
-						nonModeledDataArray = new byte[num];
+						nonModeledDataArray = new byte[dlc];
 						bitArray.CopyTo(nonModeledDataArray, 0);
-						num2 = 0;
+						startBit = 0;
 						break;
 					}
 					case CanBusDataType.Binary_Editable:
 					{
 						hexString = hexString.Replace("-", "").Replace(" ", "");
-						num3 = hexString.Length;
-						BitArray bitArray = new BitArray(num * 8);
+						binaryLength = hexString.Length;
+						BitArray bitArray = new BitArray(dlc * 8);
 						for (int j = 0; j < hexString.Length; j++)
 						{
-							bitArray.Set(j + num2, hexString[j] == '1');
+							bitArray.Set(j + startBit, hexString[j] == '1');
 						}
-						nonModeledDataArray = new byte[num];
+						nonModeledDataArray = new byte[dlc];
 						bitArray.CopyTo(nonModeledDataArray, 0);
-						num2 = 0;
+						startBit = 0;
 						break;
 					}
 					case CanBusDataType.Float:
@@ -394,8 +394,8 @@ public partial class ChromeForm : Form
 					}
 					case CanBusDataType.Byte:
 					{
-						byte value2 = Convert.ToByte(GetCanIntegerValue(hexString, canTxMessage));
-						nonModeledDataArray = new byte[1] { value2 };
+						byte value = Convert.ToByte(GetCanIntegerValue(hexString, canTxMessage));
+						nonModeledDataArray = new byte[1] { value };
 						break;
 					}
 					case CanBusDataType.ASCII:
@@ -417,32 +417,32 @@ public partial class ChromeForm : Form
 		else
 		{
 			nonModeledDataArray = canTxMessage.DataFromGenerator;
-			if (functionType != "CloneChannel" && nonModeledDataArray.Length * 8 + num2 > num * 8)
+			if (functionType != "CloneChannel" && nonModeledDataArray.Length * 8 + startBit > dlc * 8)
 			{
 				throw new ArgumentException("Generated value does not fit the DLC and Start Bit. Increase DLC or reduce Start Bit.");
 			}
 		}
 		BitArray source = new BitArray(nonModeledDataArray);
-		BitArray bitArray2 = new BitArray(num * 8);
-		int num4 = source.Count;
-		if (source.Count + num2 > bitArray2.Count)
+		BitArray payloadBits = new BitArray(dlc * 8);
+		int copiedBits = source.Count;
+		if (source.Count + startBit > payloadBits.Count)
 		{
-			num4 = source.Count - (source.Count + num2 - bitArray2.Count);
+			copiedBits = source.Count - (source.Count + startBit - payloadBits.Count);
 		}
-		for (int k = 0; k < num4; k++)
+		for (int k = 0; k < copiedBits; k++)
 		{
-			bitArray2.Set(k + num2, source.Get(k));
+			payloadBits.Set(k + startBit, source.Get(k));
 		}
-		byte[] array = new byte[num];
-		bitArray2.CopyTo(array, 0);
-		writeMask = new BitArray(num * 8);
-		int num5 = canTxMessage.StartBit;
-		int num6 = ((num3 >= 0) ? num3 : Math.Min(nonModeledDataArray.Length * 8, num * 8 - num5));
-		for (int l = 0; l < num6; l++)
+		byte[] rowBytes = new byte[dlc];
+		payloadBits.CopyTo(rowBytes, 0);
+		writeMask = new BitArray(dlc * 8);
+		int maskStart = canTxMessage.StartBit;
+		int maskLength = ((binaryLength >= 0) ? binaryLength : Math.Min(nonModeledDataArray.Length * 8, dlc * 8 - maskStart));
+		for (int l = 0; l < maskLength; l++)
 		{
-			writeMask[num5 + l] = true;
+			writeMask[maskStart + l] = true;
 		}
-		return array;
+		return rowBytes;
 	}
 
 	private void ReportCanFailure(Exception ex)
@@ -522,9 +522,7 @@ public partial class ChromeForm : Form
 			return;
 		}
 		string identity = mSimulatorSettings.CAN_Device_ID;
-		int num;
-		canCapabilityRequest = (num = canCapabilityRequest + 1);
-		int request = num;
+		int request = ++canCapabilityRequest;
 		CanDeviceDescriptor known = CanDeviceRegistry.GetKnown(identity);
 		if (known != null)
 		{
@@ -641,7 +639,7 @@ public partial class ChromeForm : Form
 	{
 		mMainFormTitle = mAppName;
 		generateTileGridMenuItems();
-		mMainWindowHandle = base.Handle;
+		mMainWindowHandle = Handle;
 		if (!ReadCommandLineArgs())
 		{
 			ProgramState programState = LoadProgramState();
@@ -712,27 +710,27 @@ public partial class ChromeForm : Form
 	private bool ReadCommandLineArgs()
 	{
 		bool result = false;
-		bool flag = false;
+		bool connectAtStart = false;
 		if (Environment.GetCommandLineArgs().Length > 1)
 		{
-			int num = 0;
+			int argIndex = 0;
 			string[] commandLineArgs = Environment.GetCommandLineArgs();
 			foreach (string input in commandLineArgs)
 			{
-				if (num == 0)
+				if (argIndex == 0)
 				{
-					num++;
+					argIndex++;
 					continue;
 				}
 				Match match = Regex.Match(input, "/p:(\\d*),(\\d*),(\\d*),(\\d*)");
 				if (match.Success)
 				{
-					string value = match.Groups[1].Value;
-					string value2 = match.Groups[2].Value;
-					string value3 = match.Groups[3].Value;
-					string value4 = match.Groups[4].Value;
-					((Control.ControlAccessibleObject)base.AccessibilityObject).Owner.Location = new Point(int.Parse(value), int.Parse(value2));
-					((Control.ControlAccessibleObject)base.AccessibilityObject).Owner.Size = new Size(int.Parse(value3), int.Parse(value4));
+					string x = match.Groups[1].Value;
+					string y = match.Groups[2].Value;
+					string width = match.Groups[3].Value;
+					string height = match.Groups[4].Value;
+					Location = new Point(int.Parse(x), int.Parse(y));
+					Size = new Size(int.Parse(width), int.Parse(height));
 				}
 				else if ((match = Regex.Match(input, "/s:\"?(.*)\"?")).Success)
 				{
@@ -741,16 +739,16 @@ public partial class ChromeForm : Form
 				}
 				else if ((match = Regex.Match(input, "/d:\"?(.*)\"?")).Success)
 				{
-					string path2 = match.Groups[1].Value;
-					LoadDesktopFile(path2);
+					string desktopPath = match.Groups[1].Value;
+					LoadDesktopFile(desktopPath);
 				}
 				else if ((match = Regex.Match(input, "/a:(true|TRUE|True)")).Success)
 				{
-					flag = true;
+					connectAtStart = true;
 				}
 			}
 		}
-		if (flag)
+		if (connectAtStart)
 		{
 			SetupAndOpenCommunications(true);
 		}
@@ -799,7 +797,7 @@ public partial class ChromeForm : Form
 	{
 		Invoke(new System.Windows.Forms.MethodInvoker(delegate
 		{
-			((Control)mCommunicationsDockableWindow.SendText).Text = text;
+			mCommunicationsDockableWindow.SendText.Text = text;
 		}));
 	}
 
