@@ -187,22 +187,22 @@ namespace CommunicationSimulator
             mCommunicationsDockableWindow.SendText.ContextMenuStrip = contextMenuStrip_SendText;
         }
 
-        void CapturePassiveChannel1(PassiveCaptureChunk chunk) => new ChromeModbusMenu { asn = this }.FeedPrimaryCapture(chunk);
-        void CapturePassiveChannel2(PassiveCaptureChunk chunk) => new ChromeModbusMenu { asn = this }.FeedSecondaryCapture(chunk);
+        void CapturePassiveChannel1(PassiveCaptureChunk chunk) => new ChromeModbusMenu { form = this }.FeedPrimaryCapture(chunk);
+        void CapturePassiveChannel2(PassiveCaptureChunk chunk) => new ChromeModbusMenu { form = this }.FeedSecondaryCapture(chunk);
 
         private sealed partial class ChromeModbusMenu
         {
-            internal ChromeForm asn;
+            internal ChromeForm form;
             internal ToolStripMenuItem menu;
         }
 
-        /// <summary>The elevated web sniffer restart's handshake (ChromeForm.6.cs).</summary>
-        private sealed class cx
+        /// <summary>The elevated web sniffer restart's handshake (ChromeForm.PassiveCapture.cs).</summary>
+        private sealed class ElevatedRestartHandshake
         {
             internal EventWaitHandle ready, proceed;
             internal bool closed;
-            internal bool aqi() => ready.WaitOne(30000);
-            internal void aqj(object sender, FormClosedEventArgs e) { closed = true; proceed.Set(); }
+            internal bool WaitForReady() => ready.WaitOne(30000);
+            internal void OnFormClosed(object sender, FormClosedEventArgs e) { closed = true; proceed.Set(); }
         }
 
         /// <summary>OPC UA server methods: the applied script's public methods.</summary>

@@ -26,7 +26,7 @@ namespace CommunicationSimulator
         {
             internal void FeedPrimaryCapture(PassiveCaptureChunk chunk)
             {
-                ModbusPassiveDecoder decoder = Volatile.Read(ref asn.passiveCaptureRunning) == 1 ? Volatile.Read(ref asn.passiveModbus) : null;
+                ModbusPassiveDecoder decoder = Volatile.Read(ref form.passiveCaptureRunning) == 1 ? Volatile.Read(ref form.passiveModbus) : null;
                 if (chunk.Source == "serial")
                 {
                     decoder?.FeedSerial(1, chunk.CopyBytes(), chunk.Utc);
@@ -39,26 +39,26 @@ namespace CommunicationSimulator
 
             internal void FeedSecondaryCapture(PassiveCaptureChunk chunk)
             {
-                if (Volatile.Read(ref asn.passiveCaptureRunning) == 1)
+                if (Volatile.Read(ref form.passiveCaptureRunning) == 1)
                 {
-                    Volatile.Read(ref asn.passiveModbus)?.FeedSerial(2, chunk.CopyBytes(), chunk.Utc);
+                    Volatile.Read(ref form.passiveModbus)?.FeedSerial(2, chunk.CopyBytes(), chunk.Utc);
                 }
             }
 
             internal void MenuClick(object sender, EventArgs args)
             {
-                asn.ShowModbusSniffer();
+                form.ShowModbusSniffer();
             }
 
             internal void PollTick(object sender, EventArgs args)
             {
-                asn.DrainPassiveModbus();
+                form.DrainPassiveModbus();
             }
 
             internal void OwnerClosing(object sender, EventArgs args)
             {
-                asn.StopPassiveModbus();
-                asn.passivePoll.Dispose(); asn.modbusSnifferWindow?.Dispose(); menu.Image?.Dispose();
+                form.StopPassiveModbus();
+                form.passivePoll.Dispose(); form.modbusSnifferWindow?.Dispose(); menu.Image?.Dispose();
             }
         }
 
@@ -66,7 +66,7 @@ namespace CommunicationSimulator
         {
             try
             {
-                cx handshake = new cx();
+                ElevatedRestartHandshake handshake = new ElevatedRestartHandshake();
                 string processPath = Environment.ProcessPath;
                 if (!string.Equals(Path.GetFileNameWithoutExtension(processPath), "CommunicationSimulator", StringComparison.OrdinalIgnoreCase))
                 {
@@ -84,13 +84,13 @@ namespace CommunicationSimulator
                     startInfo.WorkingDirectory = Path.GetDirectoryName(processPath);
                     using (Process process = Process.Start(startInfo))
                     {
-                        if (!await Task.Run<bool>(handshake.aqi))
+                        if (!await Task.Run<bool>(handshake.WaitForReady))
                         {
                             cancel.Set();
                             throw new InvalidOperationException("Elevated restart was not acknowledged. Check that UAC uses this same Windows account. The current program remains open.");
                         }
                         handshake.closed = false;
-                        FormClosedEventHandler onClosed = handshake.aqj;
+                        FormClosedEventHandler onClosed = handshake.OnFormClosed;
                         FormClosed += onClosed;
                         Close();
                         for (int attempt = 0; attempt < 600 && !handshake.closed && (snifferClosePending || waitingForRecordingClose); attempt++)
