@@ -190,7 +190,7 @@ namespace System.Collections.Generic
     }
 }
 
-// ---- Updater (part 009): members its Core and UpdateWorkflow call, and the Mono mends they need. ----
+// ---- Updater: members its Core and UpdateWorkflow call, and the Mono mends they need. ----
 namespace System
 {
     using Collections.ObjectModel;
@@ -353,7 +353,7 @@ namespace System.Threading
     }
 }
 
-// ---- Strip chart (part 005). ----
+// ---- Strip chart. ----
 namespace System
 {
     using System.Collections.Generic;
@@ -372,7 +372,7 @@ namespace System
     }
 
     /// <summary>WinForms (.NET Core 3.0+) TextBox.PlaceholderText: a cue banner on Windows; kept but not drawn under Mono.
-    /// The same class as in the web sniffer's block (part 011): when both blocks meet, keep one copy.</summary>
+    /// The same class as in the web sniffer's block: when both blocks meet, keep one copy.</summary>
     public static class NetCompatForms
     {
         static readonly Runtime.CompilerServices.ConditionalWeakTable<Windows.Forms.TextBox, string> placeholders = new();
@@ -397,7 +397,7 @@ namespace System
     }
 }
 
-// ---- Community window and upload (part 005). ----
+// ---- Community window and upload. ----
 namespace System
 {
     using IO;
@@ -448,7 +448,7 @@ namespace System.Security.Cryptography.X509Certificates
     }
 }
 
-// ---- Web sniffer proxy (part 011): networking members of newer .NET. ----
+// ---- Web sniffer proxy: networking members of newer .NET. ----
 namespace System.Net.Http
 {
     public enum HttpVersionPolicy { RequestVersionOrLower, RequestVersionOrHigher, RequestVersionExact }

@@ -8,7 +8,7 @@ using CommunicationsHandlerSystem;
 
 namespace CommunicationSimulator.Tests;
 
-// CAN (part 010): devices through the registry and their driver seams, DBC and A2L decoding through CanBus.
+// CAN: devices through the registry and their driver seams, DBC and A2L decoding through CanBus.
 public class CanTests
 {
     static bool Until(Func<bool> condition) { for (int i = 0; i < 500 && !condition(); i++) Thread.Sleep(10); return condition(); }

@@ -15,7 +15,7 @@ using SharpPcap.LibPcap;
 
 namespace CommunicationSimulator.Tests;
 
-// The transport engine (part 001) set up as the main window does: events subscribed, framing set, then opened.
+// The transport engine set up as the main window does: events subscribed, framing set, then opened.
 [Collection("Loopback capture")]
 public class EngineTests
 {
