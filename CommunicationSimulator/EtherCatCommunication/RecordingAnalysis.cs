@@ -94,7 +94,7 @@ public sealed class RecordingAnalysis
             }
         }
         if (first is null) { result.Clock = "Empty recording"; return result; }
-        var boundedImpossible = result.TotalFrames > 200_000 && backwards;
+        var boundedImpossible = result.TotalFrames > MaximumFrames && backwards;
         var useHardware = hardwareSource && !largeRewind && !boundedImpossible;
         if (mixedClockSource && !useHardware)
         {
@@ -104,7 +104,7 @@ public sealed class RecordingAnalysis
         if (boundedImpossible)
             result.SignalDecodingWarning = "Long hardware-timestamp recording exceeds the 5 ms / 4096-frame ordering window: process reconstruction disabled. Inspect a shorter continuous-clock segment.";
         IEnumerable<CaptureFrame> frames = CaptureFile.Read(path);
-        if (useHardware) frames = result.TotalFrames <= 200_000 ? CaptureFile.HardwareOrder(frames) : StreamHardwareOrder(frames, cancellation);
+        if (useHardware) frames = result.TotalFrames <= MaximumFrames ? CaptureFile.HardwareOrder(frames) : StreamHardwareOrder(frames, cancellation);
         result.Clock = useHardware ? "ET2000 hardware nanoseconds" : "PC capture UTC (arrival order)";
         if (largeRewind)
             result.TimingWarning = "Hardware clock rewind >1 second: probe restart or delayed frames; using capture timing. Choose a continuous-clock segment for precise timing.";
