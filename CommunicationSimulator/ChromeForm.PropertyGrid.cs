@@ -173,8 +173,8 @@ public partial class ChromeForm : Form
     {
         mCommunicationsDockableWindow.SetMitmSendMode(IsMitmBufferMode);
         CommunicationSimulatorSettings css = mSimulatorSettingsPropertyGrid.SelectedObject as CommunicationSimulatorSettings;
-        css.m_dctd.PropertySortOrder = (DynamicTypeDescriptor.CustomSortOrder)Enum.ToObject(typeof(DynamicTypeDescriptor.CustomSortOrder), DynamicTypeDescriptor.CustomSortOrder.AscendingByName);
-        css.m_dctd.CategorySortOrder = (DynamicTypeDescriptor.CustomSortOrder)Enum.ToObject(typeof(DynamicTypeDescriptor.CustomSortOrder), DynamicTypeDescriptor.CustomSortOrder.AscendingByName);
+        css.m_dctd.PropertySortOrder = DynamicTypeDescriptor.CustomSortOrder.AscendingByName;
+        css.m_dctd.CategorySortOrder = DynamicTypeDescriptor.CustomSortOrder.AscendingByName;
 
         css.RefreshBracketCodeDescriptions();
         

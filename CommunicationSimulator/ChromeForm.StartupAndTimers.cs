@@ -660,9 +660,9 @@ public partial class ChromeForm : Form
 				mSimulatorSettingsPropertyGrid.SelectedObject = mSimulatorSettings;
 			}
 		}
-		((ToolStripItem)toolStripStatusLabel_IpAddresses).Text = "Local IPs:   " + NetworkTools.GetLocalIpAddressesAsString("  -  ");
-		((ToolStripItem)toolStripStatusLabel_VersionNumber).Text = "v" + Assembly.GetExecutingAssembly().GetName().Version?.ToString() + " (..\\" + new DirectoryInfo(ExecutableDirectory).Name + ")";
-		((ToolStripItem)toolStripStatusLabel_VersionNumber).ToolTipText = "Open the folder containing this running executable";
+		toolStripStatusLabel_IpAddresses.Text = "Local IPs:   " + NetworkTools.GetLocalIpAddressesAsString("  -  ");
+		toolStripStatusLabel_VersionNumber.Text = "v" + Assembly.GetExecutingAssembly().GetName().Version?.ToString() + " (..\\" + new DirectoryInfo(ExecutableDirectory).Name + ")";
+		toolStripStatusLabel_VersionNumber.ToolTipText = "Open the folder containing this running executable";
 		mGeneralStatus.Interval = 1000;
 		mGeneralStatus.Tick += GeneralStatus_Tick;
 		mGeneralStatus.Start();
@@ -680,18 +680,18 @@ public partial class ChromeForm : Form
 
 	private void GeneralStatus_Tick(object sender, EventArgs e)
 	{
-		((ToolStripItem)toolStripStatusLabel_IpAddresses).Text = "Local IPs:   " + NetworkTools.GetLocalIpAddressesAsString("  -  ");
+		toolStripStatusLabel_IpAddresses.Text = "Local IPs:   " + NetworkTools.GetLocalIpAddressesAsString("  -  ");
 		if (OnBatteryPower())
 		{
-			((ToolStripItem)toolStripStatusLabel_PowerStatus).Text = "Warning: On Battery Power";
-			((ToolStripItem)toolStripStatusLabel_PowerStatus).BackColor = Color.Yellow;
-			((ToolStripItem)toolStripStatusLabel_PowerStatus).ToolTipText = "Jitter may occure due to processor speed stepping.";
+			toolStripStatusLabel_PowerStatus.Text = "Warning: On Battery Power";
+			toolStripStatusLabel_PowerStatus.BackColor = Color.Yellow;
+			toolStripStatusLabel_PowerStatus.ToolTipText = "Jitter may occure due to processor speed stepping.";
 		}
 		else
 		{
-			((ToolStripItem)toolStripStatusLabel_PowerStatus).Text = "AC Power";
-			((ToolStripItem)toolStripStatusLabel_PowerStatus).BackColor = SystemColors.Control;
-			((ToolStripItem)toolStripStatusLabel_PowerStatus).ToolTipText = "";
+			toolStripStatusLabel_PowerStatus.Text = "AC Power";
+			toolStripStatusLabel_PowerStatus.BackColor = SystemColors.Control;
+			toolStripStatusLabel_PowerStatus.ToolTipText = "";
 		}
 	}
 

@@ -165,7 +165,7 @@ namespace CommunicationSimulator
         void WatchAsDataType( object sender, EventArgs e )
         {
 
-            ToolStrip tsParent = ((ToolStripItem)(ToolStripMenuItem)sender).Owner;
+            ToolStrip tsParent = ((ToolStripMenuItem)sender).Owner;
             while( tsParent is ToolStripDropDown drop && drop.OwnerItem != null )
             {
                 tsParent = drop.OwnerItem.Owner;
@@ -367,14 +367,14 @@ namespace CommunicationSimulator
             // get highlighted can message
             CanRxMessage canMessage = (CanRxMessage)mCanReceiveDockableWindow.DataGridView.SelectedRows[ 0 ].DataBoundItem;
  
-            if((string)((ToolStripItem)(ToolStripMenuItem)sender).Text == "Watch Message")
+            if(((ToolStripMenuItem)sender).Text == "Watch Message")
             {
                 RenderableCanMessage renderableCanMessage = new RenderableCanMessage( canMessage, 0, 64, CanBusDataType.HEX, CanBusByteOrder.IntelLSB.ToString(), canMessage.Notes );
                 mCanBus.AddMessageToWatchList( renderableCanMessage );
             }
-            else if ( (string)( ( ToolStripItem )( ToolStripMenuItem )sender ).Text == "Watch All Signals" )
+            else if ( ( ( ToolStripMenuItem )sender ).Text == "Watch All Signals" )
             {
-                string[] channelNumberAndSignalNames = ((string)((ToolStripItem)(ToolStripMenuItem)sender).Tag).Split(',');
+                string[] channelNumberAndSignalNames = ((string)((ToolStripMenuItem)sender).Tag).Split(',');
                 for(int i = 1; i < channelNumberAndSignalNames.Length; i++ )
                 {
                     AddSignal( channelNumberAndSignalNames[0], canMessage, channelNumberAndSignalNames[i] );
@@ -382,7 +382,7 @@ namespace CommunicationSimulator
             }
             else
             {
-                AddSignal( (string)((ToolStripItem)(ToolStripMenuItem)sender).Tag, canMessage, (string)( (ToolStripItem)(ToolStripMenuItem)sender ).Text );
+                AddSignal( (string)((ToolStripMenuItem)sender).Tag, canMessage, ( (ToolStripMenuItem)sender ).Text );
             }
         }
 
