@@ -218,14 +218,16 @@ namespace Common_DataTypes
             if (
                 (this.STX != null) &&
                 this.STX.Length > 0 &&
-                (result.Length >= this.STX.Length))
+                (result.Length >= this.STX.Length) &&
+                Common.Utilities.ByteArrayCompare(Common.Utilities.ByteArraySubset(result, 0, this.STX.Length), this.STX))
             {
                 result = Common.Utilities.ByteArraySubset(result, this.STX.Length, result.Length - this.STX.Length);
             }
             if (
                 (this.ETX != null) &&
                 this.ETX.Length > 0 &&
-                (result.Length >= this.ETX.Length))
+                (result.Length >= this.ETX.Length) &&
+                Common.Utilities.ByteArrayCompare(Common.Utilities.ByteArraySubset(result, result.Length - this.ETX.Length, this.ETX.Length), this.ETX))
             {
                 result = Common.Utilities.ByteArraySubset(result, 0, result.Length - this.ETX.Length);
             }
@@ -337,14 +339,16 @@ namespace Common_DataTypes
             if (
                 (this.STX != null) &&
                 this.STX.Length > 0 &&
-                (result.Length >= this.STX.Length))
+                (result.Length >= this.STX.Length) &&
+                Common.Utilities.ByteArrayCompare(Common.Utilities.ByteArraySubset(result, 0, this.STX.Length), this.STX))
             {
                 result = Common.Utilities.ByteArraySubset(result, this.STX.Length, result.Length - this.STX.Length);
             }
             if (
                 (this.ETX != null) &&
                 this.ETX.Length > 0 &&
-                (result.Length >= this.ETX.Length))
+                (result.Length >= this.ETX.Length) &&
+                Common.Utilities.ByteArrayCompare(Common.Utilities.ByteArraySubset(result, result.Length - this.ETX.Length, this.ETX.Length), this.ETX))
             {
                 result = Common.Utilities.ByteArraySubset(result, 0, result.Length - this.ETX.Length);
             }

@@ -23,6 +23,12 @@ public class ToolWindowTests
         Assert.Equal(1, rows[1].command.UnansweredCount);
         Assert.Empty(rows[1].responses);
         Assert.Null(tracer.CurrentResponse);
+
+        // Terminators come off only where the data holds them
+        tracer.CurrentCommand = new MessagePacket { Data = [2, (byte)'G'], STX = [2], ETX = [3] };
+        tracer.CurrentResponse = new MessagePacket { Data = [(byte)'O', (byte)'K'], STX = [2], ETX = [3] };
+        Assert.Equal(new byte[] { (byte)'G' }, rows[2].command.DataWithoutTerminators());
+        Assert.Equal(new byte[] { (byte)'O', (byte)'K' }, rows[2].responses[0].DataWithoutTerminators());
     }
 
     [Fact]
