@@ -1423,8 +1423,9 @@ namespace CommunicationsHandlerSystem
             // Send any pending messages that were queued until response
             if (SendQueue != null && SendQueue.Count > 0)
             {
-                SendData(SendQueue.Dequeue());
+                byte[][] queued = SendQueue.ToArray();
                 SendQueue.Clear();
+                foreach (byte[] data in queued) SendData(data);
             }
         }
 

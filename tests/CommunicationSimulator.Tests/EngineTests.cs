@@ -100,6 +100,25 @@ public class EngineTests
     }
 
     [Fact]
+    public void SendsQueuedWhileWaitingForAResponseAllGoOutWhenItArrives()
+    {
+        var (server, client) = TcpPair(ReceiveTermMode.STX_ETX_Bytes);
+        using (server)
+        using (client)
+        {
+            client.Handler.SendData(Bytes("\u0002HB\u0003")); // as the heartbeat does
+            client.Handler.QueueSendsUntilReponse = true;
+            Assert.Equal("\u0002HB\u0003", server.Next());
+            client.Handler.SendData(Bytes("\u0002a\u0003"));
+            client.Handler.SendData(Bytes("\u0002b\u0003"));
+            server.Handler.SendData(Bytes("ack"));
+            Assert.Equal("ack", client.Next());
+            Assert.Equal("\u0002a\u0003", server.Next());
+            Assert.Equal("\u0002b\u0003", server.Next());
+        }
+    }
+
+    [Fact]
     public void TcpPeerGoneAndRefusedConnectionAreReported()
     {
         int port = FreePort();
